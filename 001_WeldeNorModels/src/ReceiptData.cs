@@ -3,13 +3,17 @@ namespace WeldeNor.Models;
 public enum SaveMode
 {
     Memo,
-    ExpenseClaim
+    ExpenseClaim,
+    LedgerReceipt,
+    MemoJournal = Memo,
+    VoucherOnly = Memo
 }
 
 public enum ReceiptPurchaseType
 {
     Unknown,
     Goods,
+    Good = Goods,
     Services,
     Mixed
 }
@@ -21,7 +25,21 @@ public enum ReceiptVatTreatment
     ForeignVatNonDeductible,
     EuReverseCharge,
     OutsideEu,
-    NonEuReverseCharge
+    NonEuReverseCharge,
+    Automatic = Auto,
+    Unknown = Auto,
+    DomesticFinnish = Domestic,
+    Normal = Domestic,
+    ForeignVat = ForeignVatNonDeductible,
+    ForeignNonDeductible = ForeignVatNonDeductible,
+    NoVatCommunity = EuReverseCharge,
+    ForeignNoVat = OutsideEu,
+    NonEuGoods = OutsideEu,
+    NoVatNonTaxable = OutsideEu,
+    NonEuServiceReverseCharge = NonEuReverseCharge,
+    InternationalServiceReverseCharge = NonEuReverseCharge,
+    NoVatReverseCharge = NonEuReverseCharge,
+    PaidAmountExcludesVat = NonEuReverseCharge
 }
 
 public sealed class ReceiptLine
