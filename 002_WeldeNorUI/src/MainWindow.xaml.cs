@@ -1469,7 +1469,7 @@ public sealed partial class MainWindow : Window
         var xamlRoot = RootGrid.XamlRoot;
         if (xamlRoot != null)
         {
-            xamlRoot.Changed += (changedRoot, _) =>
+            xamlRoot.Changed += (changedRoot, args) =>
             {
                 // Only a change in rasterization scale triggers a re-decode, and only when a logo
                 // is currently shown.

@@ -1,0 +1,932 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using Microsoft.Win32;
+using WeldeNor.Core;
+using WeldeNor.Models;
+using WeldeNor.Procountor;
+using WeldeNor.UI.Main;
+using WeldeNor.UI.Services;
+
+namespace WeldeNor.UI;
+
+/// <summary>
+/// Pääikkunan kuittilomakkeen tila. Lukee PDF:n tekoälytunnistuksella lomakkeelle, tarkistaa sen
+/// (<see cref="ReceiptValidator"/>) ja tallentaa sen Procountoriin kuittihistorian
+/// (<see cref="ProcountorSaveJournal"/>) kautta. Ei käytä WinRT-tyyppejä: esikatselun osoite on
+/// <see cref="System.Uri"/>, ja ikkuna muuntaa sen itse.
+/// </summary>
+public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
+{
+    /// <summary>Tunnistuksen enimmäiskesto; sen jälkeen kuitti täytetään käsin.</summary>
+    private static readonly TimeSpan ExtractionTimeout = TimeSpan.FromMinutes(3);
+
+    private readonly ProcountorSaveJournal _journal = new();
+
+    /// <summary>Tulostimen kuittikansion PDF:t, jotka poistetaan, kun ikkuna piilotetaan tai suljetaan.</summary>
+    private readonly HashSet<string> _inboxPdfsToDelete = new(StringComparer.OrdinalIgnoreCase);
+
+    private IReadOnlyList<ProcountorSaveJournalEntry> _pendingAttachments = [];
+    private SavedCardEntry? _cardSuggestion;
+    private string? _rulesLoadError;
+    private string? _cardsLoadError;
+    private bool _hasEnabledExpenseTypes;
+
+    /// <summary>True while the view model itself fills the lines, so their changes are not edits.</summary>
+    private bool _filling;
+
+    private string? _pdfPath;
+    private bool _isPdfPreviewAvailable = true;
+    private string? _pdfPreviewTransientErrorMessage;
+    private ReceiptData? _receipt;
+    private string? _paymentMethod;
+    private string? _currency;
+    private DateTime? _purchaseDate;
+    private bool _isLoading;
+    private bool _isSaving;
+    private bool _isDirty;
+    private string _statusMessage = string.Empty;
+    private StatusSeverity _statusSeverity;
+    private string? _startupWarning;
+    private string? _settingsLoadWarning;
+    private string _validationSummary = string.Empty;
+    private bool _hasValidationErrors;
+    private string? _ledgerCheckMessage;
+    private string? _periodNotice;
+    private bool _showCloseAfterSave;
+    private int _receiptLoadVersion;
+    private string? _licenseBadgeText;
+    private string? _sponsorLogoPath;
+    private bool _isExpenseClaimAllowed;
+    private bool _isAiExtractionAvailable;
+
+    public ReceiptViewModel()
+    {
+        // The extractor's warning (privacy notice not accepted, no AI key) is the startup warning
+        // the user can close.
+        _startupWarning = AppServices.Current.ExtractorWarning;
+        RefreshPendingAttachments();
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    public event EventHandler? LicenseProblemDetected;
+
+    /// <summary>Ikkunan vahvistuskysely; null, kun ikkunaa ei ole.</summary>
+    public Func<ConfirmationRequest, Task<bool>>? ConfirmAsync { get; set; }
+
+    public ObservableCollection<ReceiptLineViewModel> Lines { get; } = new();
+
+    public string? PdfPath => _pdfPath;
+
+    public string? PdfFileName => _pdfPath is null ? null : Path.GetFileName(_pdfPath);
+
+    public bool HasPdf => _pdfPath is not null;
+
+    public Uri? PdfPreviewUri => _pdfPath is null ? null : new Uri(_pdfPath);
+
+    public bool IsPdfPreviewAvailable => _isPdfPreviewAvailable;
+
+    public bool HasPdfPreviewTransientError => !string.IsNullOrEmpty(_pdfPreviewTransientErrorMessage);
+
+    public string PdfPreviewTransientErrorMessage => _pdfPreviewTransientErrorMessage ?? string.Empty;
+
+    /// <summary>Luettu kuitti; null, kun lomakkeella ei ole kuittia.</summary>
+    public ReceiptData? Receipt => _receipt;
+
+    /// <summary>Kasvaa jokaisella avauksella ja tyhjennyksellä.</summary>
+    public int ReceiptLoadVersion => _receiptLoadVersion;
+
+    public string? PaymentMethod
+    {
+        get => _paymentMethod;
+        set => SetEdited(ref _paymentMethod, value);
+    }
+
+    public string? Currency
+    {
+        get => _currency;
+        set
+        {
+            if (SetEdited(ref _currency, value))
+            {
+                OnPropertyChanged(nameof(IsForeignCurrency));
+                OnPropertyChanged(nameof(CurrencyWarningText));
+            }
+        }
+    }
+
+    public DateTime? PurchaseDate
+    {
+        get => _purchaseDate;
+        set => SetEdited(ref _purchaseDate, value);
+    }
+
+    public bool IsForeignCurrency => HasPdf && NormalizedCurrency != ReceiptCurrencyConversion.Eur;
+
+    public string CurrencyWarningText => IsForeignCurrency ? ReceiptValidator.CurrencyMessage(NormalizedCurrency) : string.Empty;
+
+    /// <summary>Tekoälyn ja valuuttamuunnoksen huomiot kuitista.</summary>
+    public string? ReviewNotes => _receipt?.Notes;
+
+    public bool ShowExpenseClaimInfo => _receipt?.SaveMode == SaveMode.ExpenseClaim;
+
+    public string? LedgerCheckMessage
+    {
+        get => _ledgerCheckMessage;
+        private set => Set(ref _ledgerCheckMessage, value);
+    }
+
+    public string? PeriodNotice
+    {
+        get => _periodNotice;
+        private set => Set(ref _periodNotice, value);
+    }
+
+    public string ValidationSummary => _validationSummary;
+
+    public bool HasValidationErrors => _hasValidationErrors;
+
+    public bool IsLoading
+    {
+        get => _isLoading;
+        private set
+        {
+            if (Set(ref _isLoading, value))
+            {
+                OnPropertyChanged(nameof(IsBusy));
+            }
+        }
+    }
+
+    public bool IsSaving
+    {
+        get => _isSaving;
+        private set
+        {
+            if (Set(ref _isSaving, value))
+            {
+                OnPropertyChanged(nameof(IsBusy));
+            }
+        }
+    }
+
+    public bool IsBusy => _isLoading || _isSaving;
+
+    public bool IsDirty
+    {
+        get => _isDirty;
+        private set => Set(ref _isDirty, value);
+    }
+
+    public string StatusMessage => _statusMessage;
+
+    public StatusSeverity StatusSeverity => _statusSeverity;
+
+    public string? StartupWarning
+    {
+        get => _startupWarning;
+        set => Set(ref _startupWarning, value);
+    }
+
+    /// <summary>Asetustiedostojen (tiliöintisäännöt, tunnetut kortit) latausvirheet.</summary>
+    public string? SettingsLoadWarning => _settingsLoadWarning;
+
+    public bool HasPendingAttachments => _pendingAttachments.Count > 0;
+
+    public bool CanRetryAttachment => HasPendingAttachments;
+
+    public string PendingAttachmentsMessage => _pendingAttachments.Count switch
+    {
+        0 => string.Empty,
+        1 => "Yhden tallennetun tositteen kuitti-PDF odottaa liittämistä Procountoriin.",
+        var count => $"{count} tallennetun tositteen kuitti-PDF:t odottavat liittämistä Procountoriin."
+    };
+
+    /// <summary>Tallennus päättyi varoitukseen, joten ikkuna jää auki sulkemisnapin kanssa.</summary>
+    public bool ShowCloseAfterSave
+    {
+        get => _showCloseAfterSave;
+        private set => Set(ref _showCloseAfterSave, value);
+    }
+
+    public string? LicenseBadgeText
+    {
+        get => _licenseBadgeText;
+        set => Set(ref _licenseBadgeText, value);
+    }
+
+    public string? SponsorLogoPath
+    {
+        get => _sponsorLogoPath;
+        set => Set(ref _sponsorLogoPath, value);
+    }
+
+    public bool IsExpenseClaimAllowed
+    {
+        get => _isExpenseClaimAllowed;
+        set
+        {
+            if (Set(ref _isExpenseClaimAllowed, value))
+            {
+                Validate();
+            }
+        }
+    }
+
+    public bool IsAiExtractionAvailable
+    {
+        get => _isAiExtractionAvailable;
+        set => Set(ref _isAiExtractionAvailable, value);
+    }
+
+    private string NormalizedCurrency
+        => string.IsNullOrWhiteSpace(_currency) ? ReceiptCurrencyConversion.Eur : _currency.Trim().ToUpperInvariant();
+
+    public void SetStatus(string message, StatusSeverity severity)
+    {
+        _statusMessage = message ?? string.Empty;
+        _statusSeverity = severity;
+        OnPropertyChanged(nameof(StatusSeverity));
+        OnPropertyChanged(nameof(StatusMessage));
+    }
+
+    public void SetStatusMessage(string message) => SetStatus(message, StatusSeverity.Informational);
+
+    /// <summary>Lukee PDF:n tunnistuksella lomakkeelle. Ajetaan aina UI-säikeessä.</summary>
+    public Task LoadAsync(string pdfPath, CancellationToken cancellationToken = default)
+        => MainWindow.EnqueueAsync(() => LoadOnUiAsync(pdfPath, cancellationToken));
+
+    private async Task LoadOnUiAsync(string pdfPath, CancellationToken cancellationToken)
+    {
+        var version = StartReceipt(Path.GetFullPath(pdfPath));
+        var path = _pdfPath!;
+        var services = AppServices.Current;
+        IsLoading = true;
+        SetStatus("Luetaan kuitin tietoja…", StatusSeverity.Informational);
+        try
+        {
+            ReceiptData receipt;
+            var (message, severity) = ("Kuitti luettu. Tarkista tiedot ennen tallennusta.", StatusSeverity.Informational);
+            using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            {
+                timeout.CancelAfter(ExtractionTimeout);
+                try
+                {
+                    receipt = await services.Processing.LoadAndExtractAsync(path, timeout.Token);
+                    services.ReportScan(ScanResult.Success, null);
+                }
+                catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
+                {
+                    var failure = ExtractionErrorClassifier.Classify(exception, timeout.IsCancellationRequested, ExtractionTimeout);
+                    AppLog.Error($"[ReceiptViewModel] Tunnistus epäonnistui ({failure.Code}): {exception.GetType().Name}: {exception.Message}");
+                    services.ReportScan(ScanResult.Failed, failure.Code);
+                    if (failure.IsLicenseProblem)
+                    {
+                        LicenseProblemDetected?.Invoke(this, EventArgs.Empty);
+                    }
+                    // The receipt is then filled in by hand.
+                    receipt = new ReceiptData();
+                    (message, severity) = (failure.UserMessage, failure.Severity);
+                }
+            }
+            receipt = await PrepareAsync(receipt);
+            if (version != _receiptLoadVersion)
+            {
+                return;
+            }
+            Fill(receipt);
+            SetStatus(message, severity);
+            IsLoading = false;
+            await CheckProcountorAsync(receipt, version);
+        }
+        finally
+        {
+            // A newer load owns the flag once it has started.
+            if (version == _receiptLoadVersion)
+            {
+                IsLoading = false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Täydentää tunnistetun kuitin asetuksista: oletustallennustapa, tunnetun kortin maksutapa ja
+    /// ulkomaisen valuutan muunnos euroiksi Procountorin päiväkurssilla.
+    /// </summary>
+    private async Task<ReceiptData> PrepareAsync(ReceiptData receipt)
+    {
+        var rules = PostingRules.Load(AppSettings.GetProcountorCompanyName());
+        NotePostingRulesLoaded();
+        if (Enum.TryParse<SaveMode>(rules.DefaultSaveMode, out var mode))
+        {
+            receipt = receipt with { SaveMode = mode };
+        }
+
+        if (receipt.CardLast4Digits is { Length: > 0 } digits)
+        {
+            var cards = SavedCards.Load();
+            NoteSavedCardsLoaded();
+            if (SavedCards.FindByLast4(cards, SavedCards.NormalizeLast4(digits)) is { } card)
+            {
+                receipt = receipt with { PaymentMethod = card.PaymentMethod };
+            }
+        }
+
+        if (ReceiptCurrencyConversion.NeedsConversion(receipt) && receipt.PurchaseDate is { } day)
+        {
+            try
+            {
+                if (await AppServices.Current.Procountor.GetExchangeRateAsync(receipt.Currency, day) is { } rate)
+                {
+                    receipt = ReceiptCurrencyConversion.ToEur(receipt, rate.Rate, rate.Day).Receipt;
+                }
+            }
+            catch (Exception exception)
+            {
+                // The receipt stays in its own currency; validation tells how to go on.
+                AppLog.Error($"[ReceiptViewModel] Valuuttakurssia ei saatu: {exception.GetType().Name}: {exception.Message}");
+            }
+        }
+        return receipt;
+    }
+
+    /// <summary>Kertoo, lisätäänkö kuitti Procountorissa jo keskeneräiseen kuukauden muistiotositteeseen.</summary>
+    private async Task CheckProcountorAsync(ReceiptData receipt, int version)
+    {
+        string? ledger = null;
+        try
+        {
+            if (await AppServices.Current.Procountor.HasUnfinishedLedgerAsync(receipt))
+            {
+                ledger = "Procountorissa on kesken tämän kauden muistiotosite: kuitti lisätään siihen uusina riveinä.";
+            }
+        }
+        catch (ProcountorConfigurationException)
+        {
+            // No connection yet: the status line already tells how to set it up.
+        }
+        catch (Exception exception)
+        {
+            AppLog.Error($"[ReceiptViewModel] Keskeneräisen tositteen haku: {exception.GetType().Name}: {exception.Message}");
+        }
+        if (version == _receiptLoadVersion)
+        {
+            LedgerCheckMessage = ledger;
+        }
+    }
+
+    /// <summary>Vie kuitin lomakkeelle; lomake on sen jälkeen muokkaamaton.</summary>
+    private void Fill(ReceiptData receipt)
+    {
+        _receipt = receipt;
+        _paymentMethod = receipt.PaymentMethod;
+        _currency = receipt.Currency;
+        _purchaseDate = receipt.PurchaseDate;
+        _filling = true;
+        try
+        {
+            Lines.Clear();
+            foreach (var line in receipt.Lines)
+            {
+                var item = NewLine();
+                item.ExpenseTypeId = line.ExpenseTypeId;
+                item.ExpenseTypeName = line.ExpenseTypeName ?? string.Empty;
+                item.Description = line.Description ?? string.Empty;
+                item.Amount = line.Amount;
+                item.VatPercent = line.VatPercent;
+                Lines.Add(item);
+            }
+        }
+        finally
+        {
+            _filling = false;
+        }
+        OnPropertyChanged(nameof(PaymentMethod));
+        OnPropertyChanged(nameof(Currency));
+        OnPropertyChanged(nameof(IsForeignCurrency));
+        OnPropertyChanged(nameof(CurrencyWarningText));
+        OnPropertyChanged(nameof(PurchaseDate));
+        OnPropertyChanged(nameof(ReviewNotes));
+        OnPropertyChanged(nameof(ShowExpenseClaimInfo));
+        OnPropertyChanged(nameof(Receipt));
+        IsDirty = false;
+        Validate();
+    }
+
+    /// <summary>Aloittaa uuden kuitin annetulla PDF:llä (tai ilman) ja palauttaa sen latausversion.</summary>
+    private int StartReceipt(string? pdfPath)
+    {
+        _receiptLoadVersion++;
+        _pdfPath = pdfPath;
+        _receipt = null;
+        _paymentMethod = null;
+        _currency = null;
+        _purchaseDate = null;
+        _cardSuggestion = null;
+        _filling = true;
+        Lines.Clear();
+        _filling = false;
+        _pdfPreviewTransientErrorMessage = null;
+        foreach (var name in new[]
+        {
+            nameof(ReceiptLoadVersion), nameof(PdfPath), nameof(PdfFileName), nameof(HasPdf), nameof(PdfPreviewUri),
+            nameof(HasPdfPreviewTransientError), nameof(PdfPreviewTransientErrorMessage), nameof(PaymentMethod),
+            nameof(Currency), nameof(IsForeignCurrency), nameof(CurrencyWarningText), nameof(PurchaseDate),
+            nameof(ReviewNotes), nameof(ShowExpenseClaimInfo), nameof(Receipt)
+        })
+        {
+            OnPropertyChanged(name);
+        }
+        LedgerCheckMessage = null;
+        PeriodNotice = null;
+        ShowCloseAfterSave = false;
+        IsDirty = false;
+        Validate();
+        return _receiptLoadVersion;
+    }
+
+    /// <summary>Tyhjentää lomakkeen ja näyttää annetun ohjeen tilarivillä.</summary>
+    public void ClearReceipt(string statusMessage)
+    {
+        StartReceipt(null);
+        SetStatus(statusMessage, StatusSeverity.Informational);
+    }
+
+    /// <summary>True, kun tallennettu kuitti on yhä lomakkeella (ei avattu toista eikä tyhjennetty).</summary>
+    public bool IsSameReceiptAfterSave(int savedLoadVersion) => HasPdf && savedLoadVersion == _receiptLoadVersion;
+
+    /// <summary>Lisää tyhjän rivin; null, kun lomaketta ei voi muokata.</summary>
+    public ReceiptLineViewModel? AddLine()
+    {
+        if (_receipt is null || IsBusy)
+        {
+            return null;
+        }
+        var line = NewLine();
+        Lines.Add(line);
+        IsDirty = true;
+        Validate();
+        return line;
+    }
+
+    private ReceiptLineViewModel NewLine()
+    {
+        var line = new ReceiptLineViewModel();
+        line.SetPaidAmountExcludesVat(ReceiptMath.PaidAmountExcludesVat(_receipt?.VatTreatment ?? ReceiptVatTreatment.Auto));
+        line.PropertyChanged += (_, _) =>
+        {
+            if (!_filling)
+            {
+                IsDirty = true;
+                Validate();
+            }
+        };
+        return line;
+    }
+
+    private bool SetEdited<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)
+    {
+        if (!Set(ref field, value, propertyName))
+        {
+            return false;
+        }
+        IsDirty = true;
+        Validate();
+        return true;
+    }
+
+    /// <summary>Tarkistaa lomakkeen ja päivittää yhteenvedon.</summary>
+    private void Validate()
+    {
+        IReadOnlyList<ValidationIssue> issues = [];
+        if (_receipt is { } receipt)
+        {
+            issues = ReceiptValidator.Validate(new ReceiptValidationInput(
+                PdfExists: _pdfPath is not null && File.Exists(_pdfPath),
+                VendorName: receipt.VendorName,
+                PurchaseDate: _purchaseDate,
+                Mode: receipt.SaveMode,
+                PaymentMethod: _paymentMethod,
+                ExpenseClaimAllowed: _isExpenseClaimAllowed,
+                VatTreatment: receipt.VatTreatment,
+                Lines: Lines.Select(l => l.ToValidationInput()).ToList(),
+                HasEnabledExpenseTypes: _hasEnabledExpenseTypes,
+                CountryCode: receipt.VendorCountry,
+                // Receipts are posted with deductible VAT, so the company is VAT liable.
+                VatLiable: true,
+                Currency: _currency,
+                PrintedGrossTotal: receipt.PrintedGrossTotal));
+        }
+        _hasValidationErrors = issues.Any(i => i.Level == ValidationLevel.Error);
+        _validationSummary = string.Join("\n", issues.Select(i => i.Message));
+        OnPropertyChanged(nameof(HasValidationErrors));
+        OnPropertyChanged(nameof(ValidationSummary));
+    }
+
+    /// <summary>
+    /// Tallentaa kuitin Procountoriin. Kysyy ensin, jos sama kuitti löytyy kuittihistoriasta.
+    /// Palauttaa true, kun tosite tallentui (liite voi silti odottaa uutta lähetystä).
+    /// </summary>
+    public async Task<bool> SaveAsync()
+    {
+        if (IsBusy || _receipt is null || _pdfPath is null)
+        {
+            return false;
+        }
+        Validate();
+        if (_hasValidationErrors)
+        {
+            SetStatus("Kuittia ei tallennettu: korjaa lomakkeen virheet ensin.", StatusSeverity.Error);
+            return false;
+        }
+
+        var services = AppServices.Current;
+        var pdfPath = _pdfPath;
+        var lines = Lines.Select(l => l.ToReceiptLine()).ToList();
+        var receipt = _receipt with
+        {
+            PaymentMethod = _paymentMethod,
+            Currency = NormalizedCurrency,
+            PurchaseDate = _purchaseDate,
+            Lines = lines
+        };
+        var gross = ReceiptRounding.GrossTotal(lines, receipt.VatTreatment);
+        var environmentKey = services.Procountor.EnvironmentKey ?? string.Empty;
+
+        string sha;
+        IReadOnlyList<ProcountorSaveJournalEntry> duplicates;
+        try
+        {
+            sha = ProcountorSaveJournal.ComputeFileSha256(pdfPath);
+            duplicates = _journal.FindDuplicates(sha, receipt.VendorName, receipt.PurchaseDate, gross, receipt.Currency);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            SetStatus("Kuittia ei tallennettu: " + exception.Message, StatusSeverity.Error);
+            return false;
+        }
+        if (duplicates.Count > 0)
+        {
+            var confirm = ConfirmAsync;
+            if (confirm is null || !await confirm(new ConfirmationRequest(
+                "Tallennetaanko uudelleen?",
+                SaveFeedbackFormatter.FormatDuplicateQuestion(duplicates[0]),
+                "Tallenna silti")))
+            {
+                SetStatus("Tallennus peruttiin.", StatusSeverity.Informational);
+                return false;
+            }
+        }
+
+        IsSaving = true;
+        SetStatus("Tallennetaan Procountoriin…", StatusSeverity.Informational);
+        try
+        {
+            ProcountorSaveJournalEntry attempt;
+            try
+            {
+                attempt = _journal.BeginSaveAttempt(sha, receipt, gross, environmentKey, duplicates.Select(d => d.Id).ToList(), pdfPath);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                SetStatus("Kuittia ei tallennettu: " + exception.Message, StatusSeverity.Error);
+                return false;
+            }
+
+            ProcountorSaveResult result;
+            try
+            {
+                await using var pdf = File.OpenRead(pdfPath);
+                result = await services.Procountor.CreateReceiptAsync(receipt, lines, pdf);
+            }
+            catch (Exception exception)
+            {
+                AppLog.Error($"[ReceiptViewModel] Tallennus epäonnistui: {exception.GetType().Name}: {exception.Message}");
+                // Only a failure known to have left nothing in Procountor drops the attempt; any
+                // other stays in the history as uncertain, so the next save asks first.
+                var nothingSaved = exception is ProcountorApiException { OutcomeUnknown: false }
+                    or ProcountorConfigurationException or ProcountorValidationException or IOException or ArgumentException;
+                var message = exception is ProcountorApiException api ? api.UserMessage : exception.Message;
+                if (nothingSaved)
+                {
+                    TryDiscard(attempt.Id);
+                    SetStatus("Kuittia ei tallennettu: " + message, StatusSeverity.Error);
+                }
+                else
+                {
+                    SetStatus("Tallennus epäonnistui: " + message
+                        + " Tarkista Procountorista, tallentuiko tosite, ennen kuin yrität uudelleen.", StatusSeverity.Error);
+                }
+                return false;
+            }
+
+            var (feedback, severity) = SaveFeedbackFormatter.FormatSaveResult(result);
+            try
+            {
+                _journal.Record(sha, receipt, gross, result, pdfPath, environmentKey, attempt.Id);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                AppLog.Error("[ReceiptViewModel] Tallennusta ei voitu kirjata kuittihistoriaan: " + exception.Message);
+                feedback += " Tallennusta ei voitu kirjata kuittihistoriaan: " + exception.Message;
+                severity = StatusSeverity.Warning;
+            }
+            IsDirty = false;
+            ShowCloseAfterSave = severity != StatusSeverity.Success;
+            if (InboxPdfPolicy.IsInInbox(pdfPath, InboxDirectories()))
+            {
+                _inboxPdfsToDelete.Add(pdfPath);
+            }
+            _cardSuggestion = SuggestCard(receipt);
+            RefreshPendingAttachments();
+            SetStatus(feedback, severity);
+            return true;
+        }
+        finally
+        {
+            IsSaving = false;
+        }
+    }
+
+    private void TryDiscard(string attemptId)
+    {
+        try
+        {
+            _journal.DiscardSaveAttempt(attemptId);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            AppLog.Error("[ReceiptViewModel] Tallennusyritystä ei voitu poistaa kuittihistoriasta: " + exception.Message);
+        }
+    }
+
+    /// <summary>Lähettää tallennettujen tositteiden odottavat kuitti-PDF:t uudelleen, tositteita toistamatta.</summary>
+    public async Task RetryAttachmentAsync()
+    {
+        if (IsBusy || _pendingAttachments.Count == 0)
+        {
+            return;
+        }
+        IsSaving = true;
+        SetStatus("Lähetetään kuitti-PDF:ää Procountoriin…", StatusSeverity.Informational);
+        string? error = null;
+        try
+        {
+            foreach (var entry in _pendingAttachments)
+            {
+                try
+                {
+                    await using var pdf = File.OpenRead(entry.PdfPath);
+                    await AppServices.Current.Procountor.RetryAttachmentAsync(entry.ToSaveResult(), pdf);
+                    _journal.MarkAttachmentUploaded(entry.Id);
+                }
+                catch (Exception exception)
+                {
+                    AppLog.Error($"[ReceiptViewModel] Liitteen uudelleenlähetys: {exception.GetType().Name}: {exception.Message}");
+                    error = exception is ProcountorApiException api ? api.UserMessage : exception.Message;
+                }
+            }
+        }
+        finally
+        {
+            IsSaving = false;
+            RefreshPendingAttachments();
+        }
+        if (error is null)
+        {
+            SetStatus("Kuitti-PDF liitettiin tositteeseen.", StatusSeverity.Success);
+        }
+        else
+        {
+            SetStatus("Kuitti-PDF:n lähetys epäonnistui: " + error + " Tosite on tallessa – lähetä vain liite uudelleen.", StatusSeverity.Error);
+        }
+    }
+
+    private void RefreshPendingAttachments()
+    {
+        try
+        {
+            _pendingAttachments = _journal.GetPendingAttachments(AppServices.Current.Procountor.EnvironmentKey ?? string.Empty);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            AppLog.Error("[ReceiptViewModel] Odottavia liitteitä ei voitu lukea: " + exception.Message);
+            _pendingAttachments = [];
+        }
+        OnPropertyChanged(nameof(PendingAttachmentsMessage));
+        OnPropertyChanged(nameof(CanRetryAttachment));
+        OnPropertyChanged(nameof(HasPendingAttachments));
+    }
+
+    /// <summary>
+    /// Ehdotus kortin muistamisesta: kortti ei ole vielä tunnettu, korttilistassa on tilaa ja
+    /// kortin viimeiset kuitit on tallennettu samalla maksutavalla.
+    /// </summary>
+    private SavedCardEntry? SuggestCard(ReceiptData receipt)
+    {
+        try
+        {
+            if (receipt.CardLast4Digits is not { Length: > 0 } digits || string.IsNullOrWhiteSpace(receipt.PaymentMethod))
+            {
+                return null;
+            }
+            var last4 = SavedCards.NormalizeLast4(digits);
+            var cards = SavedCards.Load();
+            NoteSavedCardsLoaded();
+            if (last4.Length != 4 || SavedCards.LastLoadError != null
+                || SavedCards.FindByLast4(cards, last4) != null || (cards.Cards?.Count ?? 0) >= 4)
+            {
+                return null;
+            }
+            return CardHistory.RecordSave(last4, receipt.PaymentMethod)
+                ? new SavedCardEntry { Last4Digits = last4, PaymentMethod = receipt.PaymentMethod }
+                : null;
+        }
+        catch (Exception exception)
+        {
+            AppLog.Error("[ReceiptViewModel] Korttiehdotus: " + exception.Message);
+            return null;
+        }
+    }
+
+    /// <summary>Antaa tallennuksen jälkeisen korttiehdotuksen kerran.</summary>
+    public SavedCardEntry? TakeCardSuggestion()
+    {
+        var suggestion = _cardSuggestion;
+        _cardSuggestion = null;
+        return suggestion;
+    }
+
+    /// <summary>Toteuttaa käyttäjän valinnan korttiehdotukseen. Ei koske lomakkeen tilaan.</summary>
+    public void ResolveCardSuggestion(SavedCardEntry suggestion, CardSuggestionChoice choice)
+    {
+        switch (choice)
+        {
+            case CardSuggestionChoice.Remember:
+                var config = SavedCards.Load();
+                // An unreadable card list is not overwritten.
+                if (SavedCards.LastLoadError is { } error)
+                {
+                    throw new IOException(error);
+                }
+                if (SavedCards.FindByLast4(config, suggestion.Last4Digits) is null)
+                {
+                    config.Cards ??= new List<SavedCardEntry>();
+                    config.Cards.Add(suggestion);
+                    SavedCards.Save(config);
+                }
+                break;
+            case CardSuggestionChoice.Never:
+                CardHistory.Never(suggestion.Last4Digits);
+                break;
+        }
+    }
+
+    /// <summary>Maksutavan näyttönimi valitun yrityksen tiliöintisäännöistä.</summary>
+    public string PaymentMethodLabel(string paymentMethod)
+    {
+        var rules = PostingRules.Load(AppSettings.GetProcountorCompanyName());
+        NotePostingRulesLoaded();
+        var label = rules.PaymentMethods?.FirstOrDefault(p =>
+            string.Equals(p.PaymentMethod, paymentMethod, StringComparison.OrdinalIgnoreCase))?.Label;
+        return string.IsNullOrWhiteSpace(label) ? paymentMethod : label;
+    }
+
+    /// <summary>Kirjaa tiliöintisääntöjen viimeisimmän latauksen virheen asetusvaroitukseen.</summary>
+    public void NotePostingRulesLoaded()
+    {
+        _rulesLoadError = PostingRules.LastLoadError;
+        UpdateSettingsLoadWarning();
+    }
+
+    /// <summary>Kirjaa tunnettujen korttien viimeisimmän latauksen virheen asetusvaroitukseen.</summary>
+    public void NoteSavedCardsLoaded()
+    {
+        _cardsLoadError = SavedCards.LastLoadError;
+        UpdateSettingsLoadWarning();
+    }
+
+    private void UpdateSettingsLoadWarning()
+    {
+        var warning = string.Join("\n", new[] { _rulesLoadError, _cardsLoadError }.Where(e => !string.IsNullOrWhiteSpace(e)));
+        if (warning.Length == 0)
+        {
+            warning = null;
+        }
+        if (!string.Equals(warning, _settingsLoadWarning, StringComparison.Ordinal))
+        {
+            _settingsLoadWarning = warning;
+            OnPropertyChanged(nameof(SettingsLoadWarning));
+        }
+    }
+
+    /// <summary>Lukee valitun yrityksen käytössä olevat kulutyypit uudelleen ja tarkistaa lomakkeen.</summary>
+    public void RefreshEnabledExpenseTypes()
+    {
+        var rules = PostingRules.Load(AppSettings.GetProcountorCompanyName());
+        NotePostingRulesLoaded();
+        _hasEnabledExpenseTypes = rules.ExpenseTypeAccounts.Any(a => a.IsEnabled);
+        Validate();
+    }
+
+    /// <summary>
+    /// Lomake ei näytä ALV-tilavalintoja: ALV-tila ratkaistaan tallennettaessa tallennetuista
+    /// ALV-asetuksista (ProcountorPostingBuilder), joten päivitettävää ei ole.
+    /// </summary>
+    public void RefreshVatStatusOptions()
+    {
+    }
+
+    public void DisablePdfPreview(string message)
+    {
+        if (!_isPdfPreviewAvailable)
+        {
+            return;
+        }
+        _isPdfPreviewAvailable = false;
+        OnPropertyChanged(nameof(IsPdfPreviewAvailable));
+        SetStatus(message, StatusSeverity.Warning);
+    }
+
+    public void SetPdfPreviewTransientError(string message)
+    {
+        _pdfPreviewTransientErrorMessage = message;
+        OnPropertyChanged(nameof(PdfPreviewTransientErrorMessage));
+        OnPropertyChanged(nameof(HasPdfPreviewTransientError));
+    }
+
+    public void ClearPdfPreviewTransientError()
+    {
+        if (_pdfPreviewTransientErrorMessage is null)
+        {
+            return;
+        }
+        _pdfPreviewTransientErrorMessage = null;
+        OnPropertyChanged(nameof(PdfPreviewTransientErrorMessage));
+        OnPropertyChanged(nameof(HasPdfPreviewTransientError));
+    }
+
+    /// <summary>Merkitsee lomakkeen kuittikansion PDF:n poistettavaksi ilman tallennusta (savutesti).</summary>
+    public void ScheduleInboxDeletionForSmokeTest()
+    {
+        if (_pdfPath is not null && InboxPdfPolicy.IsInInbox(_pdfPath, InboxDirectories()))
+        {
+            _inboxPdfsToDelete.Add(_pdfPath);
+        }
+    }
+
+    /// <summary>Poistaa käsitellyt kuittikansion PDF:t; PDF, jonka liite odottaa lähetystä, jää.</summary>
+    public void DeletePendingInboxPdfs()
+    {
+        foreach (var path in _inboxPdfsToDelete.ToList())
+        {
+            try
+            {
+                if (_journal.TryDeletePdfWithoutPendingAttachments(path))
+                {
+                    _inboxPdfsToDelete.Remove(path);
+                }
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                AppLog.Error("[ReceiptViewModel] Kuittikansion PDF:ää ei voitu poistaa: " + exception.Message);
+            }
+        }
+    }
+
+    /// <summary>WeldeNor PDF -tulostimen kuittikansio: asennuksen rekisteröimä ja oletuspaikka.</summary>
+    private static IEnumerable<string> InboxDirectories()
+    {
+        var folders = new List<string>
+        {
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WeldeNor", "inbox")
+        };
+        try
+        {
+            if (Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WeldeNor", "InboxPath", null) is string registered)
+            {
+                folders.Add(registered);
+            }
+        }
+        catch (Exception exception) when (exception is System.Security.SecurityException or IOException)
+        {
+            AppLog.Error("[ReceiptViewModel] Kuittikansion polkua ei voitu lukea: " + exception.Message);
+        }
+        return folders;
+    }
+
+    private bool Set<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)
+    {
+        if (EqualityComparer<T>.Default.Equals(field, value))
+        {
+            return false;
+        }
+        field = value;
+        OnPropertyChanged(propertyName);
+        return true;
+    }
+
+    private void OnPropertyChanged([CallerMemberName] string? propertyName = null)
+        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+}
