@@ -17,6 +17,9 @@ public static class LicenseKey
     /// <summary>Avaimen aakkosto merkkien 0-31 järjestyksessä - luodussa avaimessa prefiksin jälkeen.</summary>
     public const string Alphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
 
+    /// <summary>Sama aakkosto muiden koodien (esim. siirtokoodin) käyttöön.</summary>
+    public const string Symbols = Alphabet;
+
     /// <summary>
     /// Twenty symbols in total: 19 random data symbols and one check symbol. Format splits them
     /// into four groups of five.
@@ -119,8 +122,14 @@ public static class LicenseKey
         return Format(dataString + check);
     }
 
+    /// <summary>
+    /// Taso, jota avaimen haltijalle tarjotaan ilmoituksissa: avain ei kerro tasoaan, joten kelvollinen
+    /// avain on maksullinen ja puuttuva tai virheellinen ilmainen.
+    /// </summary>
+    public static LicenseTier TierFor(string? text) => IsValid(text) ? LicenseTier.Paid : LicenseTier.Free;
+
     public static string Fingerprint(string canonicalKey) =>
-        WeldeNor.Core.Expense.GartaRo.Sha256Hex($"weldenor-license:{canonicalKey}");
+        GartaRo.Sha256Hex($"weldenor-license:{canonicalKey}");
 
     /// <summary>Piilota avaimen keskiosa (UI / lokit) - ainoastaan prefiksi ja viimeinen
     /// ryhmä näkyy, jotta käyttäjä tunnistaa oman avaimensa tukipyyntöissä.</summary>

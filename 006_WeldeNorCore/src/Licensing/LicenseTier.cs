@@ -9,7 +9,14 @@ public enum LicenseTier
     Basic,
     AiIncluded,
     Sponsored,
-    Enterprise
+    Enterprise,
+
+    None = Free,
+    Paid = Basic,
+    Sponsor = Sponsored,
+    Organisation = Sponsored,
+    Business = Sponsored,
+    ProHome = Sponsored
 }
 
 public static class LicenseTierExtensions

@@ -8,7 +8,7 @@ namespace WeldeNor.Core.Licensing;
 public sealed record ActivationRequest(
     string LicenseKey,
     string BusinessId,
-    ActivationCompany Company,
+    ActivationCompany? Company = null,
     string? Code = null);
 
 /// <summary>

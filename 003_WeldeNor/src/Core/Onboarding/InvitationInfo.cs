@@ -60,6 +60,7 @@ public enum InvitationProcountor
     Ready,
     Pending,
     Self,
+    Organisation = Self,
 }
 
 /// <summary>
