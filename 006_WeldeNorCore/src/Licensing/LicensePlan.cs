@@ -42,6 +42,15 @@ public sealed record VoucherQuota(
 
     [JsonIgnore]
     public bool IsExhausted => Limit is { } limit && Used >= limit && InitialRemaining is null or 0;
+
+    /// <summary>Kiintiö lokiin, esim. "2024-05: 3/10, aloitustositteita 2".</summary>
+    public static string Describe(VoucherQuota quota)
+    {
+        var used = quota.Limit is { } limit ? $"{quota.Used}/{limit}" : $"{quota.Used}";
+        return quota.InitialRemaining is { } initial
+            ? $"{quota.Period}: {used}, aloitustositteita {initial}"
+            : $"{quota.Period}: {used}";
+    }
 }
 
 public sealed record LicenseSponsor(

@@ -126,7 +126,7 @@ public sealed class VoucherClient : IVoucherGate
 
         // The dev override is checked after reading license and key, so a throwing license
         // delegate still throws even when the quota would be skipped.
-        if (IsDevSkip()) return VoucherReservation.Skipped;
+        if (IsDevSkip()) return VoucherReservation.Skipped(period);
 
         var payload = new Dictionary<string, string>
         {

@@ -16,7 +16,7 @@ public sealed class VoucherReservation
 
 	public string? Period { get; }
 
-	internal VoucherReservation(VoucherReservationMode mode, string? id, string? period, VoucherQuota? quota, bool sentKey)
+	internal VoucherReservation(VoucherReservationMode mode, string? id = null, string? period = null, VoucherQuota? quota = null, bool sentKey = false)
 	{
 		Mode = mode;
 		Id = id;

@@ -187,7 +187,7 @@ public sealed partial class PreparedConnectionClient : IPreparedConnectionSource
     private static readonly Regex Base64Pattern = new("^[A-Za-z0-9+/]+={0,2}$", RegexOptions.Compiled);
 
     /// <summary>The public key the answers are verified with.</summary>
-    private const string PublicKeyPem =
+    internal const string PublicKeyPem =
         "-----BEGIN PUBLIC KEY-----\r\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEkpQEXFOVkHlEiPWXYOnyu0Zd49Ha\r\nyQU4mTRdKz4UHA1AovQLL9ex7ScMJ/rIaClgk9h8j/fY5GQK3dcWx61AGA==\r\n-----END PUBLIC KEY-----";
 
     /// <summary>
