@@ -143,7 +143,40 @@ public sealed record UpdateStatus
    /// in progress.
    /// </summary>
    public bool IsFinished => State is UpdateState.Installed or UpdateState.UpToDate
-      or UpdateState.Deferred or UpdateState.Disabled or UpdateState.Failed;
+      or UpdateState.Deferred or UpdateState.Disabled or UpdateState.Failed
+      or UpdateState.DisabledByPolicy or UpdateState.Reinstalled;
+
+   /// <summary>Onko tämä "päivitä nyt" -ajon tila, joka alkoi annetun hetken jälkeen.</summary>
+   public bool IsNowRunStartedAfter(DateTimeOffset triggered)
+      => string.Equals(Trigger, "now", StringComparison.OrdinalIgnoreCase) && Started >= triggered;
+
+   /// <summary>Lukee tilatiedoston; puuttuva tai viallinen tiedosto antaa null.</summary>
+   public static UpdateStatus? TryRead(string path)
+   {
+      try
+      {
+         using var document = JsonDocument.Parse(File.ReadAllText(path));
+         var root = document.RootElement;
+         var name = root.GetProperty("state").GetString();
+         var state = Enum.GetValues<UpdateState>().First(s => StateName(s) == name);
+         return new UpdateStatus
+         {
+            State = state,
+            Trigger = root.GetProperty("trigger").GetString()!,
+            Started = root.GetProperty("started").GetDateTimeOffset(),
+            Updated = root.TryGetProperty("updated", out var updated) ? updated.GetDateTimeOffset() : default,
+            Version = root.TryGetProperty("version", out var version) ? version.GetString() : null,
+            Percent = root.TryGetProperty("percent", out var percent) ? percent.GetInt32() : null,
+            Message = root.GetProperty("message").GetString()!,
+            Log = root.TryGetProperty("log", out var log) ? log.GetString() : null,
+         };
+      }
+      catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException
+         or KeyNotFoundException or InvalidOperationException or FormatException)
+      {
+         return null;
+      }
+   }
 
    public string ToJson()
    {
@@ -187,6 +220,9 @@ public sealed record UpdateStatus
       UpdateState.Downloading => "downloading",
       UpdateState.Verifying => "verifying",
       UpdateState.Installing => "installing",
+      UpdateState.Replacing => "replacing",
+      UpdateState.Reinstalled => "reinstalled",
+      UpdateState.DisabledByPolicy => "disabled-by-policy",
       UpdateState.Installed => "installed",
       UpdateState.UpToDate => "up-to-date",
       UpdateState.Deferred => "deferred",
