@@ -25,9 +25,6 @@ public sealed class UsageEventClient
         _allowDevOverride = allowDevOverride;
     }
 
-    /// <summary>Laitetunnisteen tiiviste; oletuksena tämän koneen.</summary>
-    internal Func<string> DeviceHash { get; init; } = () => DeviceId.Hash;
-
     /// <summary>Ilmoittaa yhden tunnistuksen lopputuloksen. Ei heitä: virheet vain kirjataan lokiin.</summary>
     public async Task ReportScanAsync(ScanResult result, string? errorCode, LicenseTier tier, CancellationToken ct = default)
     {
@@ -37,7 +34,7 @@ public sealed class UsageEventClient
 
             var payload = new Dictionary<string, string>
             {
-                ["device"] = DeviceHash(),
+                ["device"] = DeviceId.Hash,
                 ["event"] = "scan",
                 ["result"] = result == ScanResult.Succeeded ? "ok" : "failed",
                 ["tier"] = tier.ToWireName(),
