@@ -21,7 +21,9 @@ namespace WeldeNor.Core.CompanySettings
 		/// <summary>Asetuspakettia ei ole – omat asetukset jäävät voimaan.</summary>
 		NoPackage,
 		/// <summary>Ei tiedetty, eikä uutta saatu.</summary>
-		Unavailable
+		Unavailable,
+		Changed = Package,
+		Failed = Unavailable
 	}
 
 	/// <summary>Yksi tarkistus.</summary>

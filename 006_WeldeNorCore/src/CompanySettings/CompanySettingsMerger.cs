@@ -1,6 +1,3 @@
-using WeldeNor.Core.DocumentProcessing;
-using WeldeNor.Core.Posting;
-
 namespace WeldeNor.Core.CompanySettings;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using WeldeNor.Core.Json;
 using WeldeNor.Core.Licensing;
 
 namespace WeldeNor.Core.Transfer;
