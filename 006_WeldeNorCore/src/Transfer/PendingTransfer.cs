@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace WeldeNor.Core.Transfer;
 
@@ -19,11 +18,6 @@ public sealed record PendingTransfer(
 public sealed class PendingTransferStore
 {
     private const string DisplayName = "Odottavien siirtojen tiedosto";
-
-    private static readonly JsonSerializerOptions Json = new(SettingsFileStore.JsonOptions)
-    {
-        Converters = { new JsonStringEnumConverter() }
-    };
 
     private readonly string _path;
     private readonly TimeProvider _time;
@@ -75,5 +69,5 @@ public sealed class PendingTransferStore
     }
 
     private void Write(List<PendingTransfer> list) =>
-        SettingsFileStore.WriteAtomic(_path, JsonSerializer.Serialize(list, Json));
+        SettingsFileStore.WriteAtomic(_path, JsonSerializer.Serialize(list, SettingsFileStore.JsonOptions));
 }
