@@ -168,7 +168,7 @@ public sealed class CompanySettingsPackage
         Issuer = Issuer,
         Company = Company,
         Created = Created,
-        ExpenseTypes = ExpenseTypes.Select(e => new ExpenseDto
+        ExpenseTypes = ExpenseTypes.Select(e => (ExpenseDto?)new ExpenseDto
         {
             AccountCode = e.AccountCode,
             Name = e.Name,
