@@ -42,6 +42,16 @@ public sealed record VoucherQuota(
 
     [JsonIgnore]
     public bool IsExhausted => Limit is { } limit && Used >= limit && InitialRemaining is null or 0;
+
+    /// <summary>
+    /// Lokiin kirjoitettava kuvaus, esim. "kausi 2025-03, käytetty 3/10, aloitustositteita jäljellä 2".
+    /// </summary>
+    public static string Describe(VoucherQuota quota)
+    {
+        // Without a limit only the used count is shown, e.g. "käytetty 3".
+        var text = $"kausi {quota.Period}, käytetty {quota.Used}" + (quota.Limit is { } limit ? "/" + limit : string.Empty);
+        return quota.InitialRemaining is { } initial ? text + $", aloitustositteita jäljellä {initial}" : text;
+    }
 }
 
 public sealed record LicenseSponsor(
