@@ -3,6 +3,7 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
+using WeldeNor.Core.Licensing;
 
 namespace WeldeNor.Core;
 
@@ -44,6 +45,8 @@ public static class AppSettings
     private const string AllowAiFallbackName = "AllowAiFallback";
     private const string PrivacyNoticeAcceptedVersionName = "PrivacyNoticeAcceptedVersion";
     private const string AppliedPreparedConnectionName = "AppliedPreparedConnection";
+    /// <summary>Fingerprint of the machine key last taken over, so the same key is not imported twice.</summary>
+    private const string ImportedMachineLicenseName = "ImportedMachineLicense";
 
     private static readonly string[] SecretNames =
     [
@@ -57,6 +60,23 @@ public static class AppSettings
     public static string? GetLicenseKey() => ReadSecret(LicenseKeyName);
     public static void SetLicenseKey(string? value) => WriteSecret(LicenseKeyName, value);
     public static bool HasLicenseKey() => GetLicenseKey() is not null;
+
+    /// <summary>
+    /// Ottaa asennuksessa koneelle tallennetun lisenssiavaimen (<see cref="MachineLicense"/>) ja sen
+    /// y-tunnuksen tämän käyttäjän avaimeksi, kun koneen avain on uusi. <c>true</c>, kun avain otettiin käyttöön.
+    /// </summary>
+    public static bool ImportMachineLicense()
+    {
+        var machineKey = MachineLicense.Read();
+        if (machineKey is null || !MachineLicense.ShouldImport(machineKey, ReadValue(ImportedMachineLicenseName)))
+        {
+            return false;
+        }
+        SetLicenseKey(machineKey);
+        SetLicenseBusinessId(MachineLicense.ReadBusinessId());
+        WriteValue(ImportedMachineLicenseName, LicenseKey.Fingerprint(machineKey));
+        return true;
+    }
 
     public static string? GetLicenseBusinessId() => ReadValue(LicenseBusinessIdName);
     public static void SetLicenseBusinessId(string? value) => WriteValue(LicenseBusinessIdName, value);
