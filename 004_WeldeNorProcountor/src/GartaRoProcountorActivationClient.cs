@@ -170,7 +170,7 @@ public sealed class GartaRoProcountorActivationClient : IProcountorActivationSer
 
         // The raw body is passed on so that the caller can log it. The user-facing message never
         // includes it.
-        throw new ProcountorApiException(message, status, ErrorCodes(errorCode), sanitizedBody: body);
+        throw new ProcountorApiException(message, status, ErrorCodes(errorCode), body: body);
     }
 
     public async Task<ProcountorActivationStatus> GetStatusAsync(ProcountorActivationStart activation, CancellationToken ct)
@@ -206,7 +206,7 @@ public sealed class GartaRoProcountorActivationClient : IProcountorActivationSer
                     break;
             }
 
-            throw new ProcountorApiException(message, status, ErrorCodes(errorCode), sanitizedBody: body);
+            throw new ProcountorApiException(message, status, ErrorCodes(errorCode), body: body);
         }
 
         StatusResponse? response = null;
@@ -379,7 +379,7 @@ public sealed class GartaRoProcountorActivationClient : IProcountorActivationSer
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
             ProcountorLog.ApiCall("POST", endpoint.AbsolutePath, null, stopwatch.Elapsed, "yhdistämispalvelu", null, retried: false);
-            throw new ProcountorApiException(Prefix + "yhdistämispalveluun ei saatu yhteyttä. Tarkista verkkoyhteys ja yritä uudelleen.", inner: ex);
+            throw new ProcountorApiException(Prefix + "yhdistämispalveluun ei saatu yhteyttä. Tarkista verkkoyhteys ja yritä uudelleen.", innerException: ex);
         }
     }
 

@@ -475,7 +475,6 @@ public sealed class ProcountorClient : IProcountorClient
                 throw new ProcountorApiException(
                     "Tositteen tallennus: Procountor ei palauttanut tositteen tunnistetta. Tarkista Procountorista, tallentuiko tosite, ennen kuin yrität uudelleen.",
                     response.StatusCode,
-                    endpoint: response.Endpoint,
                     body: response.Body,
                     outcomeUnknown: true);
             }
@@ -890,7 +889,6 @@ public sealed class ProcountorClient : IProcountorClient
             throw new ProcountorApiException(
                 "Kululaskun tallennus: Procountor ei palauttanut kululaskun tunnistetta. Tarkista Procountorista, tallentuiko kululasku, ennen kuin yrität uudelleen.",
                 response.StatusCode,
-                endpoint: response.Endpoint,
                 body: response.Body,
                 outcomeUnknown: true);
         }

@@ -33,7 +33,7 @@ public sealed class ProcountorApiException : Exception
         string userMessage,
         HttpStatusCode? statusCode = null,
         IReadOnlyList<string>? procountorErrorCodes = null,
-        string? rawBody = null,
+        string? body = null,
         IReadOnlyList<ProcountorApiError>? errors = null,
         bool outcomeUnknown = false,
         Exception? innerException = null)
@@ -42,7 +42,7 @@ public sealed class ProcountorApiException : Exception
         UserMessage = userMessage;
         StatusCode = statusCode;
         ProcountorErrorCodes = procountorErrorCodes ?? Array.Empty<string>();
-        RawBody = rawBody;
+        RawBody = body;
         Errors = errors ?? Array.Empty<ProcountorApiError>();
         OutcomeUnknown = outcomeUnknown;
     }
@@ -197,7 +197,7 @@ internal static class ProcountorErrorParser
             $"{operation} epäonnistui: {description}",
             statusCode: null,
             procountorErrorCodes: null,
-            rawBody: null,
+            body: null,
             errors: null,
             outcomeUnknown: mutation,
             innerException: inner);

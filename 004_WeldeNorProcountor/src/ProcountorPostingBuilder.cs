@@ -157,7 +157,7 @@ internal sealed class ProcountorPostingBuilder
     public MemoPosting BuildMemoTransactions(
         ReceiptData receipt,
         IReadOnlyList<ReceiptLine> lines,
-        int startLineNumber)
+        int startLineNumber = 1)
     {
         ValidateCommon(receipt, lines);
         var date = RequirePurchaseDate(receipt);
@@ -391,7 +391,7 @@ internal sealed class ProcountorPostingBuilder
             // Vähennyskelvottoman tilin rivi kirjataan verollisena summana ALV 0 %.
             if (rate > 0m && IsVatNonDeductible(account))
             {
-                unitPrice = ReceiptRounding.LineGross(unitPrice, rate, reverseCharge: false);
+                unitPrice = ReceiptRounding.LineGross(unitPrice, rate, paidAmountExcludesVat: false);
                 rate = 0m;
             }
             request.InvoiceRows.Add(new InvoiceRowDto

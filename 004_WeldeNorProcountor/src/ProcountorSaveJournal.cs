@@ -87,7 +87,7 @@ public sealed class ProcountorSaveJournal
                 if (duplicates.Any(duplicate => !acknowledged.Contains(duplicate.Id)))
                     throw new IOException("Sama kuitti tai sitä vastaava tallennusyritys löytyi kuittihistoriasta. Tallennus estettiin. Tarkista aiempi tallennus ja vahvista poikkeus erikseen ennen uutta yritystä.");
                 // Plain insert with a fresh Id, so an existing row is never overwritten here.
-                _database.Insert(connection, transaction, entry, upsert: false);
+                _database.Insert(connection, transaction, entry, replace: false);
                 return true;
             }));
         return entry;
@@ -141,7 +141,7 @@ public sealed class ProcountorSaveJournal
                 }
                 // With an attemptId, the uncertain row is replaced in place. Without one, a
                 // separate new row is added.
-                _database.Insert(connection, transaction, entry, upsert: attemptId != null);
+                _database.Insert(connection, transaction, entry, replace: attemptId != null);
                 return true;
             }));
         return entry;
@@ -182,7 +182,7 @@ public sealed class ProcountorSaveJournal
                 // unconfirmed.
                 if (entry.SaveOutcomeUnknown)
                     throw new IOException("Tallennuksen tulos on epävarma. Tarkista alkuperäinen tosite ennen liitteen käsittelyä.");
-                _database.Insert(connection, transaction, entry with { AttachmentUploaded = true }, upsert: true);
+                _database.Insert(connection, transaction, entry with { AttachmentUploaded = true }, replace: true);
                 return true;
             }));
     }

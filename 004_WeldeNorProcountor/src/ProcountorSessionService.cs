@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using WeldeNor.Core;
 
 namespace WeldeNor.Procountor
 {
@@ -152,7 +153,7 @@ namespace WeldeNor.Procountor
                 {
                     response = await api.SendAsync(
                         HttpMethod.Get, pagedUrl, null, OpListPartners, cancellationToken,
-                        throwNotFoundOnHttpError: true).ConfigureAwait(false);
+                        notFoundIsNull: true).ConfigureAwait(false);
                 }
                 catch (ProcountorApiException ex)
                     when (filterMayBeUnsupported && page == 0 && ex.StatusCode == HttpStatusCode.BadRequest)
@@ -178,7 +179,7 @@ namespace WeldeNor.Procountor
                     throw new ProcountorApiException(
 "Kumppanien haku epäonnistui: Procountor ei löytänyt kumppanirekisteriä (404).",
                         response.StatusCode,
-                        responseBody: response.Body);
+                        body: response.Body);
                 }
 
                 // Some servers ignore the page parameter and return the same page again. Comparing
@@ -210,7 +211,7 @@ namespace WeldeNor.Procountor
                 {
                     throw new ProcountorApiException(
 "Kumppanien haku epäonnistui: Procountorin vastausta ei voitu lukea.",
-                        response.StatusCode, responseBody: response.Body, innerException: jex);
+                        response.StatusCode, body: response.Body, innerException: jex);
                 }
 
                 int addedThisPage = 0;
@@ -418,7 +419,7 @@ namespace WeldeNor.Procountor
                 {
                     ProcountorHttpResult response = await api
                         .SendAsync(HttpMethod.Get, path, null, "ALV-statusten haku", cancellationToken,
-                            throwNotFoundOnHttpError: true)
+                            notFoundIsNull: true)
                         .ConfigureAwait(false);
 
                     if (response.IsNotFound)

@@ -60,7 +60,7 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
             throw new ProcountorApiException(
                 "Procountor ei vastannut ajoissa, joten ei ole varmaa, tallentuiko kuitti. " +
                 "Tarkista Procountorista ennen kuin yrität uudelleen, ettei kuitti tallennu kahdesti.",
-                IsTimeout: true, inner: ex);
+                outcomeUnknown: true, innerException: ex);
         }
     }
 
@@ -88,7 +88,7 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
             throw new ProcountorApiException(
                 "Procountor ei vastannut ajoissa, joten ei ole varmaa, tallentuiko liite. " +
                 "Tarkista tosite Procountorista.",
-                IsTimeout: true, inner: ex);
+                outcomeUnknown: true, innerException: ex);
         }
     }
 
@@ -105,11 +105,11 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
             // uncertain behind.
             throw new ProcountorApiException(
                 "Procountor ei vastannut ajoissa keskeneräisten tositteiden haussa.",
-                IsTimeout: false, inner: ex);
+                outcomeUnknown: false, innerException: ex);
         }
     }
 
-    public async Task<ProcountorExchangeRate?> GetExchangeRateAsync(string currency, DateTime day, CancellationToken cancellationToken = default)
+    public async Task<ProcountorExchangeRate> GetExchangeRateAsync(string currency, DateTime day, CancellationToken cancellationToken = default)
     {
         using CancellationTokenSource timeout = CreateTimeout(cancellationToken, QueryCallTimeout);
         try
@@ -120,7 +120,7 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
         {
             throw new ProcountorApiException(
                 "Procountor ei vastannut ajoissa valuuttakurssin haussa.",
-                IsTimeout: false, inner: ex);
+                outcomeUnknown: false, innerException: ex);
         }
     }
 
@@ -135,7 +135,7 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
         {
             throw new ProcountorApiException(
                 "Procountor ei vastannut ajoissa tilikausien haussa.",
-                IsTimeout: false, inner: ex);
+                outcomeUnknown: false, innerException: ex);
         }
     }
 
