@@ -64,8 +64,12 @@ public sealed class VoucherGatedProcountorClient : IProcountorClient
     public Task<ProcountorFiscalPeriods?> GetFiscalPeriodsAsync(CancellationToken cancellationToken = default)
         => _inner.GetFiscalPeriodsAsync(cancellationToken);
 
-    private static VoucherKind KindOf(ReceiptData receipt)
-        => receipt.SaveMode == SaveMode.ExpenseClaim ? VoucherKind.ExpenseClaim : VoucherKind.Memo;
+    private static VoucherKind KindOf(ReceiptData receipt) => receipt.SaveMode switch
+    {
+        SaveMode.ExpenseClaim => VoucherKind.ExpenseClaim,
+        SaveMode.LedgerReceipt => VoucherKind.LedgerReceipt,
+        _ => VoucherKind.Memo,
+    };
 
     /// <summary>
     /// A short reason for the service's log, never a message text: "procountor:422",
