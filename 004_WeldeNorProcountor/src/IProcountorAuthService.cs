@@ -15,8 +15,13 @@ public interface IProcountorAuthService
     string? BaseUrl { get; }
 
     /// <summary>
-    /// A bearer token for the API. A cached token is reused until shortly before it expires;
-    /// forceRefresh drops it first, after Procountor has answered 401 to it.
+    /// A bearer token for the API. A cached token is reused until shortly before it expires.
     /// </summary>
-    Task<string> GetAccessTokenAsync(bool forceRefresh, CancellationToken cancellationToken);
+    Task<string> GetAccessTokenAsync(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Forgets a token Procountor answered 401 to, so the next call logs in again. A token that
+    /// another call has already renewed is kept.
+    /// </summary>
+    void RejectAccessToken(string token);
 }

@@ -62,20 +62,17 @@ public sealed class ProcountorAuthService : IProcountorAuthService
     /// <summary>True when tokens come from the valtenor.ai broker rather than a direct login.</summary>
     public bool UsesTokenBroker => _broker is not null;
 
-    public async Task<string> GetAccessTokenAsync(bool forceRefresh, CancellationToken cancellationToken)
+    public async Task<string> GetAccessTokenAsync(CancellationToken cancellationToken)
     {
         // One login at a time: callers that arrive while a token is being fetched get that token.
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            if (forceRefresh)
+            // Read once: RejectAccessToken may clear the field meanwhile.
+            var cached = _token;
+            if (cached is not null && DateTimeOffset.UtcNow < _renewAt)
             {
-                _token = null;
-            }
-
-            if (_token is not null && DateTimeOffset.UtcNow < _renewAt)
-            {
-                return _token;
+                return cached;
             }
 
             var (token, expiresIn) = _broker is null
@@ -91,6 +88,12 @@ public sealed class ProcountorAuthService : IProcountorAuthService
         {
             _gate.Release();
         }
+    }
+
+    public void RejectAccessToken(string token)
+    {
+        // Interlocked, so a token renewed meanwhile by another call is not dropped.
+        Interlocked.CompareExchange(ref _token, null, token);
     }
 
     private async Task<(string Token, int ExpiresIn)> RequestBrokeredTokenAsync(IProcountorTokenBroker broker, CancellationToken ct)
