@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 using WeldeNor.Core;
+using WeldeNor.Core.Licensing;
 using WeldeNor.Models;
 using WeldeNor.Procountor;
 using WeldeNor.UI.Main;
@@ -59,6 +60,9 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
     private string? _sponsorLogoPath;
     private bool _isExpenseClaimAllowed;
     private bool _isAiExtractionAvailable;
+
+    /// <summary>Procountorin avoimet kirjanpitokaudet latauksen ajalta; null, kun niitä ei tiedetä.</summary>
+    private ProcountorFiscalPeriods? _fiscalPeriods;
 
     public ReceiptViewModel()
     {
@@ -119,7 +123,13 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
     public DateTime? PurchaseDate
     {
         get => _purchaseDate;
-        set => SetEdited(ref _purchaseDate, value);
+        set
+        {
+            if (SetEdited(ref _purchaseDate, value))
+            {
+                UpdatePeriodNotice();
+            }
+        }
     }
 
     public bool IsForeignCurrency => HasPdf && NormalizedCurrency != ReceiptCurrencyConversion.Eur;
@@ -274,7 +284,7 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
                 try
                 {
                     receipt = await services.Processing.LoadAndExtractAsync(path, timeout.Token);
-                    services.ReportScan(ScanResult.Success, null);
+                    services.ReportScan(ScanResult.Succeeded, null);
                 }
                 catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
                 {
@@ -351,12 +361,17 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
         return receipt;
     }
 
-    /// <summary>Kertoo, lisätäänkö kuitti Procountorissa jo keskeneräiseen kuukauden muistiotositteeseen.</summary>
+    /// <summary>
+    /// Kertoo, lisätäänkö kuitti Procountorissa jo keskeneräiseen kauden muistiotositteeseen, ja
+    /// hakee avoimet kirjanpitokaudet ostopäivän tarkistukseen.
+    /// </summary>
     private async Task CheckProcountorAsync(ReceiptData receipt, int version)
     {
         string? ledger = null;
+        ProcountorFiscalPeriods? periods = null;
         try
         {
+            periods = await AppServices.Current.Procountor.GetFiscalPeriodsAsync();
             if (await AppServices.Current.Procountor.HasUnfinishedLedgerAsync(receipt))
             {
                 ledger = "Procountorissa on kesken tämän kauden muistiotosite: kuitti lisätään siihen uusina riveinä.";
@@ -373,7 +388,19 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
         if (version == _receiptLoadVersion)
         {
             LedgerCheckMessage = ledger;
+            _fiscalPeriods = periods;
+            UpdatePeriodNotice();
         }
+    }
+
+    /// <summary>Huomauttaa, kun ostopäivä ei osu mihinkään Procountorin avoimeen kauteen.</summary>
+    private void UpdatePeriodNotice()
+    {
+        PeriodNotice = _fiscalPeriods is { } periods && _purchaseDate is { } date
+            && !periods.OpenPeriods.Any(p => p.Start <= date.Date && date.Date <= p.End)
+                ? $"Ostopäivän {DecimalInput.FormatDate(date)} kausi ei ole Procountorissa avoinna kirjauksille. "
+                    + "Tarkista ostopäivä tai avaa kausi Procountorissa ennen tallennusta."
+                : null;
     }
 
     /// <summary>Vie kuitin lomakkeelle; lomake on sen jälkeen muokkaamaton.</summary>
@@ -424,6 +451,7 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
         _currency = null;
         _purchaseDate = null;
         _cardSuggestion = null;
+        _fiscalPeriods = null;
         _filling = true;
         Lines.Clear();
         _filling = false;
