@@ -57,7 +57,7 @@ internal static class ExtractionKit
     public const string ReceiptJson = """
         {"vendorName":"Kahvila Esimerkki","vendorCountry":"FI","purchaseDate":"2025-03-05","purchaseType":"GOODS",
          "reverseChargeMentioned":false,"paymentMethod":"CARD","currency":"EUR","cardLast4Digits":"**** 1234","notes":null,
-         "printedGrossTotal":4.50,"lines":[{"description":"Kahvi ja pulla","quantity":1,"lineNetAmount":3.95,"lineGrossAmount":4.50,"vatPercent":14}],
+         "printedGrossTotal":4.50,"lines":[{"description":"Kahvi ja pulla","quantity":1,"lineNetAmount":3.95,"lineGrossAmount":4.50,"vatPercent":14,"suggestedExpenseTypeCode":"6500"}],
          "summary":{"netTotal":3.95,"vatTotal":0.55,"grossTotal":4.50}}
         """;
 
@@ -69,10 +69,4 @@ internal static class ExtractionKit
             choices = new[] { new { finish_reason = finishReason, message = new { role = "assistant", content } } },
             usage = new { prompt_tokens = 1200, completion_tokens = 150 },
         });
-
-    public sealed class TempDir : IDisposable
-    {
-        public string Path { get; } = Directory.CreateTempSubdirectory("weldenor-extract-").FullName;
-        public void Dispose() => Directory.Delete(Path, recursive: true);
-    }
 }

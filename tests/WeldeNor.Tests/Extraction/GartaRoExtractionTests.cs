@@ -2,6 +2,7 @@ using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using WeldeNor.Core;
+using WeldeNor.Tests.Settings;
 using static WeldeNor.Tests.Extraction.ExtractionKit;
 using Xunit;
 
@@ -11,6 +12,7 @@ namespace WeldeNor.Tests.Extraction;
 /// valtenor.ai's path: a token and route from the service, the PDF to OpenRouter, the result
 /// reported back. Both services are answered here.
 /// </summary>
+[Collection(UserSettingsCollection.Name)]
 public class GartaRoExtractionTests
 {
     private static readonly Uri TokenEndpoint = new("https://valtenor.ai/api/weldenor/ai-token");
@@ -34,8 +36,17 @@ public class GartaRoExtractionTests
     [Fact]
     public async Task Pdf_is_read_through_the_granted_route_and_the_result_is_reported()
     {
-        using var dir = new TempDir();
-        string pdf = WritePdf(dir.Path);
+        using var settings = new UserSettingsDirectory();
+        AppSettings.SetProcountorCompanyName("Esimerkki Oy");
+        PostingRules.Save(new PostingRulesConfig
+        {
+            ExpenseTypeAccounts =
+            [
+                new ExpenseTypeAccountRule { AccountCode = "6500", Name = "Markkinointikulut", IsEnabled = true },
+                new ExpenseTypeAccountRule { AccountCode = "7680", Name = "Polttoaineet", IsEnabled = false },
+            ],
+        }, "Esimerkki Oy");
+        string pdf = WritePdf(settings.Path);
         var service = new FakeService((request, body) => request.RequestUri!.AbsolutePath switch
         {
             "/api/weldenor/ai-token" => FakeService.Json(Grant(Nonce(body), "tok-1")),
@@ -49,7 +60,7 @@ public class GartaRoExtractionTests
 
         Assert.Equal("Kahvila Esimerkki", receipt.VendorName);
         var line = Assert.Single(receipt.Lines);
-        Assert.Equal((3.95m, 14m), (line.Amount, line.VatPercent));
+        Assert.Equal((3.95m, 14m, "6500"), (line.Amount, line.VatPercent, line.ExpenseTypeName));
         Assert.Equal("1234", receipt.CardLast4Digits);
         Assert.Equal("anthropic/claude-sonnet-x", extractor.LastModel);
         Assert.Equal(4, extractor.LastQuota!.Used);
@@ -59,6 +70,10 @@ public class GartaRoExtractionTests
         var sent = JsonNode.Parse(chatBody)!;
         Assert.Equal("anthropic/claude-sonnet", (string)sent["model"]!);
         Assert.True((bool)sent["provider"]!["zdr"]!);
+        // Only the company's enabled expense types are offered.
+        string system = (string)sent["messages"]![0]!["content"]!;
+        Assert.Contains("[6500 Markkinointikulut]", system);
+        Assert.DoesNotContain("7680", system);
         string fileData = (string)sent["messages"]![1]!["content"]![0]!["file"]!["file_data"]!;
         Assert.Equal(File.ReadAllBytes(pdf), Convert.FromBase64String(fileData["data:application/pdf;base64,".Length..]));
 
@@ -69,7 +84,7 @@ public class GartaRoExtractionTests
     [Fact]
     public async Task Rejected_token_is_renewed_once_and_transient_and_unreadable_answers_are_retried()
     {
-        using var dir = new TempDir();
+        using var dir = new UserSettingsDirectory();
         int tokens = 0, chats = 0;
         var service = new FakeService((request, body) => request.RequestUri!.AbsolutePath switch
         {
@@ -99,7 +114,7 @@ public class GartaRoExtractionTests
     [Fact]
     public async Task Licence_refusal_stops_before_the_receipt_leaves_the_machine()
     {
-        using var dir = new TempDir();
+        using var dir = new UserSettingsDirectory();
         var service = new FakeService((_, _) => FakeService.Json(
             """{"error":"license_inactive","message":"License is not active"}""", HttpStatusCode.Forbidden));
 
@@ -119,7 +134,7 @@ public class GartaRoExtractionTests
     [InlineData("""{"baseUrl":"https://eu.openrouter.ai/api/v1","model":"m","provider":{"zdr":true,"data_collection":"allow","allow_fallbacks":false}}""")]
     public async Task Route_without_the_privacy_terms_never_receives_the_receipt(string route)
     {
-        using var dir = new TempDir();
+        using var dir = new UserSettingsDirectory();
         var service = new FakeService((request, body) => request.RequestUri!.AbsolutePath == "/api/weldenor/ai-token"
             ? FakeService.Json(Grant(Nonce(body), "tok", route))
             : FakeService.Json("{}"));
@@ -133,7 +148,7 @@ public class GartaRoExtractionTests
     [Fact]
     public async Task Spent_quota_is_refused_with_the_counter()
     {
-        using var dir = new TempDir();
+        using var dir = new UserSettingsDirectory();
         var service = new FakeService((_, _) => FakeService.Json(
             """{"error":"quota_exceeded","tier":"free","quota":{"period":"2025-03","limit":5,"used":5}}""", HttpStatusCode.PaymentRequired));
         var extractor = Extractor(service);

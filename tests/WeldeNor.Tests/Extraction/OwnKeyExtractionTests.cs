@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using WeldeNor.Core;
 using WeldeNor.Core.Licensing;
 using WeldeNor.Models;
+using WeldeNor.Tests.Settings;
 using static WeldeNor.Tests.Extraction.ExtractionKit;
 using Xunit;
 
@@ -12,6 +13,7 @@ namespace WeldeNor.Tests.Extraction;
 /// The user's own key: Moonshot (upload, extracted text, chat), the missing-key path and the
 /// choice between the services.
 /// </summary>
+[Collection(UserSettingsCollection.Name)]
 public class OwnKeyExtractionTests
 {
     private static FakeService Moonshot(string answerContent, List<string>? deleted = null) =>
@@ -33,7 +35,7 @@ public class OwnKeyExtractionTests
     [Fact]
     public async Task Moonshot_reads_the_uploaded_pdf_text_and_deletes_the_file()
     {
-        using var dir = new TempDir();
+        using var dir = new UserSettingsDirectory();
         var deleted = new List<string>();
         var service = Moonshot(ReceiptJson, deleted);
         var extractor = new MoonshotReceiptExtractor(new HttpClient(service), "sk-test");
@@ -53,7 +55,7 @@ public class OwnKeyExtractionTests
     [Fact]
     public async Task Claude_reads_the_tool_call_after_one_longer_try()
     {
-        using var dir = new TempDir();
+        using var dir = new UserSettingsDirectory();
         int calls = 0;
         var service = new FakeService((_, _) => FakeService.Json(++calls == 1
             ? """{"stop_reason":"max_tokens","content":[{"type":"text","text":"{\"vendorName\":"}]}"""
@@ -72,7 +74,7 @@ public class OwnKeyExtractionTests
     [Fact]
     public async Task Lenient_answer_is_read_from_prose_with_numbers_as_text()
     {
-        using var dir = new TempDir();
+        using var dir = new UserSettingsDirectory();
         const string answer = """
             Tässä kuitin tiedot:
             {"vendorName":"Verkkokauppa","vendorCountry":"Suomi","purchaseDate":"5.3.2025.","paymentMethod":"visa",
@@ -95,6 +97,7 @@ public class OwnKeyExtractionTests
     [Fact]
     public async Task Without_a_key_extraction_asks_for_one()
     {
+        using var settings = new UserSettingsDirectory();
         var plan = ExtractorPlanner.Choose(LicenseTier.Basic, "Claude", hasClaudeKey: false, hasMoonshotKey: false, allowFallback: true);
         Assert.Equal((ExtractorKind.None, (ExtractorKind?)null), (plan.Primary, plan.Fallback));
         Assert.Contains("Asetukset → Tekoäly", plan.Warning);
