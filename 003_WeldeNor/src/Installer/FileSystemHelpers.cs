@@ -88,6 +88,29 @@ internal static class FileSystemHelpers
         return !Directory.Exists(dir);
     }
 
+    /// <summary>
+    /// Moves a directory, retrying while another process holds files in it; the last failure is
+    /// thrown to the caller.
+    /// </summary>
+    public static void MoveDirectoryWithRetry(string source, string target, InstallerProgress progress, int attempts)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                Directory.Move(source, target);
+                progress.Log($"  Siirretty: {source} -> {target}");
+                return;
+            }
+            catch (Exception ex) when (attempt < attempts && ex is IOException or UnauthorizedAccessException)
+            {
+                progress.Log($"  Kansion siirto ei onnistunut ({attempt}/{attempts}): {source} -> {target}: {ex.Message}");
+                // Same linear backoff as TryDeleteDirectory.
+                Thread.Sleep(750 * attempt);
+            }
+        }
+    }
+
     public static bool DeleteDirectoryOrScheduleOnReboot(string dir, InstallerProgress progress)
     {
         if (TryDeleteDirectory(dir, progress))
