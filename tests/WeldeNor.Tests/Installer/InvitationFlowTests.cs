@@ -54,19 +54,23 @@ public class InvitationFlowTests
     }
 
     [Theory]
-    [InlineData(ActivationOutcome.DetailsRequired, InvitationNoticeKind.Warning, ActivationField.Name)]
-    [InlineData(ActivationOutcome.BusinessIdMismatch, InvitationNoticeKind.Error, ActivationField.BusinessId)]
+    [InlineData(ActivationOutcome.DetailsRequired, nameof(InvitationNoticeKind.Warning), ActivationField.Name)]
+    [InlineData(ActivationOutcome.BusinessIdMismatch, nameof(InvitationNoticeKind.Error), ActivationField.BusinessId)]
     [InlineData(ActivationOutcome.WrongCode, null, ActivationField.Code)]
     [InlineData(ActivationOutcome.CodeLocked, null, ActivationField.Code)]
-    [InlineData(ActivationOutcome.EnrollmentClosed, InvitationNoticeKind.Warning, null)]
-    public void RefusedActivationPointsAtTheFieldToFix(ActivationOutcome outcome, InvitationNoticeKind? kind, ActivationField? focus)
+    [InlineData(ActivationOutcome.EnrollmentClosed, nameof(InvitationNoticeKind.Warning), null)]
+    public void RefusedActivationPointsAtTheFieldToFix(ActivationOutcome outcome, string? kind, ActivationField? focus)
     {
         var result = new ActivationResult(outcome, "Ei onnistunut.") { Field = ActivationField.Email };
         var failure = InvitationFlow.ForActivationFailure(result);
 
         Assert.Equal(focus, failure.Focus);
         Assert.Equal("Ei onnistunut.", failure.Text);
-        Assert.Equal(kind ?? (result.IsCodeProblem ? InvitationNoticeKind.Warning : InvitationNoticeKind.Error), failure.Kind);
+        // A null kind follows the result's own code-problem rule.
+        var expected = kind is null
+            ? result.IsCodeProblem ? InvitationNoticeKind.Warning : InvitationNoticeKind.Error
+            : Enum.Parse<InvitationNoticeKind>(kind);
+        Assert.Equal(expected, failure.Kind);
     }
 
     [Fact]
