@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using WeldeNor.Core.Diagnostics;
 using WeldeNor.Core.Licensing;
 using WeldeNor.Models;
 
