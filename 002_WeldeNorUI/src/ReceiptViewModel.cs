@@ -247,7 +247,14 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
     public bool IsAiExtractionAvailable
     {
         get => _isAiExtractionAvailable;
-        set => Set(ref _isAiExtractionAvailable, value);
+        set
+        {
+            // A rebuilt extractor brings its own warning, or none once recognition works.
+            if (Set(ref _isAiExtractionAvailable, value))
+            {
+                StartupWarning = AppServices.Current.ExtractorWarning;
+            }
+        }
     }
 
     private string NormalizedCurrency
