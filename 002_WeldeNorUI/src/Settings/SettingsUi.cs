@@ -70,7 +70,7 @@ internal static class SettingsUi
     /// <summary>
     /// Lisää elementille tooltipin, jonka leveys on rajattu rivittymään.
     /// </summary>
-    public static T WithToolTip<T>(T element, string text) where T : DependencyObject
+    public static T WithToolTip<T>(this T element, string text) where T : DependencyObject
     {
         // The cast only widens to the base type; the caller gets back the same element so the call
         // can be chained.
