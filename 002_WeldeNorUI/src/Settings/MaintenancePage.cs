@@ -10,6 +10,7 @@ using WeldeNor.Procountor;
 using WeldeNor.UI.Services;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.System;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 namespace WeldeNor.UI.Settings;
 
@@ -721,7 +722,7 @@ internal sealed class MaintenancePage : SettingsPage
             {
                 _fetchText.Text = "Muodostetaan Procountor-yhteyttä…";
                 Services.RebuildProcountorClient();
-                var auth = Services.CreateProcountorAuth();
+                var auth = Services.CreateProcountorAuth(null);
                 var connection = await Services.TestConnectionAsync(auth);
                 Services.ApplyConnection(connection);
                 if (connection.Success)
@@ -744,7 +745,7 @@ internal sealed class MaintenancePage : SettingsPage
             if (bundle.License is { } license && applied.Applied.Contains("Lisenssi"))
             {
                 _fetchText.Text = "Tarkistetaan lisenssiä…";
-                var status = await Services.RefreshLicenseAsync(forceServer: true);
+                var status = await Services.RefreshLicenseAsync(refresh: true);
                 // A missing license after refresh means the key arrived but this machine is not
                 // activated yet, so activation is tried with the transferred business ID.
                 if (status.State == LicenseState.Missing)
@@ -808,7 +809,7 @@ internal sealed class MaintenancePage : SettingsPage
             return null;
         }
 
-        return await Services.RefreshLicenseAsync(forceServer: true);
+        return await Services.RefreshLicenseAsync(refresh: true);
     }
 
     private void Discard()

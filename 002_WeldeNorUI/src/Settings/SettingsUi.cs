@@ -116,10 +116,10 @@ internal static class SettingsUi
         Margin = new Thickness(0, 4, 0, 0),
     };
 
-    public static void Show(InfoBar bar, InfoBarSeverity severity, string message, string? title = null)
+    public static void Show(InfoBar bar, InfoBarSeverity severity, string message, string? heading = null)
     {
         bar.Severity = severity;
-        bar.Title = title ?? string.Empty;
+        bar.Title = heading ?? string.Empty;
         bar.Message = message;
         // Severity, title and message are set before the bar opens, so it never shows the previous
         // message. A null title becomes empty text, clearing an earlier title.

@@ -379,17 +379,17 @@ internal sealed class SubscriptionPage : SettingsPage
         // Whether an invitation can still be used depends on today's date in Helsinki time, not on
         // the computer's local time zone.
         InvitationPanelMode mode = OnboardingUi.PanelModeFor(_lookup, GartaRo.HelsinkiToday());
-        _classicPanel.Visibility = mode == InvitationPanelMode.ClassicLicense ? Visibility.Visible : Visibility.Collapsed;
-        _preparedPanel.Visibility = mode == InvitationPanelMode.ClassicLicense ? Visibility.Collapsed : Visibility.Visible;
+        _classicPanel.Visibility = mode == InvitationPanelMode.Classic ? Visibility.Visible : Visibility.Collapsed;
+        _preparedPanel.Visibility = mode == InvitationPanelMode.Classic ? Visibility.Collapsed : Visibility.Visible;
         // A message shown on the prepared panel, for example after a code problem, stays visible
         // when the lookup result brings back the classic form.
-        if (mode == InvitationPanelMode.ClassicLicense && _preparedInfo.IsOpen)
+        if (mode == InvitationPanelMode.Classic && _preparedInfo.IsOpen)
         {
             // Siirretään viesti klassisen käyttöönoton ruudulle.
             SettingsUi.Show(_activationInfo, _preparedInfo.Severity, _preparedInfo.Message);
             SettingsUi.Hide(_preparedInfo);
         }
-        if (_lookup?.Info is not { } info || mode == InvitationPanelMode.ClassicLicense)
+        if (_lookup?.Info is not { } info || mode == InvitationPanelMode.Classic)
         {
             return;
         }
@@ -513,7 +513,7 @@ internal sealed class SubscriptionPage : SettingsPage
             // box is cleared only after the canonical form has been stored.
             AppSettings.SetLicenseKey(canonical);
             _keyBox.Text = string.Empty;
-            LicenseStatus status = await Services.RefreshLicenseAsync(force: true);
+            LicenseStatus status = await Services.RefreshLicenseAsync(refresh: true);
             // Refresh runs after the forced check so that the status rows and the activation panel
             // reflect the new key.
             Refresh();
@@ -526,7 +526,7 @@ internal sealed class SubscriptionPage : SettingsPage
         SettingsUi.Hide(_info);
         await RunBusyAsync(async () =>
         {
-            LicenseStatus status = await Services.RefreshLicenseAsync(force: true);
+            LicenseStatus status = await Services.RefreshLicenseAsync(refresh: true);
             Refresh();
             SettingsUi.Show(_info, SeverityFor(status), CleanMessage(status.Message));
         });
@@ -541,7 +541,7 @@ internal sealed class SubscriptionPage : SettingsPage
             // A null key deletes the stored key. The forced refresh then moves the status to the
             // free state before the page redraws.
             AppSettings.SetLicenseKey(null);
-            await Services.RefreshLicenseAsync(force: true);
+            await Services.RefreshLicenseAsync(refresh: true);
             Refresh();
             SettingsUi.Show(_info, InfoBarSeverity.Informational, "Avain poistettu. Ohjelma toimii Ilmaisena versiona.");
         });
@@ -610,7 +610,7 @@ internal sealed class SubscriptionPage : SettingsPage
                 }
                 // The licence is refreshed after the form is cleared, and the Refresh that follows
                 // may hide the activation panel.
-                LicenseStatus status = await Services.RefreshLicenseAsync(force: true);
+                LicenseStatus status = await Services.RefreshLicenseAsync(refresh: true);
                 Refresh();
                 SettingsUi.Show(_info, SeverityFor(status),
                     OnboardingUi.ActivationSuccessMessage(result.Message, CleanMessage(status.Message)));
@@ -682,7 +682,7 @@ internal sealed class SubscriptionPage : SettingsPage
                 // The Procountor details are read before Refresh, and the success message uses
                 // them.
                 InvitationProcountor? invitationProcountor = _lookup?.Info?.Procountor;
-                LicenseStatus status = await Services.RefreshLicenseAsync(force: true);
+                LicenseStatus status = await Services.RefreshLicenseAsync(refresh: true);
                 Refresh();
                 SettingsUi.Show(_info, SeverityFor(status),
                     OnboardingUi.ActivationSuccessMessage(result.Message, CleanMessage(status.Message), invitationProcountor));
