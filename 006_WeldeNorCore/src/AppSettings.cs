@@ -109,6 +109,7 @@ public static class AppSettings
     public static void SetProcountorRedirectUri(string? value) => WriteValue(ProcountorRedirectUriName, value);
 
     public static string? GetProcountorDefaultAccount() => ReadValue(ProcountorDefaultAccountName);
+    public static void SetProcountorDefaultAccount(string? value) => WriteValue(ProcountorDefaultAccountName, value);
 
     public static string? GetProcountorPendingActivation() => ReadValue(ProcountorPendingActivationName);
     public static void SetProcountorPendingActivation(string? value) => WriteValue(ProcountorPendingActivationName, value);
@@ -123,6 +124,7 @@ public static class AppSettings
     public static bool HasClaudeApiKey() => GetClaudeApiKey() is not null;
 
     public static string? GetClaudeModel() => ReadValue(ClaudeModelName);
+    public static void SetClaudeModel(string? value) => WriteValue(ClaudeModelName, value);
 
     public static string? GetMoonshotApiKey() => ReadSecret(MoonshotApiKeyName);
     public static void SetMoonshotApiKey(string? value) => WriteSecret(MoonshotApiKeyName, value);
@@ -131,6 +133,7 @@ public static class AppSettings
     /// <summary>Saako tunnistus siirtyä toiseen palveluun, kun ensisijainen ei vastaa. Oletus: ei.</summary>
     public static bool GetAllowAiFallback() =>
         bool.TryParse(ReadValue(AllowAiFallbackName), out var allow) && allow;
+    public static void SetAllowAiFallback(bool value) => WriteValue(AllowAiFallbackName, value ? "true" : null);
 
     // --- Tietosuoja ja käyttöönotto ---
 
