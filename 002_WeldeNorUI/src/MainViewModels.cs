@@ -349,7 +349,7 @@ public sealed class ReceiptLineViewModel : INotifyPropertyChanged
         => new() { ExpenseTypeId = ExpenseTypeId, ExpenseTypeName = string.IsNullOrWhiteSpace(ExpenseTypeName) ? null : ExpenseTypeName, Amount = Amount, VatPercent = VatPercent, Description = Description };
 
     internal LineValidationInput ToValidationInput()
-        => new(ExpenseTypeName, _amountText, _isAmountTextValid, _amount, _vatPercentText, _isVatTextValid, _vatPercent);
+        => new(_amountText, _isAmountTextValid, _amount, _vatPercentText, _isVatTextValid, _vatPercent, ExpenseTypeName);
 
     public event PropertyChangedEventHandler? PropertyChanged;
 

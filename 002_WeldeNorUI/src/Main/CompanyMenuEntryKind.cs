@@ -14,4 +14,7 @@ public enum CompanyMenuEntryKind
 
     /// <summary>The "Procountor settings…" entry, which opens the settings dialog.</summary>
     ProcountorSettings,
+
+    /// <summary>The name the main window uses for <see cref="ProcountorSettings"/>.</summary>
+    Settings = ProcountorSettings,
 }
