@@ -18,6 +18,11 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
     /// </summary>
     private volatile IProcountorClient _current;
 
+    public SwitchableProcountorClient(IProcountorClient current)
+    {
+        Current = current;
+    }
+
     public string EnvironmentKey => _current.EnvironmentKey;
 
     /// <summary>
@@ -60,7 +65,7 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
             throw new ProcountorApiException(
                 "Procountor ei vastannut ajoissa, joten ei ole varmaa, tallentuiko kuitti. " +
                 "Tarkista Procountorista ennen kuin yrität uudelleen, ettei kuitti tallennu kahdesti.",
-                IsTimeout: true, inner: ex);
+                outcomeUnknown: true, innerException: ex);
         }
     }
 
@@ -88,7 +93,7 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
             throw new ProcountorApiException(
                 "Procountor ei vastannut ajoissa, joten ei ole varmaa, tallentuiko liite. " +
                 "Tarkista tosite Procountorista.",
-                IsTimeout: true, inner: ex);
+                outcomeUnknown: true, innerException: ex);
         }
     }
 
@@ -105,7 +110,7 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
             // uncertain behind.
             throw new ProcountorApiException(
                 "Procountor ei vastannut ajoissa keskeneräisten tositteiden haussa.",
-                IsTimeout: false, inner: ex);
+                outcomeUnknown: false, innerException: ex);
         }
     }
 
@@ -120,7 +125,7 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
         {
             throw new ProcountorApiException(
                 "Procountor ei vastannut ajoissa valuuttakurssin haussa.",
-                IsTimeout: false, inner: ex);
+                outcomeUnknown: false, innerException: ex);
         }
     }
 
@@ -135,7 +140,7 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
         {
             throw new ProcountorApiException(
                 "Procountor ei vastannut ajoissa tilikausien haussa.",
-                IsTimeout: false, inner: ex);
+                outcomeUnknown: false, innerException: ex);
         }
     }
 
