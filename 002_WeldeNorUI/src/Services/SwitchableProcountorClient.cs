@@ -114,7 +114,7 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
         }
     }
 
-    public async Task<ProcountorExchangeRate?> GetExchangeRateAsync(string currency, DateTime day, CancellationToken cancellationToken = default)
+    public async Task<ProcountorExchangeRate> GetExchangeRateAsync(string currency, DateTime day, CancellationToken cancellationToken = default)
     {
         using CancellationTokenSource timeout = CreateTimeout(cancellationToken, QueryCallTimeout);
         try
