@@ -18,7 +18,4 @@ public enum InvitationPanelMode
 
     /// <summary>The company already has an operational user, so no invitation is shown at all.</summary>
     EnrollmentClosed,
-
-    /// <summary>The name the Subscription page uses for <see cref="Classic"/>.</summary>
-    ClassicLicense = Classic,
 }
