@@ -10,13 +10,18 @@ namespace WeldeNor.UI.Services;
 public sealed partial class SwitchableProcountorClient : IProcountorClient
 {
     // Kyselykutsujen aikakatkaisu.
-    internal TimeSpan QueryCallTimeout { get; init; } = ProcountorSession.CallTimeout;
+    internal TimeSpan QueryCallTimeout { get; init; } = QueryTimeout;
 
     /// <summary>
     /// Volatile so that a switch made on one thread is seen by calls on other threads without a
     /// lock.
     /// </summary>
     private volatile IProcountorClient _current;
+
+    public SwitchableProcountorClient(IProcountorClient current)
+    {
+        Current = current;
+    }
 
     public string EnvironmentKey => _current.EnvironmentKey;
 
