@@ -18,4 +18,7 @@ public enum InvitationPanelMode
 
     /// <summary>The company already has an operational user, so no invitation is shown at all.</summary>
     EnrollmentClosed,
+
+    /// <summary>The name the Subscription page uses for <see cref="Classic"/>.</summary>
+    ClassicLicense = Classic,
 }
