@@ -379,17 +379,17 @@ internal sealed class SubscriptionPage : SettingsPage
         // Whether an invitation can still be used depends on today's date in Helsinki time, not on
         // the computer's local time zone.
         InvitationPanelMode mode = OnboardingUi.PanelModeFor(_lookup, GartaRo.HelsinkiToday());
-        _classicPanel.Visibility = mode == InvitationPanelMode.Classic ? Visibility.Visible : Visibility.Collapsed;
-        _preparedPanel.Visibility = mode == InvitationPanelMode.Classic ? Visibility.Collapsed : Visibility.Visible;
+        _classicPanel.Visibility = mode == InvitationPanelMode.ClassicLicense ? Visibility.Visible : Visibility.Collapsed;
+        _preparedPanel.Visibility = mode == InvitationPanelMode.ClassicLicense ? Visibility.Collapsed : Visibility.Visible;
         // A message shown on the prepared panel, for example after a code problem, stays visible
         // when the lookup result brings back the classic form.
-        if (mode == InvitationPanelMode.Classic && _preparedInfo.IsOpen)
+        if (mode == InvitationPanelMode.ClassicLicense && _preparedInfo.IsOpen)
         {
             // Siirretään viesti klassisen käyttöönoton ruudulle.
             SettingsUi.Show(_activationInfo, _preparedInfo.Severity, _preparedInfo.Message);
             SettingsUi.Hide(_preparedInfo);
         }
-        if (_lookup?.Info is not { } info || mode == InvitationPanelMode.Classic)
+        if (_lookup?.Info is not { } info || mode == InvitationPanelMode.ClassicLicense)
         {
             return;
         }
