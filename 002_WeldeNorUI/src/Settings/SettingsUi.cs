@@ -70,7 +70,7 @@ internal static class SettingsUi
     /// <summary>
     /// Lisää elementille tooltipin, jonka leveys on rajattu rivittymään.
     /// </summary>
-    public static T WithToolTip<T>(T element, string text) where T : DependencyObject
+    public static T WithToolTip<T>(this T element, string text) where T : DependencyObject
     {
         // The cast only widens to the base type; the caller gets back the same element so the call
         // can be chained.
@@ -116,10 +116,10 @@ internal static class SettingsUi
         Margin = new Thickness(0, 4, 0, 0),
     };
 
-    public static void Show(InfoBar bar, InfoBarSeverity severity, string message, string? title = null)
+    public static void Show(InfoBar bar, InfoBarSeverity severity, string message, string? heading = null)
     {
         bar.Severity = severity;
-        bar.Title = title ?? string.Empty;
+        bar.Title = heading ?? string.Empty;
         bar.Message = message;
         // Severity, title and message are set before the bar opens, so it never shows the previous
         // message. A null title becomes empty text, clearing an earlier title.
