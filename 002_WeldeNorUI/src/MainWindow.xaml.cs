@@ -1484,6 +1484,31 @@ public sealed partial class MainWindow : Window
         TopBarLeft.SizeChanged += (_, _) => PlaceSponsorLogo();
         TopBarRight.SizeChanged += (_, _) => PlaceSponsorLogo();
         _ = UpdateSponsorLogoAsync();
+        if (xamlRoot != null && AppServices.ShouldShowPrivacyNoticeAtStartup)
+        {
+            _ = ShowStartupPrivacyNoticeAsync(xamlRoot);
+        }
+    }
+
+    /// <summary>Tietosuojailmoitus käynnistyksessä; vastaus tallennetaan, suljettu ikkuna kysytään uudelleen.</summary>
+    private async Task ShowStartupPrivacyNoticeAsync(XamlRoot xamlRoot)
+    {
+        if (AppServices.Current is not { } services || _dialogOpen)
+        {
+            return;
+        }
+        _dialogOpen = true;
+        try
+        {
+            if (await Settings.PrivacyNotice.ShowDialogAsync(xamlRoot, services.LicenseStatus.Tier) is { } accepted)
+            {
+                services.SetPrivacyAccepted(accepted);
+            }
+        }
+        finally
+        {
+            _dialogOpen = false;
+        }
     }
 
     /// <summary>Sijoittaa yläpalkin logon ja tiedostonimen niin, että logo ei leikkaa tiedostonimeä.</summary>
