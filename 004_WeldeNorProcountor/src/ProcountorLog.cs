@@ -20,10 +20,8 @@ internal static class ProcountorLog
     /// </summary>
     private const long MaxLogSizeBytes = 2_000_000;
 
-    internal static string? LogFilePathOverride { get; set; }
-
-    internal static string LogFilePath => LogFilePathOverride
-        ?? Path.Combine(ProcountorEnvironment.LocalDataDirectory, "Logs", "WeldeNor_Procountor.log");
+    internal static string LogFilePath =>
+        Path.Combine(ProcountorEnvironment.LocalDataDirectory, "Logs", "WeldeNor_Procountor.log");
 
     public static void Info(string message) => Write("INFO", message);
 
