@@ -105,15 +105,9 @@ internal sealed class OfflineVoucherLog
         }
     }
 
-    private void Save(List<OfflineVoucherEntry> entries)
-    {
-        var folder = Path.GetDirectoryName(_file);
-        if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
-        // Written to a temporary file first, so an interrupted write never leaves half a log.
-        var temporary = _file + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(entries, Json));
-        File.Move(temporary, _file, overwrite: true);
-    }
+    // Written to a temporary file first, so an interrupted write never leaves half a log.
+    private void Save(List<OfflineVoucherEntry> entries) =>
+        SettingsFileStore.WriteAtomic(_file, JsonSerializer.Serialize(entries, Json));
 }
 
 /// <summary>Yhden kauden yhteydettömät tositteet ja kesken oleva ilmoitus.</summary>
