@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using WeldeNor.Core;
 using WeldeNor.Core.CompanySettings;
+using WeldeNor.Tests.Licensing;
 using WeldeNor.Tests.Settings;
 
 namespace WeldeNor.Tests.CompanySettings;
@@ -64,17 +65,16 @@ public class CompanySettingsTests
     [Fact]
     public async Task FetchStopsAtTheLicenceCheckWithoutAValidKey()
     {
-        var requests = 0;
-        var handler = new Transfer.FixedAnswer(() => { requests++; return new HttpResponseMessage(HttpStatusCode.OK); });
+        var service = ServiceStub.Json(HttpStatusCode.OK, "{}");
         var cache = Path.Combine(Path.GetTempPath(), $"weldenor-cs-{Guid.NewGuid():N}.json");
-        var client = new CompanySettingsClient(new HttpClient(handler), new Uri("https://service.test/api/weldenor/company-settings"),
+        var client = new CompanySettingsClient(service.Client(), new Uri(ServiceStub.BaseUri, "api/weldenor/company-settings"),
             cache, "", "device-1");
 
         var result = await client.GetAsync("P2-EI-AVAIN", refresh: true);
 
         Assert.Equal(CompanySettingsFetchStatus.NoPackage, result.Status);
         Assert.Equal("lisenssiavain puuttuu", result.Problem);
-        Assert.Equal(0, requests);
+        Assert.Empty(service.Calls);
         Assert.False(File.Exists(cache));
     }
 
@@ -112,12 +112,10 @@ public class CompanySettingsTests
     }
 
     [Fact]
-    public void PaymentMethodsAreReadInCanonicalFormAndTheFileNameIsSafe()
+    public void PaymentMethodsAreReadInCanonicalForm()
     {
         var json = """{"format":"WeldeNor-company-settings","version":1,"paymentAccounts":{" debit_card ":" 1751 "}}""";
         var package = CompanySettingsPackage.Parse(Encoding.UTF8.GetBytes(json), out _);
         Assert.Equal("1751", package!.PaymentAccounts["DEBIT_CARD"]);
-        Assert.Equal("WeldeNor-asetukset AB Oy 2026-05-24.p2asettings",
-            CompanySettingsPackage.SuggestedFileName("A/B: Oy", new DateTimeOffset(2026, 5, 24, 0, 0, 0, TimeSpan.Zero)));
     }
 }

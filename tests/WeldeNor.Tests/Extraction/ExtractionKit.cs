@@ -1,33 +1,13 @@
-using System.Net;
 using System.Text;
 
 namespace WeldeNor.Tests.Extraction;
 
-/// <summary>
-/// Answers the AI services' HTTP calls in the tests: each request is recorded with its body and
-/// answered by the test's own function.
-/// </summary>
-internal sealed class FakeService(Func<HttpRequestMessage, string, HttpResponseMessage> answer) : HttpMessageHandler
-{
-    public List<(HttpRequestMessage Request, string Body)> Calls { get; } = [];
-
-    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-    {
-        string body = request.Content is null ? string.Empty : await request.Content.ReadAsStringAsync(cancellationToken);
-        lock (Calls) Calls.Add((request, body));
-        return answer(request, body);
-    }
-
-    public static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK) =>
-        new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-}
-
 internal static class ExtractionKit
 {
     /// <summary>A one-page PDF with a line of text, its cross-reference table at the right offsets.</summary>
-    public static string WritePdf(string directory, string text = "Kahvila Esimerkki 4,50 EUR")
+    public static string WritePdf(string directory)
     {
-        string stream = $"BT /F1 12 Tf 72 720 Td ({text}) Tj ET";
+        const string stream = "BT /F1 12 Tf 72 720 Td (Kahvila Esimerkki 4,50 EUR) Tj ET";
         string[] objects =
         [
             "<< /Type /Catalog /Pages 2 0 R >>",
@@ -62,11 +42,11 @@ internal static class ExtractionKit
         """;
 
     /// <summary>An OpenAI-style chat completion carrying <paramref name="content"/>.</summary>
-    public static string ChatAnswer(string content, string finishReason = "stop", string model = "test-model") =>
+    public static string ChatAnswer(string content, string model = "test-model") =>
         System.Text.Json.JsonSerializer.Serialize(new
         {
             model,
-            choices = new[] { new { finish_reason = finishReason, message = new { role = "assistant", content } } },
+            choices = new[] { new { finish_reason = "stop", message = new { role = "assistant", content } } },
             usage = new { prompt_tokens = 1200, completion_tokens = 150 },
         });
 }

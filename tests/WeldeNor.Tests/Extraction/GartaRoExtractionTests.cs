@@ -2,6 +2,7 @@ using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using WeldeNor.Core;
+using WeldeNor.Tests.Licensing;
 using WeldeNor.Tests.Settings;
 using static WeldeNor.Tests.Extraction.ExtractionKit;
 using Xunit;
@@ -30,7 +31,7 @@ public class GartaRoExtractionTests
 
     private static string Nonce(string body) => JsonDocument.Parse(body).RootElement.GetProperty("requestNonce").GetString()!;
 
-    private static GartaRoReceiptExtractor Extractor(FakeService service, string? licenseKey = null) =>
+    private static GartaRoReceiptExtractor Extractor(ServiceStub service, string? licenseKey = null) =>
         new(new HttpClient(service), "device-hash", licenseKey, TokenEndpoint, retryBaseDelay: TimeSpan.Zero);
 
     [Fact]
@@ -47,11 +48,11 @@ public class GartaRoExtractionTests
             ],
         }, "Esimerkki Oy");
         string pdf = WritePdf(settings.Path);
-        var service = new FakeService((request, body) => request.RequestUri!.AbsolutePath switch
+        var service = new ServiceStub((request, body) => request.RequestUri!.AbsolutePath switch
         {
-            "/api/weldenor/ai-token" => FakeService.Json(Grant(Nonce(body), "tok-1")),
-            "/api/v1/chat/completions" => FakeService.Json(ChatAnswer("```json\n" + ReceiptJson + "\n```", model: "anthropic/claude-sonnet-x")),
-            "/api/weldenor/ai-token/result" => FakeService.Json("""{"quota":{"period":"2025-03","limit":20,"used":4}}"""),
+            "/api/weldenor/ai-token" => ServiceStub.Reply(HttpStatusCode.OK, Grant(Nonce(body), "tok-1")),
+            "/api/v1/chat/completions" => ServiceStub.Reply(HttpStatusCode.OK, ChatAnswer("```json\n" + ReceiptJson + "\n```", model: "anthropic/claude-sonnet-x")),
+            "/api/weldenor/ai-token/result" => ServiceStub.Reply(HttpStatusCode.OK, """{"quota":{"period":"2025-03","limit":20,"used":4}}"""),
             _ => new HttpResponseMessage(HttpStatusCode.NotFound),
         });
         var extractor = Extractor(service);
@@ -86,17 +87,17 @@ public class GartaRoExtractionTests
     {
         using var dir = new UserSettingsDirectory();
         int tokens = 0, chats = 0;
-        var service = new FakeService((request, body) => request.RequestUri!.AbsolutePath switch
+        var service = new ServiceStub((request, body) => request.RequestUri!.AbsolutePath switch
         {
-            "/api/weldenor/ai-token" => FakeService.Json(Grant(Nonce(body), "tok-" + ++tokens)),
+            "/api/weldenor/ai-token" => ServiceStub.Reply(HttpStatusCode.OK, Grant(Nonce(body), "tok-" + ++tokens)),
             "/api/v1/chat/completions" => ++chats switch
             {
-                1 => FakeService.Json("""{"error":{"code":401,"message":"expired"}}""", HttpStatusCode.Unauthorized),
-                2 => FakeService.Json("""{"error":{"code":429,"message":"slow down"}}""", HttpStatusCode.TooManyRequests),
-                3 => FakeService.Json(ChatAnswer("Sorry, I could not find a receipt.")),
-                _ => FakeService.Json(ChatAnswer(ReceiptJson)),
+                1 => ServiceStub.Reply(HttpStatusCode.Unauthorized, """{"error":{"code":401,"message":"expired"}}"""),
+                2 => ServiceStub.Reply(HttpStatusCode.TooManyRequests, """{"error":{"code":429,"message":"slow down"}}"""),
+                3 => ServiceStub.Reply(HttpStatusCode.OK, ChatAnswer("Sorry, I could not find a receipt.")),
+                _ => ServiceStub.Reply(HttpStatusCode.OK, ChatAnswer(ReceiptJson)),
             },
-            _ => FakeService.Json("{}"),
+            _ => ServiceStub.Reply(HttpStatusCode.OK, "{}"),
         });
 
         var receipt = await Extractor(service).ExtractAsync(WritePdf(dir.Path));
@@ -115,8 +116,8 @@ public class GartaRoExtractionTests
     public async Task Licence_refusal_stops_before_the_receipt_leaves_the_machine()
     {
         using var dir = new UserSettingsDirectory();
-        var service = new FakeService((_, _) => FakeService.Json(
-            """{"error":"license_inactive","message":"License is not active"}""", HttpStatusCode.Forbidden));
+        var service = new ServiceStub((_, _) => ServiceStub.Reply(HttpStatusCode.Forbidden,
+            """{"error":"license_inactive","message":"License is not active"}"""));
 
         var ex = await Assert.ThrowsAsync<GartaRoLicenseException>(
             () => Extractor(service, "WN-TEST-0000-0000").ExtractAsync(WritePdf(dir.Path)));
@@ -135,9 +136,9 @@ public class GartaRoExtractionTests
     public async Task Route_without_the_privacy_terms_never_receives_the_receipt(string route)
     {
         using var dir = new UserSettingsDirectory();
-        var service = new FakeService((request, body) => request.RequestUri!.AbsolutePath == "/api/weldenor/ai-token"
-            ? FakeService.Json(Grant(Nonce(body), "tok", route))
-            : FakeService.Json("{}"));
+        var service = new ServiceStub((request, body) => request.RequestUri!.AbsolutePath == "/api/weldenor/ai-token"
+            ? ServiceStub.Reply(HttpStatusCode.OK, Grant(Nonce(body), "tok", route))
+            : ServiceStub.Reply(HttpStatusCode.OK, "{}"));
 
         var ex = await Assert.ThrowsAsync<GartaRoExtractionException>(() => Extractor(service).ExtractAsync(WritePdf(dir.Path)));
 
@@ -149,8 +150,8 @@ public class GartaRoExtractionTests
     public async Task Spent_quota_is_refused_with_the_counter()
     {
         using var dir = new UserSettingsDirectory();
-        var service = new FakeService((_, _) => FakeService.Json(
-            """{"error":"quota_exceeded","tier":"free","quota":{"period":"2025-03","limit":5,"used":5}}""", HttpStatusCode.PaymentRequired));
+        var service = new ServiceStub((_, _) => ServiceStub.Reply(HttpStatusCode.PaymentRequired,
+            """{"error":"quota_exceeded","tier":"free","quota":{"period":"2025-03","limit":5,"used":5}}"""));
         var extractor = Extractor(service);
 
         var ex = await Assert.ThrowsAsync<AiQuotaExceededException>(() => extractor.ExtractAsync(WritePdf(dir.Path)));

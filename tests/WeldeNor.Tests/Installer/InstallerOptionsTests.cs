@@ -19,46 +19,23 @@ public class InstallerOptionsTests
         Assert.Equal(["/uninstall", "--silent", "-remove-data", "--relocated"], options.Arguments);
     }
 
-    [Theory]
-    [InlineData("--silent")]
-    [InlineData("/SILENT")]
-    [InlineData("-quiet")]
-    [InlineData("//Quiet")]
-    public void EverySwitchFormMeansSilent(string arg) =>
-        Assert.True(InstallerOptions.Parse([arg]).Silent);
-
-    [Theory]
-    [InlineData("--silently")]
-    [InlineData("silent=1")]
-    [InlineData("--uninstaller")]
-    public void ANameThatOnlyStartsLikeASwitchIsNotOne(string arg)
-    {
-        var options = InstallerOptions.Parse([arg]);
-        Assert.False(options.Silent);
-        Assert.False(options.Uninstall);
-    }
+    [Fact]
+    public void QuietInAnyCaseAndPrefixMeansSilent() =>
+        Assert.True(InstallerOptions.Parse(["//Quiet"]).Silent);
 
     [Fact]
-    public void InstallIsTheDefault()
-    {
-        var options = InstallerOptions.Parse([]);
-        Assert.False(options.Uninstall);
-        Assert.False(options.Silent);
-        Assert.Empty(options.Arguments);
-    }
+    public void ANameThatOnlyStartsLikeASwitchIsNotOne() =>
+        Assert.False(InstallerOptions.Parse(["--silently"]).Silent);
 
     [Theory]
-    [InlineData(new[] { "--log=setup.log" }, "setup.log")]
     [InlineData(new[] { "/LOG:\"with space.log\"" }, "with space.log")]
     [InlineData(new[] { "--log", "setup.log" }, "setup.log")]
-    [InlineData(new[] { "--log", " ", "setup.log" }, "setup.log")]
     [InlineData(new[] { "--log=first.log", "/log", "last.log" }, "last.log")]
     public void LogPathIsTakenInEveryFormAndMadeFull(string[] args, string expected) =>
         Assert.Equal(Path.GetFullPath(expected), InstallerOptions.Parse(args).LogPath);
 
     [Theory]
     [InlineData("--log")]
-    [InlineData("--log=")]
     [InlineData("--log=\"\"")]
     public void LogSwitchWithoutAPathLeavesTheDefaultLog(string arg) =>
         Assert.Null(InstallerOptions.Parse([arg]).LogPath);

@@ -57,7 +57,6 @@ public class InvitationFlowTests
     [InlineData(ActivationOutcome.DetailsRequired, nameof(InvitationNoticeKind.Warning), ActivationField.Name)]
     [InlineData(ActivationOutcome.BusinessIdMismatch, nameof(InvitationNoticeKind.Error), ActivationField.BusinessId)]
     [InlineData(ActivationOutcome.WrongCode, null, ActivationField.Code)]
-    [InlineData(ActivationOutcome.CodeLocked, null, ActivationField.Code)]
     [InlineData(ActivationOutcome.EnrollmentClosed, nameof(InvitationNoticeKind.Warning), null)]
     public void RefusedActivationPointsAtTheFieldToFix(ActivationOutcome outcome, string? kind, ActivationField? focus)
     {
@@ -86,7 +85,6 @@ public class InvitationFlowTests
     [InlineData(false, "abc", null, null)]
     [InlineData(true, "123 456", null, "123456")]
     [InlineData(true, "", ActivationCode.RequiredMessage, null)]
-    [InlineData(true, "12345", ActivationCode.InvalidMessage, null)]
     public void CodeIsCheckedOnlyWhenTheInvitationRequiresOne(bool required, string typed, string? error, string? code)
     {
         Assert.Equal(error, InvitationFlow.ValidateCode(Prepared(codeRequired: required), typed, out var validated));

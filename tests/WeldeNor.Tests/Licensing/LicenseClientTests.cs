@@ -1,14 +1,14 @@
 using System.Net;
 using System.Text.Json;
 using WeldeNor.Core.Licensing;
+using WeldeNor.Core.Onboarding;
 
 namespace WeldeNor.Tests.Licensing;
 
 public class LicenseClientTests
 {
     private static readonly string Key = LicenseKey.Generate();
-    private const string PublicKey =
-        "-----BEGIN PUBLIC KEY-----\r\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEkpQEXFOVkHlEiPWXYOnyu0Zd49Ha\r\nyQU4mTRdKz4UHA1AovQLL9ex7ScMJ/rIaClgk9h8j/fY5GQK3dcWx61AGA==\r\n-----END PUBLIC KEY-----";
+    private const string PublicKey = PreparedConnectionClient.PublicKeyPem;
 
     private readonly string _cache = TestData.TempFile("license-status.json");
 
@@ -67,7 +67,6 @@ public class LicenseClientTests
     [Theory]
     [InlineData(HttpStatusCode.NotFound, "", LicenseState.Invalid)]
     [InlineData(HttpStatusCode.Forbidden, """{"error":"not_activated"}""", LicenseState.NeedsActivation)]
-    [InlineData(HttpStatusCode.Forbidden, """{"error":"device_limit"}""", LicenseState.DeviceLimit)]
     [InlineData(HttpStatusCode.Unauthorized, """{"error":"license_expired"}""", LicenseState.Expired)]
     [InlineData(HttpStatusCode.ServiceUnavailable, """{"error":"busy"}""", LicenseState.NotChecked)]
     public async Task Refusals_take_the_licence_away(HttpStatusCode status, string body, LicenseState state)

@@ -25,7 +25,7 @@ internal sealed class ServiceStub(Func<HttpRequestMessage, string, HttpResponseM
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         var body = request.Content is null ? string.Empty : await request.Content.ReadAsStringAsync(ct);
-        Calls.Add((request, body));
+        lock (Calls) Calls.Add((request, body));
         return answer(request, body);
     }
 }

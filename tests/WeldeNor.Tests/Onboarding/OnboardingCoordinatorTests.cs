@@ -38,12 +38,6 @@ public class OnboardingCoordinatorTests
     private static PreparedConnectionFetchResult Fetched(PreparedConnectionFetchStatus status, SealedConnection? connection = null) =>
         new(status, connection!, null!);
 
-    private static SealedConnection Unopenable() => new(
-        "0123456789abcdef0123456789abcdef",
-        Convert.ToBase64String([1, .. new byte[125]]),
-        Convert.ToBase64String([1, .. new byte[119]]),
-        null);
-
     [Fact]
     public async Task Run_with_the_service_client_stops_at_an_answer_that_does_not_verify()
     {
@@ -81,7 +75,7 @@ public class OnboardingCoordinatorTests
     [Fact]
     public async Task Connection_that_does_not_open_is_neither_applied_nor_marked()
     {
-        var result = await Coordinator(new Source(Fetched(PreparedConnectionFetchStatus.Connection, Unopenable()))).RunAsync(force: true);
+        var result = await Coordinator(new Source(Fetched(PreparedConnectionFetchStatus.Connection, PreparedConnectionTests.Unopenable()))).RunAsync(force: true);
 
         Assert.Equal(OnboardingRunOutcome.Failed, result.Outcome);
         Assert.Equal(OnboardingText.OpenFailed, result.StatusText);
@@ -92,7 +86,7 @@ public class OnboardingCoordinatorTests
     [Fact]
     public async Task Connection_already_taken_into_use_is_not_offered_again_unless_asked()
     {
-        var connection = Unopenable();
+        var connection = PreparedConnectionTests.Unopenable();
         _mark = connection.Fingerprint;
         var source = new Source(Fetched(PreparedConnectionFetchStatus.Connection, connection));
 

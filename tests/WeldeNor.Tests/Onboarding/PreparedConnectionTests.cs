@@ -12,7 +12,7 @@ public class PreparedConnectionTests
     private const string ConnId = "0123456789abcdef0123456789abcdef";
 
     /// <summary>Well-formed pieces that no licence key opens.</summary>
-    private static SealedConnection Unopenable(byte version = 1)
+    internal static SealedConnection Unopenable(byte version = 1)
     {
         var wrapped = new byte[126];
         var sealedBytes = new byte[120];

@@ -1,7 +1,7 @@
 using System.Net;
-using System.Text;
 using WeldeNor.Core.Licensing;
 using WeldeNor.Procountor;
+using WeldeNor.Tests.Licensing;
 
 namespace WeldeNor.Tests.Procountor;
 
@@ -20,14 +20,11 @@ public class ProcountorActivationWatcherTests
     /// <summary>The activation service as the test answers it: the start, then every status poll.</summary>
     private GartaRoProcountorActivationClient Service(HttpStatusCode status, string answer)
     {
-        var handler = new Answer(request =>
+        var handler = new ServiceStub((request, _) =>
         {
             var poll = request.RequestUri!.AbsoluteUri == StatusUrl;
             _statusCalls += poll ? 1 : 0;
-            return new HttpResponseMessage(poll ? status : HttpStatusCode.OK)
-            {
-                Content = new StringContent(poll ? answer : Started, Encoding.UTF8, "application/json"),
-            };
+            return ServiceStub.Reply(poll ? status : HttpStatusCode.OK, poll ? answer : Started);
         });
         return new GartaRoProcountorActivationClient(new HttpClient(handler), new Uri(StartUrl), new Uri(StatusUrl),
             () => GartaRo.Sha256Hex("test-device"), () => "", "1.0", () => _now);
@@ -95,11 +92,5 @@ public class ProcountorActivationWatcherTests
         Assert.Equal(ProcountorActivationWatchState.None, result.State);
         Assert.False(watcher.IsWaiting);
         Assert.Equal(0, _statusCalls);
-    }
-
-    private sealed class Answer(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-            => Task.FromResult(answer(request));
     }
 }

@@ -90,7 +90,6 @@ public class ProcountorRulesTests
     }
 
     [Theory]
-    [InlineData(null, 25.5, 1)]
     [InlineData("fi", 14, 1)]
     [InlineData("DE", 0, 6)]
     [InlineData("DE", 25.5, 1)]

@@ -50,10 +50,3 @@ internal sealed class FakeTransferService : HttpMessageHandler
     internal static HttpResponseMessage Json(HttpStatusCode status, object body) =>
         new(status) { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
 }
-
-/// <summary>Answers every request with one fixed response (or throws it).</summary>
-internal sealed class FixedAnswer(Func<HttpResponseMessage> answer) : HttpMessageHandler
-{
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-        Task.FromResult(answer());
-}

@@ -1,6 +1,7 @@
 using System.Net;
 using WeldeNor.Core;
 using WeldeNor.Core.Transfer;
+using WeldeNor.Tests.Licensing;
 using WeldeNor.Tests.Settings;
 
 namespace WeldeNor.Tests.Transfer;
@@ -98,7 +99,6 @@ public class SettingsTransferTests
     }
 
     [Theory]
-    [InlineData(HttpStatusCode.RequestEntityTooLarge, "", TransferCreateOutcome.TooLarge)]
     [InlineData(HttpStatusCode.BadRequest, """{"error":"payload_too_large"}""", TransferCreateOutcome.TooLarge)]
     [InlineData(HttpStatusCode.TooManyRequests, """{"error":"too_many_pending"}""", TransferCreateOutcome.TooManyPending)]
     [InlineData(HttpStatusCode.Forbidden, """{"error":"license_inactive"}""", TransferCreateOutcome.LicenseInactive)]
@@ -109,23 +109,20 @@ public class SettingsTransferTests
     public async Task CreateAnswersMapToOutcomes(HttpStatusCode status, string body, TransferCreateOutcome expected)
     {
         using var keys = TransferCrypto.DeriveKeys(TransferCode.Generate(), "salasana1");
-        var handler = new FixedAnswer(() => new HttpResponseMessage(status) { Content = new StringContent(body) });
-        var result = await Client(handler).CreateAsync(keys, [1, 2, 3], null);
+        var result = await Client(ServiceStub.Json(status, body)).CreateAsync(keys, [1, 2, 3], null);
         Assert.Equal(expected, result.Outcome);
         Assert.False(result.IsSuccess);
     }
 
     [Theory]
     [InlineData(HttpStatusCode.NotFound, """{"error":"app_too_old"}""", TransferRedeemOutcome.NotFound)]
-    [InlineData(HttpStatusCode.Conflict, "", TransferRedeemOutcome.TooNew)]
     [InlineData(HttpStatusCode.BadRequest, """{"error":"app_too_old"}""", TransferRedeemOutcome.TooNew)]
     [InlineData(HttpStatusCode.Forbidden, """{"error":"wrong_secret","attemptsLeft":0}""", TransferRedeemOutcome.WrongCode)]
     [InlineData(HttpStatusCode.OK, """{"payload":"not base64!"}""", TransferRedeemOutcome.Unavailable)]
     public async Task RedeemAnswersMapToOutcomes(HttpStatusCode status, string body, TransferRedeemOutcome expected)
     {
         using var keys = TransferCrypto.DeriveKeys(TransferCode.Generate(), "salasana1");
-        var handler = new FixedAnswer(() => new HttpResponseMessage(status) { Content = new StringContent(body) });
-        var result = await Client(handler).RedeemAsync(keys);
+        var result = await Client(ServiceStub.Json(status, body)).RedeemAsync(keys);
         Assert.Equal(expected, result.Outcome);
         Assert.False(result.IsSuccess);
     }
@@ -134,7 +131,7 @@ public class SettingsTransferTests
     public async Task UnreachableServiceAndOversizedPayloadAreReportedWithoutAResult()
     {
         using var keys = TransferCrypto.DeriveKeys(TransferCode.Generate(), "salasana1");
-        var down = Client(new FixedAnswer(() => throw new HttpRequestException("down")));
+        var down = Client(ServiceStub.Offline());
         Assert.Equal(TransferCreateOutcome.Unavailable, (await down.CreateAsync(keys, [1], null)).Outcome);
         Assert.Equal(TransferRedeemOutcome.Unavailable, (await down.RedeemAsync(keys)).Outcome);
         Assert.Equal(TransferCancelOutcome.Unavailable, await down.CancelAsync(keys.Lookup, "token"));

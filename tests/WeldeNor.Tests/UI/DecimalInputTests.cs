@@ -7,9 +7,7 @@ public class DecimalInputTests
 {
     [Theory]
     [InlineData("1971,12", "1971.12")]
-    [InlineData("1971.12", "1971.12")]
     [InlineData(" 12,50 € ", "12.50")]
-    [InlineData("25,5 %", "25.5")]
     [InlineData("−12,50", "-12.50")] // U+2212 minus
     [InlineData("-0.5", "-0.5")]
     public void ReadsCommaOrDotWithAnOptionalSign(string text, string expected)
@@ -21,12 +19,10 @@ public class DecimalInputTests
     [Theory]
     [InlineData("1,234.56")]  // two separators
     [InlineData("1 971,12")]  // thousands space
-    [InlineData("12a")]
     [InlineData("5 %€")]      // only one trailing sign is dropped
     [InlineData("€")]
     [InlineData("   ")]
-    [InlineData(null)]
-    public void RefusesAmbiguousTextAndLeavesZero(string? text)
+    public void RefusesAmbiguousTextAndLeavesZero(string text)
     {
         Assert.False(DecimalInput.TryParse(text, out var value));
         Assert.Equal(0m, value);

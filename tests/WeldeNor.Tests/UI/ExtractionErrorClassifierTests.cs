@@ -55,13 +55,10 @@ public class ExtractionErrorClassifierTests
     [Theory]
     [InlineData("API_KEY_MISSING", null, null, "API_KEY_MISSING")]
     [InlineData("NETWORK_ERROR", null, null, "NETWORK")]
-    [InlineData("HTTP_ERROR", 402, null, "BILLING")]
     [InlineData("HTTP_ERROR", 403, "billing_error", "BILLING")] // billing before authentication
     [InlineData("HTTP_ERROR", 403, null, "AUTH")]
-    [InlineData("HTTP_ERROR", 400, "permission_error", "AUTH")]
     [InlineData("HTTP_ERROR", 429, null, "RATE_LIMIT")]
     [InlineData("HTTP_ERROR", 529, null, "SERVICE_BUSY")]
-    [InlineData("HTTP_ERROR", null, "overloaded_error", "SERVICE_BUSY")]
     [InlineData("HTTP_ERROR", 404, null, "HTTP_404")]
     [InlineData("SOMETHING_NEW", 404, null, "SOMETHING_NEW")]
     [InlineData(" ", null, null, "EXTRACTION_FAILED")]

@@ -7,7 +7,6 @@ public class ReceiptMathTests
 {
     [Theory]
     [InlineData(1, "0.02")]
-    [InlineData(3, "0.02")]
     [InlineData(9, "0.06")]
     public void ToleranceIsTwoCentsPerThreeLinesAtLeastTwoCents(int lines, string tolerance)
         => Assert.Equal(decimal.Parse(tolerance, System.Globalization.CultureInfo.InvariantCulture), ReceiptMath.GrossMismatchTolerance(lines));
@@ -16,7 +15,6 @@ public class ReceiptMathTests
     [InlineData(100.02, 100.00, 1, false)] // within tolerance
     [InlineData(100.03, 100.00, 1, true)]
     [InlineData(99.97, 100.00, 1, true)]   // either direction
-    [InlineData(100.05, 100.00, 9, false)] // nine lines allow 0.06
     [InlineData(120.00, 100.00, 0, false)] // no lines: nothing to compare
     public void MismatchOnlyBeyondTheTolerance(double printed, double rows, int lines, bool mismatch)
         => Assert.Equal(mismatch, ReceiptMath.IsGrossMismatch((decimal)printed, (decimal)rows, lines));

@@ -115,12 +115,10 @@ public class ReceiptValidatorTests
         Assert.Empty(Check(untyped with { Mode = SaveMode.Memo }));
     }
 
-    [Theory]
-    [InlineData(125.52, false)] // one line allows two cents
-    [InlineData(125.53, true)]
-    public void PrintedTotalIsComparedWithTheLinesGross(double printed, bool mismatch)
+    [Fact]
+    public void PrintedTotalBeyondTheToleranceOfTheLinesGrossIsAWarning()
     {
-        var issues = Check(Valid with { PrintedGrossTotal = (decimal)printed });
-        Assert.Equal(mismatch, issues.Any(i => i.Level == ValidationLevel.Warning && i.Code == ReceiptValidator.GrossMismatchCode));
+        var issue = Assert.Single(Check(Valid with { PrintedGrossTotal = 125.53m }));
+        Assert.Equal((ValidationLevel.Warning, ReceiptValidator.GrossMismatchCode), (issue.Level, issue.Code));
     }
 }

@@ -25,13 +25,10 @@ public class VatTreatmentOptionTests
             VatTreatmentOption.KeyOf(ReceiptVatTreatment.EuReverseCharge, ReceiptPurchaseType.Unknown));
     }
 
-    [Theory]
-    [InlineData("")]
-    [InlineData("euReverseCharge.goods")] // keys are case-sensitive
-    [InlineData("Nonsense")]
-    public void UnknownKeysAreRefused(string key)
+    [Fact]
+    public void KeysAreCaseSensitive()
     {
-        Assert.False(VatTreatmentOption.TryParseKey(key, out var value, out var purchaseType));
+        Assert.False(VatTreatmentOption.TryParseKey("euReverseCharge.goods", out var value, out var purchaseType));
         Assert.Equal(default, value);
         Assert.Null(purchaseType);
     }

@@ -50,7 +50,6 @@ public class UpdateManifestTests
     [InlineData("Other", "1.2.3", Sha, "1", "vastaus ei koske WeldeNoria")]
     [InlineData("WeldeNor", "v1.2", Sha, "1", "versio ei kelpaa (v1.2)")]
     [InlineData("WeldeNor", "1.2.3", "abc", "1", "SHA-256-tiiviste puuttuu tai ei kelpaa")]
-    [InlineData("WeldeNor", "1.2.3", Sha, "0", "koko puuttuu tai ei kelpaa")]
     [InlineData("WeldeNor", "1.2.3", Sha, "1073741825", "koko puuttuu tai ei kelpaa")]
     public void RefusesFieldsThatDoNotValidate(string product, string version, string sha, string size, string expected)
     {

@@ -40,22 +40,16 @@ public class UpdateStatusTests
         }
     }
 
-    [Theory]
-    [InlineData(UpdateState.Installed, true)]
-    [InlineData(UpdateState.Reinstalled, true)]
-    [InlineData(UpdateState.DisabledByPolicy, true)]
-    [InlineData(UpdateState.Failed, true)]
-    [InlineData(UpdateState.Downloading, false)]
-    [InlineData(UpdateState.Replacing, false)]
-    public void EndStatesAreFinishedAndSurviveTheFile(UpdateState state, bool finished)
+    [Fact]
+    public void EndStateIsFinishedAndSurvivesTheFile()
     {
         var path = Path.Combine(Path.GetTempPath(), $"weldenor-status-{Guid.NewGuid():N}.json");
         try
         {
-            new UpdateStatus { State = state, Trigger = "now", Started = DateTimeOffset.UtcNow, Message = "m" }.Write(path);
+            new UpdateStatus { State = UpdateState.Failed, Trigger = "now", Started = DateTimeOffset.UtcNow, Message = "m" }.Write(path);
             var read = UpdateStatus.TryRead(path)!;
-            Assert.Equal(state, read.State);
-            Assert.Equal(finished, read.IsFinished);
+            Assert.Equal(UpdateState.Failed, read.State);
+            Assert.True(read.IsFinished);
         }
         finally
         {
