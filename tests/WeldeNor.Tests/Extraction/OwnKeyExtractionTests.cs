@@ -11,7 +11,8 @@ using Xunit;
 namespace WeldeNor.Tests.Extraction;
 
 /// <summary>
-/// The user's own key: Moonshot (upload, extracted text, chat) and the missing-key path.
+/// The user's own key: Moonshot (upload, extracted text, chat), Claude, the missing-key path and the
+/// choice between the services.
 /// </summary>
 [Collection(UserSettingsCollection.Name)]
 public class OwnKeyExtractionTests
@@ -53,6 +54,25 @@ public class OwnKeyExtractionTests
     }
 
     [Fact]
+    public async Task Claude_reads_the_tool_call_after_one_longer_try()
+    {
+        using var dir = new UserSettingsDirectory();
+        int calls = 0;
+        var service = new ServiceStub((_, _) => ServiceStub.Reply(HttpStatusCode.OK, ++calls == 1
+            ? """{"stop_reason":"max_tokens","content":[{"type":"text","text":"{\"vendorName\":"}]}"""
+            : """{"stop_reason":"tool_use","content":[{"type":"text","text":"Luen kuitin."},{"type":"tool_use","id":"t1","name":"extract_receipt_data","input":"""
+              + ReceiptJson + "}]}"));
+
+        ReceiptData receipt = await new ClaudeReceiptExtractor(new HttpClient(service), "sk-ant-test", null).ExtractAsync(WritePdf(dir.Path));
+
+        Assert.Equal("Kahvila Esimerkki", receipt.VendorName);
+        var requests = service.Calls.Select(c => JsonNode.Parse(c.Body)!).ToList();
+        Assert.Equal([8192, 16000], requests.Select(r => (int)r["max_tokens"]!));
+        Assert.Equal("document", (string)requests[0]["messages"]![0]!["content"]![0]!["type"]!);
+        Assert.Equal("sk-ant-test", service.Calls[0].Request.Headers.GetValues("x-api-key").Single());
+    }
+
+    [Fact]
     public async Task Lenient_answer_is_read_from_prose_with_numbers_as_text()
     {
         using var dir = new UserSettingsDirectory();
@@ -86,5 +106,49 @@ public class OwnKeyExtractionTests
         var processing = new ReceiptProcessingService(new SwitchableReceiptExtractor(new MissingApiKeyReceiptExtractor()));
         var ex = await Assert.ThrowsAsync<ReceiptExtractionException>(() => processing.LoadAndExtractAsync("kuitti.pdf"));
         Assert.Equal(ReceiptExtractionException.ApiKeyMissing, ex.ErrorCode);
+    }
+
+    [Theory]
+    [InlineData(LicenseTier.Free, "Moonshot", true, true, true, ExtractorKind.GartaRo, ExtractorKind.Moonshot)]
+    [InlineData(LicenseTier.Free, null, true, false, false, ExtractorKind.GartaRo, null)]
+    [InlineData(LicenseTier.AiIncluded, "Claude", true, true, true, ExtractorKind.GartaRo, null)]
+    [InlineData(LicenseTier.Basic, "Moonshot", true, false, true, ExtractorKind.Claude, null)]
+    [InlineData(LicenseTier.Basic, "Moonshot", true, true, true, ExtractorKind.Moonshot, null)]
+    public void Plan_follows_the_tier_the_keys_and_the_fallback_permission(
+        LicenseTier tier, string? provider, bool claude, bool moonshot, bool allowFallback, ExtractorKind primary, ExtractorKind? fallback)
+    {
+        var plan = ExtractorPlanner.Choose(tier, provider, claude, moonshot, allowFallback);
+        Assert.Equal((primary, fallback), (plan.Primary, plan.Fallback));
+    }
+
+    [Fact]
+    public async Task Fallback_takes_over_when_the_service_cannot_answer_but_not_on_a_licence_refusal()
+    {
+        var receipt = new ReceiptData { VendorName = "Varapalvelu" };
+        IReceiptExtractor Fails(Exception ex) => new Throwing(ex);
+        var backup = new Throwing(null, receipt);
+
+        var read = await new FallbackReceiptExtractor(Fails(new GartaRoExtractionException("ai_unavailable")), backup, "valtenor.ai", "Claude")
+            .ExtractAsync("kuitti.pdf");
+        Assert.Same(receipt, read);
+
+        await Assert.ThrowsAsync<GartaRoLicenseException>(() =>
+            new FallbackReceiptExtractor(Fails(new GartaRoLicenseException("device_limit", 403, "Laiteraja")), backup, "valtenor.ai", "Claude")
+                .ExtractAsync("kuitti.pdf"));
+        await Assert.ThrowsAsync<ReceiptExtractionException>(() =>
+            new FallbackReceiptExtractor(Fails(new ReceiptExtractionException(ReceiptExtractionException.PdfInvalid, "x", "-")), backup, "valtenor.ai", "Claude")
+                .ExtractAsync("kuitti.pdf"));
+        Assert.Equal(1, backup.Calls);
+    }
+
+    private sealed class Throwing(Exception? error, ReceiptData? result = null) : IReceiptExtractor
+    {
+        public int Calls { get; private set; }
+
+        public Task<ReceiptData> ExtractAsync(string pdfPath, CancellationToken cancellationToken = default, IReadOnlyList<ExpenseTypeAccountRule>? expenseTypes = null)
+        {
+            Calls++;
+            return error is null ? Task.FromResult(result!) : Task.FromException<ReceiptData>(error);
+        }
     }
 }

@@ -46,9 +46,9 @@ public class UpdateStatusTests
         var path = Path.Combine(Path.GetTempPath(), $"weldenor-status-{Guid.NewGuid():N}.json");
         try
         {
-            new UpdateStatus { State = UpdateState.Failed, Trigger = "now", Started = DateTimeOffset.UtcNow, Message = "m" }.Write(path);
+            new UpdateStatus { State = UpdateState.Reinstalled, Trigger = "now", Started = DateTimeOffset.UtcNow, Message = "m" }.Write(path);
             var read = UpdateStatus.TryRead(path)!;
-            Assert.Equal(UpdateState.Failed, read.State);
+            Assert.Equal(UpdateState.Reinstalled, read.State);
             Assert.True(read.IsFinished);
         }
         finally
