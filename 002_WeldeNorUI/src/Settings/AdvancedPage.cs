@@ -110,16 +110,6 @@ internal sealed class AdvancedPage : SettingsPage
         {
             return "Oletuskulutilin pitää olla Procountorin tilinumero, esim. 4000.";
         }
-        // The ID and the secret are used only together, so one without the other is refused.
-        var hasSecret = Secret.Length > 0 || (_hasSecret && !_removeIntegration);
-        if (ClientId.Length > 0 != hasSecret)
-        {
-            return "Integraatiotunnukseen tarvitaan sekä client ID että client secret.";
-        }
-        if (Redirect.Length > 0 && !Uri.TryCreate(Redirect, UriKind.Absolute, out _))
-        {
-            return "Redirect URI:n pitää olla kokonainen osoite, esim. https://esimerkki.fi/procountor.";
-        }
         return null;
     }
 
