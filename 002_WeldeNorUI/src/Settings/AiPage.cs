@@ -77,7 +77,7 @@ internal sealed class AiPage : SettingsPage
             Content = "Salli varapalvelu: jos valittu palvelu ei vastaa, kuitti lähetetään toiseen palveluun",
             IsChecked = _originalFallback,
             Margin = new Thickness(0, 8, 0, 0),
-        }.WithToolTip("Käytössä vain, kun molemmat avaimet on tallennettu. Ilman lupaa kuittia ei lähetetä toiseen palveluun.");
+        }.WithToolTip("Koskee Ilmaista versiota, kun oma avain on tallennettu: jos valtenor.ai ei vastaa, kuitti luetaan omalla avaimellasi. Ilman lupaa kuittia ei lähetetä toiseen palveluun.");
         Root.Children.Add(_fallbackCheck);
 
         Context.ServicesChanged += (_, _) => Refresh();
