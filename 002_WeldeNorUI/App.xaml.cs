@@ -57,6 +57,8 @@ public partial class App : Application
             _window.Activate();
             _ = services.RefreshLicenseAsync(true);
             _ = services.CheckForUpdatesAsync(false);
+            // A Procountor connection still waiting for approval from an earlier run is polled again.
+            _ = services.StartProcountorActivationWatchAsync(AppServices.ProcountorConnectTimeout);
 
             if (arguments.Contains(SmokeSettingsSwitch))
             {
