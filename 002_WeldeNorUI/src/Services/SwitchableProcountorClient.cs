@@ -10,7 +10,7 @@ namespace WeldeNor.UI.Services;
 public sealed partial class SwitchableProcountorClient : IProcountorClient
 {
     // Kyselykutsujen aikakatkaisu.
-    internal TimeSpan QueryCallTimeout { get; init; } = QueryTimeout;
+    internal TimeSpan QueryCallTimeout { get; init; } = ProcountorSession.CallTimeout;
 
     /// <summary>
     /// Volatile so that a switch made on one thread is seen by calls on other threads without a
