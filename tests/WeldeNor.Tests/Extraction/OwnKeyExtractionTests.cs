@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using WeldeNor.Core;
 using WeldeNor.Core.Licensing;
 using WeldeNor.Models;
+using WeldeNor.Tests.Licensing;
 using WeldeNor.Tests.Settings;
 using static WeldeNor.Tests.Extraction.ExtractionKit;
 using Xunit;
@@ -10,26 +11,26 @@ using Xunit;
 namespace WeldeNor.Tests.Extraction;
 
 /// <summary>
-/// The user's own key: Moonshot (upload, extracted text, chat), the missing-key path and the
+/// The user's own key: Moonshot (upload, extracted text, chat), Claude, the missing-key path and the
 /// choice between the services.
 /// </summary>
 [Collection(UserSettingsCollection.Name)]
 public class OwnKeyExtractionTests
 {
-    private static FakeService Moonshot(string answerContent, List<string>? deleted = null) =>
+    private static ServiceStub Moonshot(string answerContent, List<string>? deleted = null) =>
         new((request, _) => (request.Method.Method, request.RequestUri!.AbsolutePath) switch
         {
-            ("POST", "/v1/files") => FakeService.Json("""{"id":"file-7","object":"file"}"""),
-            ("GET", "/v1/files/file-7/content") => FakeService.Json("""{"content":"Kahvila Esimerkki Oy\nKahvi ja pulla 4,50\nALV 14 %"}"""),
+            ("POST", "/v1/files") => ServiceStub.Reply(HttpStatusCode.OK, """{"id":"file-7","object":"file"}"""),
+            ("GET", "/v1/files/file-7/content") => ServiceStub.Reply(HttpStatusCode.OK, """{"content":"Kahvila Esimerkki Oy\nKahvi ja pulla 4,50\nALV 14 %"}"""),
             ("DELETE", "/v1/files/file-7") => Record(deleted, "file-7"),
-            ("POST", "/v1/chat/completions") => FakeService.Json(ChatAnswer(answerContent)),
+            ("POST", "/v1/chat/completions") => ServiceStub.Reply(HttpStatusCode.OK, ChatAnswer(answerContent)),
             _ => new HttpResponseMessage(HttpStatusCode.NotFound),
         });
 
     private static HttpResponseMessage Record(List<string>? list, string id)
     {
         list?.Add(id);
-        return FakeService.Json("""{"deleted":true}""");
+        return ServiceStub.Reply(HttpStatusCode.OK, """{"deleted":true}""");
     }
 
     [Fact]
@@ -57,7 +58,7 @@ public class OwnKeyExtractionTests
     {
         using var dir = new UserSettingsDirectory();
         int calls = 0;
-        var service = new FakeService((_, _) => FakeService.Json(++calls == 1
+        var service = new ServiceStub((_, _) => ServiceStub.Reply(HttpStatusCode.OK, ++calls == 1
             ? """{"stop_reason":"max_tokens","content":[{"type":"text","text":"{\"vendorName\":"}]}"""
             : """{"stop_reason":"tool_use","content":[{"type":"text","text":"Luen kuitin."},{"type":"tool_use","id":"t1","name":"extract_receipt_data","input":"""
               + ReceiptJson + "}]}"));
