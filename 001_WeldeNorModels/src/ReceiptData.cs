@@ -4,7 +4,7 @@ public enum SaveMode
 {
     Memo,
     ExpenseClaim,
-    LedgerReceipt,
+    LedgerReceipt = Memo,
     MemoJournal = Memo,
     VoucherOnly = Memo
 }

@@ -28,6 +28,10 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
     private readonly HashSet<string> _inboxPdfsToDelete = new(StringComparer.OrdinalIgnoreCase);
 
     private IReadOnlyList<ProcountorSaveJournalEntry> _pendingAttachments = [];
+    private PendingAttachmentOption? _selectedPendingAttachment;
+    private IReadOnlyList<PeriodOption> _periodOptions = [];
+    private IReadOnlyList<VatStatusOption> _vatStatusOptions = [];
+    private bool _startNewLedger;
     private SavedCardEntry? _cardSuggestion;
     private string? _rulesLoadError;
     private string? _cardsLoadError;
@@ -70,6 +74,7 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
         // the user can close.
         _startupWarning = AppServices.Current.ExtractorWarning;
         RefreshPendingAttachments();
+        RefreshVatStatusOptions();
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -97,6 +102,95 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
 
     /// <summary>Luettu kuitti; null, kun lomakkeella ei ole kuittia.</summary>
     public ReceiptData? Receipt => _receipt;
+
+    public bool HasReceipt => _receipt is not null;
+
+    public string? VendorName
+    {
+        get => _receipt?.VendorName;
+        set => EditReceipt(r => r with { VendorName = value });
+    }
+
+    /// <summary>Tallennustavan valintanapit: muistiotosite tai kululasku.</summary>
+    public bool IsMemo
+    {
+        get => _receipt?.SaveMode != SaveMode.ExpenseClaim;
+        set
+        {
+            if (value)
+            {
+                EditReceipt(r => r with { SaveMode = SaveMode.Memo });
+            }
+        }
+    }
+
+    public bool IsExpenseClaim
+    {
+        get => _receipt?.SaveMode == SaveMode.ExpenseClaim;
+        set
+        {
+            if (value)
+            {
+                EditReceipt(r => r with { SaveMode = SaveMode.ExpenseClaim });
+            }
+        }
+    }
+
+    /// <summary>Muistio tallennetaan uuteen tositteeseen, vaikka kauden muistiotosite olisi kesken.</summary>
+    public bool StartNewLedger
+    {
+        get => _startNewLedger;
+        set => Set(ref _startNewLedger, value);
+    }
+
+    /// <summary>Procountorin avointen kausien kuukaudet.</summary>
+    public IReadOnlyList<PeriodOption> PeriodOptions => _periodOptions;
+
+    /// <summary>Valittu kirjauskausi; null, kun kausi on ostopäivän kuukausi.</summary>
+    public PeriodOption? SelectedPeriod
+    {
+        get => _periodOptions.FirstOrDefault(o => o.Year == _receipt?.OverridePeriodYear && o.Month == _receipt.OverridePeriodMonth);
+        set
+        {
+            // A combo box whose list is replaced sends null; that is no choice.
+            if (value is not null)
+            {
+                EditReceipt(r => r with { OverridePeriodYear = value.Year, OverridePeriodMonth = value.Month });
+            }
+        }
+    }
+
+    public IReadOnlyList<VatTreatmentOption> VatTreatmentOptions => VatTreatmentOption.All;
+
+    /// <summary>Verokäsittelyn vaihto laskee rivit uudelleen niin, että maksettu summa säilyy.</summary>
+    public VatTreatmentOption? SelectedVatTreatment
+    {
+        get => _receipt is { } r ? VatTreatmentOption.All.FirstOrDefault(o => o.Key == VatTreatmentOption.KeyOf(r.VatTreatment, r.PurchaseType)) : null;
+        set
+        {
+            if (value is null || _receipt is not { } receipt || value == SelectedVatTreatment)
+            {
+                return;
+            }
+            var lines = ReceiptVatTreatmentChange.Recalculate(Lines.Select(l => l.ToReceiptLine()).ToList(),
+                receipt.VatTreatment, value.Value, _purchaseDate, receipt.PrintedGrossTotal);
+            EditReceipt(r => r with { VatTreatment = value.Value, PurchaseType = value.PurchaseType ?? r.PurchaseType }, lines);
+        }
+    }
+
+    public IReadOnlyList<VatStatusOption> VatStatusOptions => _vatStatusOptions;
+
+    public VatStatusOption? SelectedVatStatus
+    {
+        get => _receipt is null ? null : _vatStatusOptions.FirstOrDefault(o => o.Id == _receipt.VatStatusId);
+        set
+        {
+            if (value is not null)
+            {
+                EditReceipt(r => r with { VatStatusId = value.Id });
+            }
+        }
+    }
 
     /// <summary>Kasvaa jokaisella avauksella ja tyhjennyksellä.</summary>
     public int ReceiptLoadVersion => _receiptLoadVersion;
@@ -205,6 +299,21 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
     public bool HasPendingAttachments => _pendingAttachments.Count > 0;
 
     public bool CanRetryAttachment => HasPendingAttachments;
+
+    public IReadOnlyList<PendingAttachmentOption> PendingAttachmentOptions { get; private set; } = [];
+
+    /// <summary>Liite, jonka "Lähetä liite uudelleen" lähettää.</summary>
+    public PendingAttachmentOption? SelectedPendingAttachment
+    {
+        get => _selectedPendingAttachment;
+        set
+        {
+            if (value is not null)
+            {
+                Set(ref _selectedPendingAttachment, value);
+            }
+        }
+    }
 
     public string PendingAttachmentsMessage => _pendingAttachments.Count switch
     {
@@ -396,6 +505,12 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
         {
             LedgerCheckMessage = ledger;
             _fiscalPeriods = periods;
+            _periodOptions = periods?.OpenPeriods
+                .SelectMany(p => Enumerable.Range(0, (p.End.Year - p.Start.Year) * 12 + p.End.Month - p.Start.Month + 1)
+                    .Select(i => p.Start.AddMonths(i)))
+                .Select(month => new PeriodOption(month.Year, month.Month)).Distinct().ToList() ?? [];
+            OnPropertyChanged(nameof(PeriodOptions));
+            OnPropertyChanged(nameof(SelectedPeriod));
             UpdatePeriodNotice();
         }
     }
@@ -417,11 +532,25 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
         _paymentMethod = receipt.PaymentMethod;
         _currency = receipt.Currency;
         _purchaseDate = receipt.PurchaseDate;
+        FillLines(receipt.Lines);
+        OnPropertyChanged(nameof(PaymentMethod));
+        OnPropertyChanged(nameof(Currency));
+        OnPropertyChanged(nameof(IsForeignCurrency));
+        OnPropertyChanged(nameof(CurrencyWarningText));
+        OnPropertyChanged(nameof(PurchaseDate));
+        OnPropertyChanged(nameof(ReviewNotes));
+        RaiseReceiptFields();
+        IsDirty = false;
+        Validate();
+    }
+
+    private void FillLines(IEnumerable<ReceiptLine> lines)
+    {
         _filling = true;
         try
         {
             Lines.Clear();
-            foreach (var line in receipt.Lines)
+            foreach (var line in lines)
             {
                 var item = NewLine();
                 item.ExpenseTypeId = line.ExpenseTypeId;
@@ -436,16 +565,35 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
         {
             _filling = false;
         }
-        OnPropertyChanged(nameof(PaymentMethod));
-        OnPropertyChanged(nameof(Currency));
-        OnPropertyChanged(nameof(IsForeignCurrency));
-        OnPropertyChanged(nameof(CurrencyWarningText));
-        OnPropertyChanged(nameof(PurchaseDate));
-        OnPropertyChanged(nameof(ReviewNotes));
-        OnPropertyChanged(nameof(ShowExpenseClaimInfo));
-        OnPropertyChanged(nameof(Receipt));
-        IsDirty = false;
+    }
+
+    /// <summary>Käyttäjän muutos kuitin tietoihin; rivit vaihtuvat, kun ne annetaan.</summary>
+    private void EditReceipt(Func<ReceiptData, ReceiptData> change, IReadOnlyList<ReceiptLine>? lines = null)
+    {
+        if (_receipt is not { } receipt || change(receipt) is not { } edited || edited == receipt)
+        {
+            return;
+        }
+        _receipt = edited;
+        if (lines is not null)
+        {
+            FillLines(lines);
+        }
+        RaiseReceiptFields();
+        IsDirty = true;
         Validate();
+    }
+
+    private void RaiseReceiptFields()
+    {
+        foreach (var name in new[]
+        {
+            nameof(Receipt), nameof(HasReceipt), nameof(VendorName), nameof(IsMemo), nameof(IsExpenseClaim),
+            nameof(ShowExpenseClaimInfo), nameof(SelectedPeriod), nameof(SelectedVatTreatment), nameof(SelectedVatStatus)
+        })
+        {
+            OnPropertyChanged(name);
+        }
     }
 
     /// <summary>Aloittaa uuden kuitin annetulla PDF:llä (tai ilman) ja palauttaa sen latausversion.</summary>
@@ -459,6 +607,7 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
         _purchaseDate = null;
         _cardSuggestion = null;
         _fiscalPeriods = null;
+        _startNewLedger = false;
         _filling = true;
         Lines.Clear();
         _filling = false;
@@ -468,11 +617,12 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
             nameof(ReceiptLoadVersion), nameof(PdfPath), nameof(PdfFileName), nameof(HasPdf), nameof(PdfPreviewUri),
             nameof(HasPdfPreviewTransientError), nameof(PdfPreviewTransientErrorMessage), nameof(PaymentMethod),
             nameof(Currency), nameof(IsForeignCurrency), nameof(CurrencyWarningText), nameof(PurchaseDate),
-            nameof(ReviewNotes), nameof(ShowExpenseClaimInfo), nameof(Receipt)
+            nameof(ReviewNotes), nameof(StartNewLedger)
         })
         {
             OnPropertyChanged(name);
         }
+        RaiseReceiptFields();
         LedgerCheckMessage = null;
         PeriodNotice = null;
         ShowCloseAfterSave = false;
@@ -633,7 +783,7 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
             try
             {
                 await using var pdf = File.OpenRead(pdfPath);
-                result = await services.Procountor.CreateReceiptAsync(receipt, lines, pdf);
+                result = await services.Procountor.CreateReceiptAsync(receipt, lines, pdf, _startNewLedger);
             }
             catch (Exception exception)
             {
@@ -641,7 +791,7 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
                 // Only a failure known to have left nothing in Procountor drops the attempt; any
                 // other stays in the history as uncertain, so the next save asks first.
                 var nothingSaved = exception is ProcountorApiException { OutcomeUnknown: false }
-                    or ProcountorConfigurationException or ProcountorValidationException or IOException or ArgumentException;
+                    or ProcountorConfigurationException or ProcountorValidationException or VoucherException or IOException or ArgumentException;
                 var message = exception is ProcountorApiException api ? api.UserMessage : exception.Message;
                 if (nothingSaved)
                 {
@@ -696,10 +846,10 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
         }
     }
 
-    /// <summary>Lähettää tallennettujen tositteiden odottavat kuitti-PDF:t uudelleen, tositteita toistamatta.</summary>
+    /// <summary>Lähettää valitun tallennetun tositteen odottavan kuitti-PDF:n uudelleen, tositetta toistamatta.</summary>
     public async Task RetryAttachmentAsync()
     {
-        if (IsBusy || _pendingAttachments.Count == 0)
+        if (IsBusy || _selectedPendingAttachment?.Entry is not { } entry)
         {
             return;
         }
@@ -708,20 +858,14 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
         string? error = null;
         try
         {
-            foreach (var entry in _pendingAttachments)
-            {
-                try
-                {
-                    await using var pdf = File.OpenRead(entry.PdfPath);
-                    await AppServices.Current.Procountor.RetryAttachmentAsync(entry.ToSaveResult(), pdf);
-                    _journal.MarkAttachmentUploaded(entry.Id);
-                }
-                catch (Exception exception)
-                {
-                    AppLog.Error($"[ReceiptViewModel] Liitteen uudelleenlähetys: {exception.GetType().Name}: {exception.Message}");
-                    error = exception is ProcountorApiException api ? api.UserMessage : exception.Message;
-                }
-            }
+            await using var pdf = File.OpenRead(entry.PdfPath);
+            await AppServices.Current.Procountor.RetryAttachmentAsync(entry.ToSaveResult(), pdf);
+            _journal.MarkAttachmentUploaded(entry.Id);
+        }
+        catch (Exception exception)
+        {
+            AppLog.Error($"[ReceiptViewModel] Liitteen uudelleenlähetys: {exception.GetType().Name}: {exception.Message}");
+            error = exception is ProcountorApiException api ? api.UserMessage : exception.Message;
         }
         finally
         {
@@ -749,6 +893,10 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
             AppLog.Error("[ReceiptViewModel] Odottavia liitteitä ei voitu lukea: " + exception.Message);
             _pendingAttachments = [];
         }
+        PendingAttachmentOptions = _pendingAttachments.Select(e => new PendingAttachmentOption(e)).ToList();
+        _selectedPendingAttachment = PendingAttachmentOptions.FirstOrDefault();
+        OnPropertyChanged(nameof(PendingAttachmentOptions));
+        OnPropertyChanged(nameof(SelectedPendingAttachment));
         OnPropertyChanged(nameof(PendingAttachmentsMessage));
         OnPropertyChanged(nameof(CanRetryAttachment));
         OnPropertyChanged(nameof(HasPendingAttachments));
@@ -865,12 +1013,16 @@ public sealed class ReceiptViewModel : IShellState, INotifyPropertyChanged
         Validate();
     }
 
-    /// <summary>
-    /// Lomake ei näytä ALV-tilavalintoja: ALV-tila ratkaistaan tallennettaessa tallennetuista
-    /// ALV-asetuksista (ProcountorPostingBuilder), joten päivitettävää ei ole.
-    /// </summary>
+    /// <summary>Lukee ympäristön tallennetut ALV-tilat valintoihin; automaattinen valinta on ensin.</summary>
     public void RefreshVatStatusOptions()
     {
+        _vatStatusOptions =
+        [
+            new VatStatusOption(null, "Automaattinen (ALV-asetusten mukaan)"),
+            .. ProcountorVatStatusConfigProvider.Load().Statuses.Select(s => new VatStatusOption(s.Id, s.Description ?? s.Name)),
+        ];
+        OnPropertyChanged(nameof(VatStatusOptions));
+        OnPropertyChanged(nameof(SelectedVatStatus));
     }
 
     public void DisablePdfPreview(string message)

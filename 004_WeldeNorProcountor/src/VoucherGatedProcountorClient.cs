@@ -67,7 +67,6 @@ public sealed class VoucherGatedProcountorClient : IProcountorClient
     private static VoucherKind KindOf(ReceiptData receipt) => receipt.SaveMode switch
     {
         SaveMode.ExpenseClaim => VoucherKind.ExpenseClaim,
-        SaveMode.LedgerReceipt => VoucherKind.LedgerReceipt,
         _ => VoucherKind.Memo,
     };
 

@@ -5,8 +5,6 @@ public enum VoucherKind
 {
     /// <summary>Muistiotosite.</summary>
     Memo,
-    /// <summary>Ostoreskontran kuitti.</summary>
-    LedgerReceipt,
     /// <summary>Kululasku.</summary>
     ExpenseClaim,
 }
@@ -16,7 +14,6 @@ public static class VoucherKindExtensions
     /// <summary>Lajin nimi palvelun pyynnössä.</summary>
     public static string Wire(this VoucherKind kind) => kind switch
     {
-        VoucherKind.LedgerReceipt => "ledger_receipt",
         VoucherKind.ExpenseClaim => "expense_claim",
         _ => "memo",
     };

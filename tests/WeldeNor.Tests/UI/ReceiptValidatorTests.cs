@@ -16,7 +16,7 @@ public class ReceiptValidatorTests
     }
 
     private static readonly ReceiptValidationInput Valid = new(
-        PdfExists: true, VendorName: "Kauppa Oy", PurchaseDate: Day, Mode: SaveMode.LedgerReceipt,
+        PdfExists: true, VendorName: "Kauppa Oy", PurchaseDate: Day, Mode: SaveMode.Memo,
         PaymentMethod: "CREDIT_CARD", ExpenseClaimAllowed: true, VatTreatment: ReceiptVatTreatment.Domestic,
         Lines: [Line()], HasEnabledExpenseTypes: true, CountryCode: "FI", VatLiable: true,
         Currency: " eur ", PrintedGrossTotal: 125.50m);
@@ -41,10 +41,10 @@ public class ReceiptValidatorTests
     }
 
     [Theory]
-    [InlineData(SaveMode.LedgerReceipt, "CARD", "Valitse maksutavaksi yrityksen debitkortti tai luottokortti.")]
-    [InlineData(SaveMode.LedgerReceipt, null, "Valitse maksutapa.")]
-    [InlineData(SaveMode.Memo, null, null)] // only a ledger receipt needs a payment method
-    public void PaymentMethodIsCheckedForLedgerReceipts(SaveMode mode, string? method, string? error)
+    [InlineData(SaveMode.Memo, "CARD", "Valitse maksutavaksi yrityksen debitkortti tai luottokortti.")]
+    [InlineData(SaveMode.Memo, null, "Valitse maksutapa.")] // a memo is kept as a ledger receipt
+    [InlineData(SaveMode.ExpenseClaim, null, null)]
+    public void PaymentMethodIsCheckedForMemos(SaveMode mode, string? method, string? error)
     {
         var issues = Check(Valid with { Mode = mode, PaymentMethod = method });
         Assert.Equal(error, issues.SingleOrDefault()?.Message);
@@ -105,14 +105,14 @@ public class ReceiptValidatorTests
     }
 
     [Fact]
-    public void UntypedLedgerLinesAreErrorsOnlyWhenTypesAreInUse()
+    public void UntypedMemoLinesAreErrorsOnlyWhenTypesAreInUse()
     {
         var untyped = Valid with { Lines = [Line(type: null), Line(type: " ")], PrintedGrossTotal = null };
 
         Assert.Equal([1, 2], Check(untyped).Select(i => i.Line ?? 0));
         var warning = Assert.Single(Check(untyped with { HasEnabledExpenseTypes = false }));
         Assert.Equal((ValidationLevel.Warning, ReceiptValidator.DefaultAccountCode, (int?)null), (warning.Level, warning.Code, warning.Line));
-        Assert.Empty(Check(untyped with { Mode = SaveMode.Memo }));
+        Assert.Empty(Check(untyped with { Mode = SaveMode.ExpenseClaim }));
     }
 
     [Fact]
