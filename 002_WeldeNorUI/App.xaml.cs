@@ -40,6 +40,8 @@ public partial class App : Application
         {
             var arguments = Environment.GetCommandLineArgs().Skip(1).ToList();
             var pdfPath = arguments.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal));
+            // The waiting WeldeNor resolves a path in its own folder, so a relative one is made full here.
+            pdfPath = string.IsNullOrEmpty(pdfPath) ? pdfPath : Path.GetFullPath(pdfPath);
             // A hidden WeldeNor waiting for the next receipt takes the PDF (or, without one, just
             // shows itself); this start then ends.
             if (await IdleHandoff.TryHandOffAsync(pdfPath))
