@@ -61,9 +61,12 @@ public sealed class SettingsBundle
                 ? new BundleLicense(key, inputs.LicenseBusinessId)
                 : null,
             // A base address that does not validate gives no environment: the connection is left out.
+            // The own integration (client ID, secret, redirect address) goes only to an own device.
             Procountor = contents.Procountor && inputs.ProcountorApiKey is { } apiKey && inputs.ProcountorEnvironment is not null
-                ? new BundleProcountor(inputs.ProcountorBaseUrl, apiKey, inputs.ProcountorCompanyName,
-                    inputs.ProcountorClientId, inputs.ProcountorClientSecret, inputs.ProcountorRedirectUri)
+                ? mode == TransferMode.OwnDevice
+                    ? new BundleProcountor(inputs.ProcountorBaseUrl, apiKey, inputs.ProcountorCompanyName,
+                        inputs.ProcountorClientId, inputs.ProcountorClientSecret, inputs.ProcountorRedirectUri)
+                    : new BundleProcountor(inputs.ProcountorBaseUrl, apiKey, inputs.ProcountorCompanyName, null, null, null)
                 : null,
             Ai = contents.Ai && (inputs.ClaudeApiKey is not null || inputs.MoonshotApiKey is not null)
                 ? new BundleAi(inputs.AiProvider, inputs.ClaudeApiKey, inputs.MoonshotApiKey)
