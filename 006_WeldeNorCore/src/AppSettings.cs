@@ -50,7 +50,7 @@ public static class AppSettings
 
     private static readonly string[] SecretNames =
     [
-        LicenseKeyName, ProcountorApiKeyName, ProcountorClientSecretName, ClaudeApiKeyName, MoonshotApiKeyName
+        LicenseKeyName, ProcountorApiKeyName, ProcountorClientSecretName, ClaudeApiKeyName, MoonshotApiKeyName, ProcountorPendingActivationName
     ];
 
     private static string FilePath => Path.Combine(SettingsFileStore.UserDirectory, FileName);
@@ -111,8 +111,8 @@ public static class AppSettings
     public static string? GetProcountorDefaultAccount() => ReadValue(ProcountorDefaultAccountName);
     public static void SetProcountorDefaultAccount(string? value) => WriteValue(ProcountorDefaultAccountName, value);
 
-    public static string? GetProcountorPendingActivation() => ReadValue(ProcountorPendingActivationName);
-    public static void SetProcountorPendingActivation(string? value) => WriteValue(ProcountorPendingActivationName, value);
+    public static string? GetProcountorPendingActivation() => ReadSecret(ProcountorPendingActivationName);
+    public static void SetProcountorPendingActivation(string? value) => WriteSecret(ProcountorPendingActivationName, value);
 
     // --- Tekoäly ---
 
