@@ -67,8 +67,8 @@ public sealed class ProcountorClientStub : IProcountorClient
     /// Lookups return null instead of throwing, so callers must treat a missing rate or period as
     /// unavailable.
     /// </summary>
-    public Task<ProcountorExchangeRate> GetExchangeRateAsync(string currency, DateTime day, CancellationToken cancellationToken = default)
-        => Task.FromResult<ProcountorExchangeRate>(null!);
+    public Task<ProcountorExchangeRate?> GetExchangeRateAsync(string currency, DateTime day, CancellationToken cancellationToken = default)
+        => Task.FromResult<ProcountorExchangeRate?>(null);
 
     public Task<ProcountorFiscalPeriods?> GetFiscalPeriodsAsync(CancellationToken cancellationToken = default)
         => Task.FromResult<ProcountorFiscalPeriods?>(null);

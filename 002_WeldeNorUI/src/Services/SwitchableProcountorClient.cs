@@ -106,7 +106,7 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
         }
         catch (OperationCanceledException ex) when (timeout is not null && timeout.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
         {
-            // IsTimeout is false for queries, unlike saves, because a query leaves nothing
+            // outcomeUnknown is false for queries, unlike saves, because a query leaves nothing
             // uncertain behind.
             throw new ProcountorApiException(
                 "Procountor ei vastannut ajoissa keskeneräisten tositteiden haussa.",
@@ -114,7 +114,7 @@ public sealed partial class SwitchableProcountorClient : IProcountorClient
         }
     }
 
-    public async Task<ProcountorExchangeRate> GetExchangeRateAsync(string currency, DateTime day, CancellationToken cancellationToken = default)
+    public async Task<ProcountorExchangeRate?> GetExchangeRateAsync(string currency, DateTime day, CancellationToken cancellationToken = default)
     {
         using CancellationTokenSource timeout = CreateTimeout(cancellationToken, QueryCallTimeout);
         try
