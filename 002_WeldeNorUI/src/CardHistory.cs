@@ -62,26 +62,19 @@ internal static class CardHistory
 
     private static Dictionary<string, CardRecord> Load()
     {
-        try
-        {
-            if (File.Exists(FilePath))
-            {
-                return JsonSerializer.Deserialize<Dictionary<string, CardRecord>>(File.ReadAllText(FilePath))
-                    ?? new Dictionary<string, CardRecord>();
-            }
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        var result = SettingsFileStore.WithLock(() => SettingsFileStore.Read<Dictionary<string, CardRecord>>(FilePath, "Korttihistoria"));
+        if (result.Status == SettingsFileStore.ReadStatus.Unreadable)
         {
             // An unreadable history only delays the suggestion; it starts over.
-            AppLog.Error("[CardHistory] Korttihistoriaa ei voitu lukea: " + exception.Message);
+            AppLog.Error("[CardHistory] " + result.Error);
         }
-        return new Dictionary<string, CardRecord>();
+        return result.Value ?? new Dictionary<string, CardRecord>();
     }
 
     private static void Save(Dictionary<string, CardRecord> cards)
     {
-        Directory.CreateDirectory(PostingRules.RulesDirectory);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(cards));
+        SettingsFileStore.WithLock(() =>
+            SettingsFileStore.WriteAtomic(FilePath, JsonSerializer.Serialize(cards, SettingsFileStore.JsonOptions)));
     }
 
     private sealed class CardRecord

@@ -234,6 +234,10 @@ internal sealed class ProcountorVatStatusStore
 internal static class AtomicFile
 {
     public static void WriteAllText(string path, string contents)
+        // No BOM.
+        => WriteAllBytes(path, new System.Text.UTF8Encoding(false).GetBytes(contents));
+
+    public static void WriteAllBytes(string path, byte[] contents)
     {
         var directory = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(directory))
@@ -245,8 +249,7 @@ internal static class AtomicFile
         var tempPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            // No BOM.
-            File.WriteAllText(tempPath, contents, new System.Text.UTF8Encoding(false));
+            File.WriteAllBytes(tempPath, contents);
             // With overwrite, the target is replaced in one move instead of being deleted first.
             File.Move(tempPath, path, overwrite: true);
         }

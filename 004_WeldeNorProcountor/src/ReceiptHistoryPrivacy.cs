@@ -135,40 +135,8 @@ sealed class ReceiptHistoryPrivacy
         }
     }
 
-    /// <summary>
-    /// Writes through a sibling temporary file that is flushed to disk and then moved into place,
-    /// so a crash leaves either the old or the new file. Elsewhere than on Windows the file is
-    /// readable by its owner only.
-    /// </summary>
-    internal static void DurableWrite(string path, byte[] contents)
-    {
-        var directory = Path.GetDirectoryName(path);
-        if (!string.IsNullOrEmpty(directory))
-            Directory.CreateDirectory(directory);
-
-        var tempPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None };
-            if (!OperatingSystem.IsWindows())
-                options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-            using (var stream = new FileStream(tempPath, options))
-            {
-                stream.Write(contents);
-                stream.Flush(true);
-            }
-
-            File.Move(tempPath, path, overwrite: true);
-        }
-        finally
-        {
-            try
-            {
-                if (File.Exists(tempPath)) File.Delete(tempPath);
-            }
-            catch { }
-        }
-    }
+    /// <summary>Writes through <see cref="AtomicFile"/>, so a crash leaves either the old or the new file.</summary>
+    internal static void DurableWrite(string path, byte[] contents) => AtomicFile.WriteAllBytes(path, contents);
 
     private static byte[] Protect(byte[] secret)
         => OperatingSystem.IsWindows()

@@ -122,7 +122,7 @@ public sealed class LicenseClient
                 return status;
             }
 
-            if (Refusal(response.StatusCode, ErrorCode(body)) is { } refused)
+            if (Refusal(response.StatusCode, VoucherClient.ErrorCode(body)) is { } refused)
             {
                 // A refusal needs no signature: it only takes rights away, and the cached answer goes too.
                 ClearCache();
@@ -324,23 +324,6 @@ public sealed class LicenseClient
         catch (Exception ex)
         {
             AppLog.Error("[License] Yritystunnistetta ei voitu lukea: " + ex.GetType().Name);
-            return null;
-        }
-    }
-
-    private static string? ErrorCode(string json)
-    {
-        try
-        {
-            using var document = JsonDocument.Parse(json);
-            return document.RootElement.ValueKind == JsonValueKind.Object
-                && document.RootElement.TryGetProperty("error", out var error)
-                && error.ValueKind == JsonValueKind.String
-                    ? error.GetString()
-                    : null;
-        }
-        catch (JsonException)
-        {
             return null;
         }
     }

@@ -553,7 +553,7 @@ public sealed class VoucherClient : IVoucherGate
         return new Answer((int)response.StatusCode, json);
     }
 
-    private static string? ErrorCode(string json) => Text(json, "error");
+    internal static string? ErrorCode(string json) => Text(json, "error");
 
     private static string? Text(string json, string name)
     {
