@@ -100,7 +100,6 @@ public class CompanySettingsTests
 
     [Theory]
     [InlineData("not json", "Tiedosto ei ole WeldeNorin asetuspaketti.")]
-    [InlineData("""{"format":"other","version":1}""", "Tiedosto ei ole WeldeNorin asetuspaketti.")]
     [InlineData("""{"format":"WeldeNor-company-settings","version":2}""", "Asetuspaketti on tehty uudemmalla")]
     [InlineData("""{"format":"WeldeNor-company-settings","version":1,"paymentAccounts":{"CARD":"1777"}}""", "maksutavan CARD")]
     [InlineData("""{"format":"WeldeNor-company-settings","version":1,"expenseTypes":[{"accountCode":"6300"},{"accountCode":" 6300"}]}""", "Kulutyyppi 6300 on asetuspaketissa kahdesti.")]

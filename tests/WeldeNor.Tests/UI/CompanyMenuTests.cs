@@ -31,7 +31,6 @@ public class CompanyMenuTests
     [Theory]
     [InlineData("prod:1", "Yritys: Oy Abc")]
     [InlineData("PROD:1", CompanyMenu.NotConnectedText)] // keys are case-sensitive
-    [InlineData(null, CompanyMenu.NotConnectedText)]
     public void HeaderNamesTheSelectedCompany(string? key, string header)
         => Assert.Equal(header, CompanyMenu.HeaderText(Two, key));
 

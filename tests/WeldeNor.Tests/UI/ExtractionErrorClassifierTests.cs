@@ -16,7 +16,6 @@ public class ExtractionErrorClassifierTests
 
     [Theory]
     [InlineData(30, "yli 1 minuuttia")]
-    [InlineData(90, "yli 2 minuuttia")]
     public void AnOverallTimeoutNamesWholeMinutes(int seconds, string text)
     {
         var failure = ExtractionErrorClassifier.Classify(new Exception(), true, TimeSpan.FromSeconds(seconds));

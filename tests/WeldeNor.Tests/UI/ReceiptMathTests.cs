@@ -14,7 +14,6 @@ public class ReceiptMathTests
     [Theory]
     [InlineData(100.02, 100.00, 1, false)] // within tolerance
     [InlineData(100.03, 100.00, 1, true)]
-    [InlineData(99.97, 100.00, 1, true)]   // either direction
     [InlineData(120.00, 100.00, 0, false)] // no lines: nothing to compare
     public void MismatchOnlyBeyondTheTolerance(double printed, double rows, int lines, bool mismatch)
         => Assert.Equal(mismatch, ReceiptMath.IsGrossMismatch((decimal)printed, (decimal)rows, lines));

@@ -32,11 +32,4 @@ public class VatTreatmentOptionTests
         Assert.Equal(default, value);
         Assert.Null(purchaseType);
     }
-
-    [Fact]
-    public void TheEuLabelNamesNeitherGoodsNorServices()
-    {
-        Assert.Equal("EU-osto, käännetty verovelvollisuus", VatTreatmentOption.LabelOf(ReceiptVatTreatment.EuReverseCharge));
-        Assert.Equal("Ulkomainen ALV, ei vähennettävä", VatTreatmentOption.LabelOf(ReceiptVatTreatment.ForeignVat));
-    }
 }

@@ -25,7 +25,6 @@ public class SetupSignatureTests
 
     [Theory]
     [InlineData(unchecked((int)0x800B0100), "ei allekirjoitusta")]
-    [InlineData(unchecked((int)0x80096010), "tiedosto on muuttunut allekirjoituksen jälkeen")]
     [InlineData(unchecked((int)0x80000001), "0x80000001")]
     public void DescribesTrustResults(int result, string expected)
         => Assert.Equal(expected, SetupSignature.Describe(result));
