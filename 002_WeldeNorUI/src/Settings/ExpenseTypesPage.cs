@@ -131,7 +131,7 @@ internal sealed class ExpenseTypesPage : SettingsPage
         _selectNone.Click += (_, _) => SetAll(false);
         // The chart of accounts and cost types arrive from Procountor later than
         // this page's first build; refresh the suggestion candidates when they do.
-        Context.ProcountorChanged += (_, _) => { if (_dirty) RebuildSuggestion(); else LoadFromDisk(); };
+        Context.ProcountorChanged += (_, _) => { if (_dirty || _suggestDirty) RebuildSuggestion(); else LoadFromDisk(); };
         LoadFromDisk();
     }
 
