@@ -168,7 +168,8 @@ internal static class StartupWarnings
         var lines = text.Split(["\r\n", "\n"], System.StringSplitOptions.None);
         var kept = lines
             .Where(l => !l.StartsWith(NotePrefix + ConnectionPrefix, System.StringComparison.Ordinal)
-                     && !l.StartsWith(ConnectionPrefix, System.StringComparison.Ordinal))
+                     && !l.StartsWith(ConnectionPrefix, System.StringComparison.Ordinal)
+                     && !(IsSetupLine(l) && l != TransferHint && l != NotePrefix + TransferHint))
             .ToList();
 
         // Returning the original text keeps its own line endings when nothing was removed.

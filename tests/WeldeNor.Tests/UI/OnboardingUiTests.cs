@@ -59,6 +59,17 @@ public class OnboardingUiTests
         Assert.Equal(Hint, OnboardingUi.StatusLine(waiting, new OnboardingRunResult(OnboardingRunOutcome.Failed, null), Hint));
     }
 
+    [Fact]
+    public void LoggingOnRemovesTheConnectionWarningsAndKeepsTheRest()
+    {
+        var problem = StartupWarnings.ProcountorProblemWarning("Yritystä ei löytynyt.", true);
+        var current = StartupWarnings.Append("Kuitti luettu.", [StartupWarnings.NoConnectionWarning, problem, StartupWarnings.TransferHint]);
+
+        Assert.Equal("Kuitti luettu." + Environment.NewLine + "Huom: " + StartupWarnings.TransferHint,
+            StartupWarnings.RemoveConnectionWarning(current, Hint));
+        Assert.Equal(Hint, StartupWarnings.RemoveConnectionWarning(StartupWarnings.NoConnectionWarning, Hint));
+    }
+
     [Theory]
     [InlineData("Lisenssi otettiin käyttöön", "", null, "Lisenssi otettiin käyttöön.")]
     [InlineData("Lisenssi otettiin käyttöön.", "Lisenssi otettiin käyttöön. Tervetuloa!", null, "Lisenssi otettiin käyttöön. Tervetuloa!")]
