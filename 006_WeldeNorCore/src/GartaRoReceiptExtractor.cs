@@ -623,8 +623,8 @@ public sealed class GartaRoReceiptExtractor(
         string period = Text(q, "period") ?? string.Empty;
         // Limit and used must both be int-sized numbers, or the whole quota is ignored. Negative
         // values are raised to 0.
-        if (!q.TryGetProperty("limit", out JsonElement limit) || !limit.TryGetInt32(out int limitValue)
-            || !q.TryGetProperty("used", out JsonElement used) || !used.TryGetInt32(out int usedValue))
+        if (!q.TryGetProperty("limit", out JsonElement limit) || limit.ValueKind != JsonValueKind.Number || !limit.TryGetInt32(out int limitValue)
+            || !q.TryGetProperty("used", out JsonElement used) || used.ValueKind != JsonValueKind.Number || !used.TryGetInt32(out int usedValue))
         {
             return false;
         }

@@ -147,6 +147,24 @@ public class GartaRoExtractionTests
     }
 
     [Fact]
+    public async Task Quota_that_is_not_a_number_is_ignored()
+    {
+        using var dir = new UserSettingsDirectory();
+        var service = new ServiceStub((request, body) => request.RequestUri!.AbsolutePath switch
+        {
+            "/api/weldenor/ai-token" => ServiceStub.Reply(HttpStatusCode.OK, Grant(Nonce(body), "tok-1").Replace("\"limit\":20", "\"limit\":null")),
+            "/api/v1/chat/completions" => ServiceStub.Reply(HttpStatusCode.OK, ChatAnswer(ReceiptJson)),
+            _ => ServiceStub.Reply(HttpStatusCode.OK, "{}"),
+        });
+        var extractor = Extractor(service);
+
+        var receipt = await extractor.ExtractAsync(WritePdf(dir.Path));
+
+        Assert.Equal("Kahvila Esimerkki", receipt.VendorName);
+        Assert.Null(extractor.LastQuota);
+    }
+
+    [Fact]
     public async Task Spent_quota_is_refused_with_the_counter()
     {
         using var dir = new UserSettingsDirectory();
