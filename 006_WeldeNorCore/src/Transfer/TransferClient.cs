@@ -237,7 +237,7 @@ public sealed class TransferClient
         if (errorCode == "wrong_secret")
         {
             // AttemptsLeft stays null unless the body holds an integer attemptsLeft.
-            int? attemptsLeft = json.HasValue && json.Value.TryGetProperty("attemptsLeft", out JsonElement left) && left.TryGetInt32(out int value)
+            int? attemptsLeft = json.HasValue && json.Value.TryGetProperty("attemptsLeft", out JsonElement left) && left.ValueKind == JsonValueKind.Number && left.TryGetInt32(out int value)
                 ? value
                 : (int?)null;
             // Only a positive count shows as attempts remaining. A null, zero or negative count
