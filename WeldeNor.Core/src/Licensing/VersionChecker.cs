@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Net;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,15 +16,15 @@ namespace WeldeNor.Core.Licensing;
 /// </summary>
 public sealed class VersionChecker
 {
-	private readonly HttpClient ta;
+	private readonly HttpClient _http;
 
-	private readonly Uri tb;
+	private readonly Uri _endpoint;
 
 	/// <summary>Testeille — HTTP-asiakas ja osoite annetaan suoraan.</summary>
 	public VersionChecker(HttpClient http, Uri endpoint)
 	{
-		ta = http;
-		tb = endpoint;
+		_http = http;
+		_endpoint = endpoint;
 	}
 
 	public VersionChecker()
@@ -47,8 +46,7 @@ public sealed class VersionChecker
 		string cur = GartaRo.Display(current);
 		try
 		{
-			ConfiguredTaskAwaitable<HttpResponseMessage> configuredTaskAwaitable = ta.GetAsync(GartaRo.WithQuery(tb, ("current", cur)), ct).ConfigureAwait(continueOnCapturedContext: false);
-			using (HttpResponseMessage response = await configuredTaskAwaitable)
+			using (HttpResponseMessage response = await _http.GetAsync(GartaRo.WithQuery(_endpoint, ("current", cur)), ct).ConfigureAwait(continueOnCapturedContext: false))
 			{
 				// 204 and 404 both mean nothing has been published yet, so they are reported as
 				// NothingReleased rather than as a failure.
@@ -60,8 +58,7 @@ public sealed class VersionChecker
 				{
 					return Unknown(cur, $"valtenor.ai vastasi virheellä {(int)response.StatusCode}.");
 				}
-				ConfiguredTaskAwaitable<string> configuredTaskAwaitable2 = response.Content.ReadAsStringAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
-				ReleaseInfo release = Parse(await configuredTaskAwaitable2);
+				ReleaseInfo release = Parse(await response.Content.ReadAsStringAsync(ct).ConfigureAwait(continueOnCapturedContext: false));
 				if (release == null)
 				{
 					return Unknown(cur, "valtenor.ai:n vastausta ei voitu lukea.");
@@ -86,12 +83,12 @@ public sealed class VersionChecker
 	public static VersionCheckResult Compare(Version current, ReleaseInfo release)
 	{
 		Version version = GartaRo.Normalize(current);
-		string text = GartaRo.Display(version);
+		string currentText = GartaRo.Display(version);
 		if (release.Parsed > version)
 		{
-			return new VersionCheckResult(VersionCheckState.NewerAvailable, text, release, $"WeldeNor {release.Version} on saatavilla (käytössä {text}).");
+			return new VersionCheckResult(VersionCheckState.NewerAvailable, currentText, release, $"WeldeNor {release.Version} on saatavilla (käytössä {currentText}).");
 		}
-		return new VersionCheckResult(VersionCheckState.Latest, text, release, "Käytössä on uusin versio (" + text + ").");
+		return new VersionCheckResult(VersionCheckState.Latest, currentText, release, "Käytössä on uusin versio (" + currentText + ").");
 	}
 
 	public static ReleaseInfo? Parse(string json)
@@ -119,21 +116,21 @@ public sealed class VersionChecker
 				{
 					return null;
 				}
-				string text = Text(rootElement, "version");
-				string text2 = Text(rootElement, "page");
+				string version = Text(rootElement, "version");
+				string page = Text(rootElement, "page");
 				// The release is rejected unless the version is plain digits and dots and the page
 				// is an HTTPS valtenor.ai link on the default port.
-				if (!GartaRo.TryParseVersion(text, out var _) || !GartaRo.IsGartaRoLink(text2))
+				if (!GartaRo.TryParseVersion(version, out var _) || !GartaRo.IsGartaRoLink(page))
 				{
 					return null;
 				}
-				string text3 = Text(rootElement, "notes");
+				string notes = Text(rootElement, "notes");
 				// A published time without an offset is read as UTC; an unparsable or missing
 				// value leaves the date null instead of rejecting the release.
-				DateTimeOffset? item = (DateTimeOffset.TryParse(Text(rootElement, "published"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var result) ? new DateTimeOffset?(result) : ((DateTimeOffset?)null));
+				DateTimeOffset? published = DateTimeOffset.TryParse(Text(rootElement, "published"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsed) ? parsed : null;
 				// Notes that are not a valtenor.ai link are dropped, but the release itself is
 				// still returned.
-				return new ReleaseInfo(text, text2, GartaRo.IsGartaRoLink(text3) ? text3 : null, item);
+				return new ReleaseInfo(version, page, GartaRo.IsGartaRoLink(notes) ? notes : null, published);
 			}
 		}
 		catch (JsonException)
