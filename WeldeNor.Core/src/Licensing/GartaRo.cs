@@ -21,14 +21,13 @@ public static class GartaRo
 	{
 		// The first id is the IANA name and the second is the Windows name, so the lookup works on
 		// both kinds of system.
-		string[] array = new string[2] { "Europe/Helsinki", "FLE Standard Time" };
-		foreach (string id in array)
+		foreach (string id in new[] { "Europe/Helsinki", "FLE Standard Time" })
 		{
 			try
 			{
 				return TimeZoneInfo.FindSystemTimeZoneById(id);
 			}
-			catch (Exception ex2) when (ex2 is TimeZoneNotFoundException || ex2 is InvalidTimeZoneException)
+			catch (Exception ex) when (ex is TimeZoneNotFoundException || ex is InvalidTimeZoneException)
 			{
 			}
 		}
@@ -189,10 +188,10 @@ public static class GartaRo
 				Uri result;
 				// The trailing slash keeps the last path segment when relative paths are resolved;
 				// without it, "/x" plus "api/..." would replace x.
-				bool num = Uri.TryCreate(environmentVariable.EndsWith('/') ? environmentVariable : (environmentVariable + "/"), UriKind.Absolute, out result);
+				bool parsed = Uri.TryCreate(environmentVariable.EndsWith('/') ? environmentVariable : (environmentVariable + "/"), UriKind.Absolute, out result);
 				// An unparsable or disallowed override falls back silently to the public address
 				// rather than failing.
-				if (num && (result.Scheme == Uri.UriSchemeHttps || (result.Scheme == Uri.UriSchemeHttp && result.IsLoopback)))
+				if (parsed && (result.Scheme == Uri.UriSchemeHttps || (result.Scheme == Uri.UriSchemeHttp && result.IsLoopback)))
 				{
 					return result;
 				}
@@ -306,18 +305,16 @@ public static class GartaRo
 
 	public static Uri WithQuery(Uri endpoint, params (string Name, string Value)[] query)
 	{
-		string text = endpoint.ToString();
+		string url = endpoint.ToString();
 		// Appends with & if the endpoint already has a query string. Names and values are escaped,
 		// so reserved characters in the platform stay inside the value.
-		char c = (text.Contains('?') ? '&' : '?');
-		(string, string)[] array = query;
-		for (int i = 0; i < array.Length; i++)
+		char c = (url.Contains('?') ? '&' : '?');
+		foreach (var (name, value) in query)
 		{
-			var (text2, value) = array[i];
-			text += $"{c}{Uri.EscapeDataString(text2)}={Uri.EscapeDataString(value)}";
+			url += $"{c}{Uri.EscapeDataString(name)}={Uri.EscapeDataString(value)}";
 			c = '&';
 		}
-		return new Uri(text);
+		return new Uri(url);
 	}
 
 }
