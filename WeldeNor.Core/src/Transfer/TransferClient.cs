@@ -131,7 +131,7 @@ public sealed class TransferClient
             DateTimeOffset? expiresAt = DateTimeOffset.TryParse(Text(root, "expiresAt"), System.Globalization.CultureInfo.InvariantCulture,
                                         System.Globalization.DateTimeStyles.AssumeUniversal, out DateTimeOffset parsed)
                 ? parsed
-                : (DateTimeOffset?)null;
+                : null;
             string? cancelToken = Text(root, "cancelToken");
             // Without both the expiry and the cancel token the sender could not show or cancel the
             // transfer, so a partial success counts as an unreadable reply.
@@ -228,7 +228,7 @@ public sealed class TransferClient
             DateTimeOffset? createdAt = DateTimeOffset.TryParse(Text(root, "createdAt"), System.Globalization.CultureInfo.InvariantCulture,
                                             System.Globalization.DateTimeStyles.AssumeUniversal, out DateTimeOffset parsed)
                 ? parsed
-                : (DateTimeOffset?)null;
+                : null;
             return new TransferRedeemResult(TransferRedeemOutcome.Redeemed, "Asetukset haettu.", payloadBytes,
                 CreatedAt: createdAt, DeviceSwap: Text(root, "deviceSwap"));
         }
@@ -239,7 +239,7 @@ public sealed class TransferClient
             // AttemptsLeft stays null unless the body holds an integer attemptsLeft.
             int? attemptsLeft = json.HasValue && json.Value.TryGetProperty("attemptsLeft", out JsonElement left) && left.ValueKind == JsonValueKind.Number && left.TryGetInt32(out int value)
                 ? value
-                : (int?)null;
+                : null;
             // Only a positive count shows as attempts remaining. A null, zero or negative count
             // gets the message that the transfer was deleted.
             return new TransferRedeemResult(TransferRedeemOutcome.WrongCode,

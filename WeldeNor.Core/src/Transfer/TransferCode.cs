@@ -96,10 +96,9 @@ public static class TransferCode
             return false;
         }
 
-        string raw = symbols;
         // The check symbol is verified after folding, so I/L/O typos are corrected first and do
         // not fail the check.
-        if (LicenseKey.CheckSymbol(raw[..^1]) != symbols[^1])
+        if (LicenseKey.CheckSymbol(symbols[..^1]) != symbols[^1])
         {
             return false;
         }
