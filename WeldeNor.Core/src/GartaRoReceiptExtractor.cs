@@ -182,7 +182,7 @@ public sealed class GartaRoReceiptExtractor(
             });
 
             PostResult answer = null!;
-            int? transportDelayMs = null;
+            bool transportFault = false;
             try
             {
                 using var timeout = new CancellationTokenSource(TokenRequestTimeout, Time);
@@ -193,7 +193,7 @@ public sealed class GartaRoReceiptExtractor(
             {
                 // A transport fault on a non-final attempt only marks a retry. The wait happens
                 // outside the catch, after the timeout sources are disposed.
-                transportDelayMs = 0;
+                transportFault = true;
             }
             catch (HttpRequestException ex)
             {
@@ -204,7 +204,7 @@ public sealed class GartaRoReceiptExtractor(
                 throw new GartaRoExtractionException("timeout", userMessage: "Tekoälytunnistus kesti liian kauan. Yritä uudelleen tai täytä kuitin tiedot käsin.", innerException: ex);
             }
 
-            if (transportDelayMs is not null)
+            if (transportFault)
             {
                 await Delay(Backoff(attempt, null), cancellationToken).ConfigureAwait(false);
                 continue;

@@ -66,7 +66,7 @@ public sealed class MoonshotReceiptExtractor : IReceiptExtractor
         // without any network call.
         byte[] pdfBytes = await ReceiptPdfLoader.LoadAsync(pdfPath, ProviderName, cancellationToken).ConfigureAwait(false);
 
-        (IReadOnlyList<(string Name, string Account)> validExpenseTypes, IReadOnlySet<string> validExpenseTypeNames) =
+        (IReadOnlyList<(string Code, string Name)> validExpenseTypes, IReadOnlySet<string> validExpenseTypeCodes) =
             ReceiptExtractionShared.PrepareExpenseTypes(expenseTypes);
         string prompt = ReceiptExtractionShared.BuildJsonOnlyPrompt(validExpenseTypes);
 
@@ -151,7 +151,7 @@ public sealed class MoonshotReceiptExtractor : IReceiptExtractor
 
             // The model's text may still wrap the JSON object, so it is extracted before parsing.
             string jsonContent = ReceiptExtractionShared.ExtractJsonFromResponse(responseText);
-            return ReceiptExtractionShared.ParseReceiptData(jsonContent, validExpenseTypeNames, ProviderName);
+            return ReceiptExtractionShared.ParseReceiptData(jsonContent, validExpenseTypeCodes, ProviderName);
         }
     }
 

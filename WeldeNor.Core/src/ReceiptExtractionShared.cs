@@ -755,8 +755,8 @@ internal static class ReceiptExtractionShared
         // Notes for the accountant; they are placed after the model's own notes.
         List<string> notes = [];
         // Passing today in keeps the date checks and the fallback VAT date reproducible.
-        DateTime today0 = (today ?? DateTime.Today).Date;
-        DateTime? purchaseDate = ParsePurchaseDateWithNotes(receiptJson.PurchaseDate, today0, notes);
+        DateTime todayDate = (today ?? DateTime.Today).Date;
+        DateTime? purchaseDate = ParsePurchaseDateWithNotes(receiptJson.PurchaseDate, todayDate, notes);
         string? vendorCountry = NormalizeVendorCountry(receiptJson.VendorCountry);
         string? vendorName = string.IsNullOrWhiteSpace(receiptJson.VendorName) ? null : receiptJson.VendorName.Trim();
         string currency = NormalizeCurrency(receiptJson.Currency);
@@ -811,7 +811,7 @@ internal static class ReceiptExtractionShared
             vatTreatment = ReceiptVatTreatment.Domestic;
             // The rates are checked against the purchase date. When no date could be read, today
             // is used.
-            lines = lines.Select(l => l with { VatPercent = NormalizeFinnishVatRate(l.VatPercent, purchaseDate ?? today0, notes) }).ToList();
+            lines = lines.Select(l => l with { VatPercent = NormalizeFinnishVatRate(l.VatPercent, purchaseDate ?? todayDate, notes) }).ToList();
         }
         else if (vendorCountry == null)
         {
@@ -822,7 +822,7 @@ internal static class ReceiptExtractionShared
         }
         else if (lines.Any(l => l.VatPercent > 0))
         {
-            DateTime vatDate = purchaseDate ?? today0;
+            DateTime vatDate = purchaseDate ?? todayDate;
             // Distinct positive rates, highest first, used both for the check and in the note
             // text, e.g. "19 %, 7 %".
             List<decimal> vatRates = lines
