@@ -141,7 +141,7 @@ public static class ReceiptCurrencyConversion
         if (difference == 0m
             || reconciled.Any(line => line.VatPercent != 0m)
             || reconciled.Count == 0
-            || Math.Abs(difference) > 0.01m * reconciled.Count)
+            || Math.Abs(difference) > ReceiptRounding.Cent * reconciled.Count)
         {
             return reconciled;
         }

@@ -60,7 +60,7 @@ public static class ReceiptRounding
     /// Suurin sovitettava ero: sentti pyöristettävää riviä kohden, enintään kaksi senttiä.
     /// </summary>
     public static decimal MaxReconcilableDifference(int roundedLineCount)
-        => Cent * Math.Min(2, Math.Max(1, roundedLineCount));
+        => Cent * Math.Min(MaxAdjustedLines, Math.Max(1, roundedLineCount));
 
     /// <summary>
     /// Siirtää yhden tai kahden rivin nettosummaa sentillä, jotta rivien verollinen
