@@ -23,7 +23,7 @@ public sealed class ProcountorClientStub : IProcountorClient
     private readonly string _message;
 
     public ProcountorClientStub()
-        : this((string?)null)
+        : this(null)
     {
     }
 

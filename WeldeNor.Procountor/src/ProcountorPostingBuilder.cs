@@ -186,7 +186,7 @@ internal sealed class ProcountorPostingBuilder
             // For a reverse-charge line the status alone carries the VAT treatment, so the
             // transaction's VAT percent is forced to 0. The rate is still used for the status
             // lookup and for LineGross.
-            decimal netForTransaction = reverseCharge ? 0m : rate;
+            decimal transactionVatPercent = reverseCharge ? 0m : rate;
             total += lineGross;
             var account = MapExpenseTypeToAccount(line);
             var txn = new TransactionDto
@@ -194,7 +194,7 @@ internal sealed class ProcountorPostingBuilder
                 TransactionType = "ENTRY",
                 Account = account,
                 AccountingValue = netAmount,
-                VatPercent = netForTransaction,
+                VatPercent = transactionVatPercent,
                 VatStatus = status,
                 VatType = "PURCHASE",
             };

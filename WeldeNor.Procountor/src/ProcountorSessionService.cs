@@ -130,7 +130,7 @@ namespace WeldeNor.Procountor
             // Deduplication is by id across pages, because overlapping pages may repeat partners.
             // The first occurrence wins.
             HashSet<int> seenIds = new();
-            string? firstItemOnPreviousPage = null;
+            string? previousPageBody = null;
 
             // The separator depends on whether basePath already has a query. For example,
             // "/api/businesspartners?type=PERSON" becomes "...?type=PERSON&size=200&page=0".
@@ -184,15 +184,14 @@ namespace WeldeNor.Procountor
 
                 // Some servers ignore the page parameter and return the same page again. Comparing
                 // the whole body with the previous page's body detects this and stops the loop
-                // before duplicates pile up. The variable holds the entire previous body, not only
-                // its first item.
-                if (firstItemOnPreviousPage is not null &&
-                    string.Equals(firstItemOnPreviousPage, response.Body, StringComparison.Ordinal))
+                // before duplicates pile up.
+                if (previousPageBody is not null &&
+                    string.Equals(previousPageBody, response.Body, StringComparison.Ordinal))
                 {
                     break;
                 }
 
-                firstItemOnPreviousPage = response.Body;
+                previousPageBody = response.Body;
 
                 // The log line comes before the last page is parsed. It records that the limit was
                 // reached even when this page happens to be the real end.

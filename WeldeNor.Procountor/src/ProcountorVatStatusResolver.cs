@@ -233,7 +233,7 @@ internal static class ProcountorVatStatusResolver
                 .Select(s => (int?)s.Id)
                 .FirstOrDefault();
         var marked = cfg.EuVatStatusId == 0
-            ? (int?)null
+            ? null
             : cfg.Statuses
                 .Where(s => s.Id == cfg.EuVatStatusId)
                 .Take(1)

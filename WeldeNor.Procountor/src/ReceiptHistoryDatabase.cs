@@ -85,11 +85,11 @@ sealed partial class ReceiptHistoryDatabase
     {
         _privacy.Open(false);
         string[] files = new[] { _path, _path + "-wal", _path + "-shm", _path + "-journal" }.Where(File.Exists).ToArray();
-        foreach (string suffix in files)
-            ReceiptHistoryPrivacy.DurableWrite(suffix + ".quarantine.protected", _privacy.Encrypt(File.ReadAllBytes(suffix), "damaged-database"));
+        foreach (string file in files)
+            ReceiptHistoryPrivacy.DurableWrite(file + ".quarantine.protected", _privacy.Encrypt(File.ReadAllBytes(file), "damaged-database"));
         ReceiptHistoryPrivacy.DurableWrite(_path + ".privacy-blocked", Encoding.UTF8.GetBytes("History recovery required"));
-        foreach (string suffix in files)
-            EraseLegacyFile(suffix);
+        foreach (string file in files)
+            EraseLegacyFile(file);
     }
 
     /// <summary>
