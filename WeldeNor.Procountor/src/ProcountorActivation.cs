@@ -46,7 +46,7 @@ public static class ProcountorActivation
 			if (now() >= activation.ExpiresAt)
 			{
 				// Expiry reached while the last poll failed transiently rethrows that failure
-				// instead of reporting Expired; a successful pending poll clears it on line 62.
+				// instead of reporting Expired; a successful pending poll clears it.
 				if (lastTransient != null) throw lastTransient;
 				return new ProcountorActivationStatus(ProcountorActivationState.Expired, Array.Empty<ProcountorActivatedCompany>(),
 				                                      "Yhdistämistä ei hyväksytty Procountorissa ajoissa. Aloita yhdistäminen uudelleen.");

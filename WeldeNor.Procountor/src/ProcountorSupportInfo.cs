@@ -14,7 +14,7 @@ namespace WeldeNor.Procountor;
 /// </summary>
 public static class ProcountorSupportInfo
 {
-    /// <summary>The sandbox host — <c>ProcountorEnvironment.PtsBaseUrl</c> without its scheme.</summary>
+    /// <summary>The sandbox (PTS) API host.</summary>
     public const string PtsHost = "pts-api.procountor.com";
 
     /// <summary>Shown in place of a fact that is not known.</summary>
