@@ -15,16 +15,16 @@ public sealed class BoolToVisibilityConverter : IValueConverter
     public object Convert(object value, Type targetType, object parameter, string language)
     {
         // Null and non-boolean values count as false, so they collapse unless Invert is set.
-        bool flag = value is bool b && b;
-        if (Invert) flag = !flag;
-        return flag ? Visibility.Visible : Visibility.Collapsed;
+        bool visible = value is bool b && b;
+        if (Invert) visible = !visible;
+        return visible ? Visibility.Visible : Visibility.Collapsed;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, string language)
     {
         // Collapsed and any non-Visibility value give false before inversion.
-        bool flag = value is Visibility v && v == Visibility.Visible;
-        return Invert ? !flag : flag;
+        bool visible = value is Visibility v && v == Visibility.Visible;
+        return Invert ? !visible : visible;
     }
 }
 

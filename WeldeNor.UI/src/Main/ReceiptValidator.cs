@@ -249,10 +249,10 @@ public static class ReceiptValidator
         var isZero = Math.Abs(vatPercent) <= ZeroTolerance;
 
         // These treatments book the amount gross, so every row must be 0 %.
-        var zeroNotAllowed = treatment is ReceiptVatTreatment.ForeignVat or ReceiptVatTreatment.ForeignNoVat;
+        var mustBeZero = treatment is ReceiptVatTreatment.ForeignVat or ReceiptVatTreatment.ForeignNoVat;
         // For ForeignVat and ForeignNoVat the only valid rate is zero, so the dated schedule is
         // never consulted.
-        if (zeroNotAllowed)
+        if (mustBeZero)
         {
             if (!isZero)
                 return $"ALV:n pitää olla 0 %, koska ALV-käsittely on ”{VatTreatmentOption.LabelOf(treatment)}”. Kirjoita rivin summa verollisena ja ALV 0.";

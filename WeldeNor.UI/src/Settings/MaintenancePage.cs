@@ -240,7 +240,7 @@ internal sealed class MaintenancePage : SettingsPage
         var status = Services.LicenseStatus;
         var key = SafeRead(AppSettings.GetLicenseKey);
         var companyName = Services.CompanyName ?? SafeRead(AppSettings.GetProcountorCompanyName);
-        var personal = _colleague.IsChecked == true;
+        var forColleague = _colleague.IsChecked == true;
 
         SetOption(_sendLicense, key is not null, key is null ? string.Empty : "Lisenssi: " + LicenseText(status, key));
         SetOption(_sendProcountor, Safe(AppSettings.HasProcountorApiKey),
@@ -251,21 +251,21 @@ internal sealed class MaintenancePage : SettingsPage
         if (Safe(AppSettings.HasMoonshotApiKey)) keys.Add("Moonshot");
         SetOption(_sendAi, keys.Count > 0, "Tekoälyavain (" + string.Join(" ja ", keys) + ")");
 
-        _sendPersonal.Visibility = personal ? Visibility.Collapsed : Visibility.Visible;
-        _colleagueNote.Visibility = personal ? Visibility.Visible : Visibility.Collapsed;
+        _sendPersonal.Visibility = forColleague ? Visibility.Collapsed : Visibility.Visible;
+        _colleagueNote.Visibility = forColleague ? Visibility.Visible : Visibility.Collapsed;
 
         // A device swap is offered only for a paid, active license that is not a developer
         // override.
         var swap = key is not null && status.IsPaidActive && !status.IsDevOverride;
-        _swapDevice.Visibility = swap && !personal ? Visibility.Visible : Visibility.Collapsed;
+        _swapDevice.Visibility = swap && !forColleague ? Visibility.Visible : Visibility.Collapsed;
         // Unchecking here keeps a hidden swap box from taking effect, although Checked also
         // ignores hidden boxes.
-        if (personal || !swap)
+        if (forColleague || !swap)
         {
             _swapDevice.IsChecked = false;
         }
 
-        _passwordHint.Text = personal
+        _passwordHint.Text = forColleague
             ? "Salasanaa ei lähetetä minnekään, eikä se ole sähköpostissa. Kerro se työkaverille muuta kautta kuin sähköpostilla, esimerkiksi puhelimessa."
             : "Salasanaa ei lähetetä minnekään, eikä se ole sähköpostissa. Tarvitset sen toisella koneella.";
     }

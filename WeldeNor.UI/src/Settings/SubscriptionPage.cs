@@ -85,7 +85,7 @@ internal sealed class SubscriptionPage : SettingsPage
     /// <summary>
     /// Tunniste logolle, joka näkyy juuri nyt, jotta samaa kuvaa ei koodata uudelleen.
     /// </summary>
-    private string? _shownLogoPath;
+    private string? _shownLogoStamp;
 
     public SubscriptionPage(SettingsContext context) : base(context)
     {
@@ -441,7 +441,7 @@ internal sealed class SubscriptionPage : SettingsPage
             // when the file comes back.
             if (path == null || !File.Exists(path))
             {
-                _shownLogoPath = null;
+                _shownLogoStamp = null;
                 _sponsorLogo.Source = null;
                 _sponsorLogo.Visibility = Visibility.Collapsed;
                 return;
@@ -456,13 +456,13 @@ internal sealed class SubscriptionPage : SettingsPage
             string stamp = $"{path}:{Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))}:{scale}";
             // The image is skipped only when it is already shown. If an earlier decode failed and
             // left no source, the same stamp is tried again.
-            if (stamp == _shownLogoPath && _sponsorLogo.Source != null)
+            if (stamp == _shownLogoStamp && _sponsorLogo.Source != null)
             {
                 return;
             }
             BitmapImage logo = await MainWindow.CreateLogoBitmapAsync(
                 bytes, _sponsorLogo.MaxWidth, _sponsorLogo.MaxHeight, scale);
-            _shownLogoPath = stamp;
+            _shownLogoStamp = stamp;
             _sponsorLogo.Source = logo;
             _sponsorLogo.Visibility = Visibility.Visible;
         }

@@ -79,10 +79,10 @@ public static class AppLog
     {
         // Keys are masked before truncation, so a key that straddles the cut is still hidden. A
         // key needs at least 12 characters after "sk-" to be masked.
-        var directoryId = ApiKeyPattern.Replace(message ?? string.Empty, "sk-***");
-        return directoryId.Length <= MaxMessageLength
-            ? directoryId
-            : $"{directoryId[..MaxMessageLength]}… (+{directoryId.Length - MaxMessageLength} merkkiä)";
+        var masked = ApiKeyPattern.Replace(message ?? string.Empty, "sk-***");
+        return masked.Length <= MaxMessageLength
+            ? masked
+            : $"{masked[..MaxMessageLength]}… (+{masked.Length - MaxMessageLength} merkkiä)";
     }
 
     private static void RotateIfNeeded(string path)
