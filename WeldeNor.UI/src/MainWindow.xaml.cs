@@ -1675,8 +1675,7 @@ public sealed partial class MainWindow : Window
         }
         // The validation and currency bars cannot be closed, so they are refreshed on every call
         // without any change check.
-        var validation = _viewModel.ValidationSummary;
-        ValidationInfoBar.Message = validation;
+        ValidationInfoBar.Message = _viewModel.ValidationSummary;
         ValidationInfoBar.IsOpen = _viewModel.HasValidationErrors;
         CurrencyInfoBar.Message = _viewModel.CurrencyWarningText;
         CurrencyInfoBar.IsOpen = _viewModel.IsForeignCurrency;

@@ -621,14 +621,13 @@ public sealed class AppServices
             try
             {
                 var primary = CreateExtractor(plan.Primary, status, plan.Warning);
-                IReceiptExtractor result = plan.Fallback is { } fallbackKind
+                extractor = plan.Fallback is { } fallbackKind
                     ? new FallbackReceiptExtractor(
                         primary,
                         CreateExtractor(fallbackKind, status, null),
                         ProviderName(plan.Primary),
                         ProviderName(fallbackKind))
                     : primary;
-                extractor = result;
                 // A plan with no primary provider still installs an extractor, but AI is reported
                 // unavailable.
                 isAiAvailable = plan.Primary != ExtractorKind.None;

@@ -72,15 +72,13 @@ internal static class SettingsUi
     /// </summary>
     public static T WithToolTip<T>(this T element, string text) where T : DependencyObject
     {
-        // The cast only widens to the base type; the caller gets back the same element so the call
-        // can be chained.
-        var target = (DependencyObject)element;
         var tt = new ToolTip
         {
             Content = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, MaxWidth = ToolTipMaxWidth },
         };
-        // Setting a tooltip replaces any earlier one on the same element.
-        ToolTipService.SetToolTip(target, tt);
+        // Setting a tooltip replaces any earlier one on the same element; the caller gets back the
+        // same element so the call can be chained.
+        ToolTipService.SetToolTip(element, tt);
         return element;
     }
 
