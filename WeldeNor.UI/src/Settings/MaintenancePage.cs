@@ -582,7 +582,7 @@ internal sealed class MaintenancePage : SettingsPage
 
             // Bundles from a newer schema are refused before preview, so nothing this version does
             // not understand is ever shown or applied.
-            if (bundle.Schema > 1)
+            if (bundle.Schema > SettingsBundle.CurrentSchema)
             {
                 SettingsUi.Show(_receiveInfo, InfoBarSeverity.Error,
                     "Siirto on tehty uudemmalla WeldeNorin versiolla. Päivitä ohjelma ja tee siirto uudelleen.", "Asetuksia ei haettu");
